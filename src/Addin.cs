@@ -65,12 +65,12 @@ namespace GarsaLor
             if (taskpaneView != null)
             {
                 taskpaneView.DeleteView();
-                Marshal.ReleaseComObject(taskpaneView);
+                if (Marshal.IsComObject(taskpaneView)) Marshal.ReleaseComObject(taskpaneView);
                 taskpaneView = null;
             }
             if (cmdMgr != null)
             {
-                Marshal.ReleaseComObject(cmdMgr);
+                if (Marshal.IsComObject(cmdMgr)) Marshal.ReleaseComObject(cmdMgr);
                 cmdMgr = null;
             }
             swApp = null;

@@ -10,7 +10,6 @@ using SolidWorksTools;
 using SolidWorksTools.File;
 using System.Net.Http;
 using Newtonsoft.Json;
-using DXFtoSVG;
 using System.Security.Cryptography;
 using System.Drawing.Imaging;
 using System.Management;

@@ -1,0 +1,10 @@
+namespace GarsaLor
+{
+    public enum ToastType
+    {
+        Success,
+        Warning,
+        Error,
+        Info
+    }
+}

@@ -1,0 +1,360 @@
+// Stand-in for SolidWorks: documents, configurations, custom properties and components over the stand-in's
+// model files (see ModelFile.cs).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.StandIn
+{
+    public abstract class ModelDocument : ModelDoc2
+    {
+        protected ModelDocument(SldWorksClass app, string path, ModelFile file)
+        {
+            App = app;
+            Path = path;
+            File = file;
+            Extension = new ModelDocExtensionImpl(this);
+            ConfigurationManager = new ConfigurationManagerImpl(this);
+        }
+
+        internal SldWorksClass App { get; }
+        public string Path { get; private set; }
+        public ModelFile File { get; }
+        public bool Dirty { get; set; }
+
+        internal static ModelDocument Create(SldWorksClass app, string path, ModelFile file)
+        {
+            string type = (file.Type ?? "").ToLowerInvariant();
+            string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+            if (type == "assembly" || ext == ".sldasm") return new AssemblyDocument(app, path, file);
+            if (type == "drawing" || ext == ".slddrw") return new DrawingDocument(app, path, file);
+            return new PartDocument(app, path, file);
+        }
+
+        public string GetPathName() => Path;
+        public string GetTitle() => System.IO.Path.GetFileName(Path);
+        public new abstract int GetType();
+
+        public ModelDocExtension Extension { get; }
+        public ConfigurationManager ConfigurationManager { get; }
+
+        internal ConfigurationData ActiveConfigurationData =>
+            File.Configurations.FirstOrDefault(c => c.Name == File.ActiveConfiguration) ?? File.Configurations[0];
+
+        internal ConfigurationData FindConfiguration(string name) =>
+            string.IsNullOrEmpty(name) ? null : File.Configurations.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        public object GetConfigurationNames() => File.Configurations.Select(c => c.Name).ToArray();
+        public object GetActiveConfiguration() => new ConfigurationImpl(this, ActiveConfigurationData);
+        public Configuration IGetActiveConfiguration() => new ConfigurationImpl(this, ActiveConfigurationData);
+
+        public object GetConfigurationByName(string name)
+        {
+            var data = FindConfiguration(name);
+            return data == null ? null : new ConfigurationImpl(this, data);
+        }
+
+        public bool ShowConfiguration2(string name)
+        {
+            var data = FindConfiguration(name);
+            if (data == null) return false;
+            File.ActiveConfiguration = data.Name;
+            return true;
+        }
+
+        public bool GetSaveFlag() => Dirty;
+
+        public bool Save3(int options, ref int errors, ref int warnings)
+        {
+            errors = 0;
+            warnings = 0;
+            File.Save(Path);
+            Dirty = false;
+            return true;
+        }
+
+        public bool EditRebuild3() => true;
+        public bool ForceRebuild3(bool topOnly) => true;
+        public void ClearSelection2(bool all) { }
+        public void GraphicsRedraw2() { }
+    }
+
+    public sealed class PartDocument : ModelDocument, PartDoc
+    {
+        internal PartDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
+        public override int GetType() => (int)swDocumentTypes_e.swDocPART;
+
+        public string GetMaterialPropertyName2(string configName, out string database)
+        {
+            database = "SOLIDWORKS Materials";
+            return (FindConfiguration(configName) ?? ActiveConfigurationData).Material ?? File.Material ?? "";
+        }
+
+        public void SetMaterialPropertyName2(string configName, string database, string name)
+        {
+            var config = FindConfiguration(configName);
+            if (config != null && config.Material != null) config.Material = name; else File.Material = name;
+            Dirty = true;
+        }
+
+        public object GetPartBox(bool exact) => ActiveConfigurationData.Box ?? File.Box;
+    }
+
+    public sealed class AssemblyDocument : ModelDocument, AssemblyDoc
+    {
+        internal AssemblyDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
+        public override int GetType() => (int)swDocumentTypes_e.swDocASSEMBLY;
+
+        internal List<ComponentImpl> TopComponents() =>
+            File.Components.Select((c, i) => new ComponentImpl(this, null, c, i)).ToList();
+
+        public object GetComponents(bool toplevelOnly)
+        {
+            var result = new List<ComponentImpl>();
+            void Walk(IEnumerable<ComponentImpl> level)
+            {
+                foreach (var c in level)
+                {
+                    result.Add(c);
+                    if (!toplevelOnly) Walk(c.Children());
+                }
+            }
+            Walk(TopComponents());
+            return result.Cast<object>().ToArray();
+        }
+
+        public object GetComponentByName(string compName) =>
+            ((object[])GetComponents(false)).Cast<ComponentImpl>().FirstOrDefault(c => string.Equals(c.Name2, compName, StringComparison.OrdinalIgnoreCase));
+
+        public bool ResolveAllLightWeightComponents(bool warnUser) => true;
+    }
+
+    public sealed class DrawingDocument : ModelDocument, DrawingDoc
+    {
+        internal DrawingDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
+        public override int GetType() => (int)swDocumentTypes_e.swDocDRAWING;
+    }
+
+    public sealed class ModelDocExtensionImpl : ModelDocExtension
+    {
+        private readonly ModelDocument _doc;
+        internal ModelDocExtensionImpl(ModelDocument doc) { _doc = doc; }
+
+        public CustomPropertyManager get_CustomPropertyManager(string configName)
+        {
+            if (string.IsNullOrEmpty(configName)) return new CustomPropertyManagerImpl(_doc, _doc.File.Properties);
+            var config = _doc.FindConfiguration(configName);
+            return config == null ? null : new CustomPropertyManagerImpl(_doc, config.Properties);
+        }
+
+        public bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings)
+        {
+            errors = 0;
+            warnings = 0;
+            _doc.File.Save(name);
+            return true;
+        }
+    }
+
+    public sealed class CustomPropertyManagerImpl : CustomPropertyManager
+    {
+        private readonly ModelDocument _doc;
+        private readonly Dictionary<string, string> _props;
+
+        internal CustomPropertyManagerImpl(ModelDocument doc, Dictionary<string, string> props)
+        {
+            _doc = doc;
+            _props = props;
+        }
+
+        public int Count => _props.Count;
+
+        private string Key(string name) => _props.Keys.FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
+
+        public int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting)
+        {
+            string key = Key(fieldName);
+            if (key != null && overwriteExisting == (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew) return 1;
+            if (key != null) _props.Remove(key);
+            _props[fieldName] = fieldValue ?? "";
+            _doc.Dirty = true;
+            return 0;
+        }
+
+        public int Delete2(string fieldName)
+        {
+            string key = Key(fieldName);
+            if (key == null) return 1;
+            _props.Remove(key);
+            _doc.Dirty = true;
+            return 0;
+        }
+
+        /// <summary>Resolves $PRP:"name" and SW-Material links the way SolidWorks evaluates them.</summary>
+        private string Resolve(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return value ?? "";
+            if (value.IndexOf("SW-Material", StringComparison.OrdinalIgnoreCase) >= 0 && _doc is PartDocument part)
+                return part.GetMaterialPropertyName2(_doc.File.ActiveConfiguration, out _);
+            if (value.StartsWith("$PRP:\"", StringComparison.OrdinalIgnoreCase) && value.EndsWith("\""))
+            {
+                string key = Key(value.Substring(6, value.Length - 7));
+                return key == null ? "" : _props[key];
+            }
+            return value;
+        }
+
+        public int Get6(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved, out bool linkToProperty)
+        {
+            string key = Key(fieldName);
+            valOut = key == null ? "" : _props[key];
+            resolvedValOut = Resolve(valOut);
+            wasResolved = key != null;
+            linkToProperty = false;
+            return key == null ? 1 : 0;
+        }
+
+        public int Get5(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved) =>
+            Get6(fieldName, useCached, out valOut, out resolvedValOut, out wasResolved, out _);
+
+        public bool Get4(string fieldName, bool useCached, out string valOut, out string resolvedValOut) =>
+            Get6(fieldName, useCached, out valOut, out resolvedValOut, out _, out _) == 0;
+
+        public string Get2(string fieldName)
+        {
+            Get6(fieldName, false, out _, out string resolved, out _, out _);
+            return resolved;
+        }
+
+        public int GetAll3(ref object propNames, ref object propTypes, ref object propValues, ref object resolved, ref object propLink)
+        {
+            propNames = _props.Keys.ToArray();
+            propTypes = _props.Keys.Select(k => (int)swCustomInfoType_e.swCustomInfoText).ToArray();
+            propValues = _props.Values.ToArray();
+            resolved = _props.Values.Select(Resolve).ToArray();
+            propLink = _props.Keys.Select(k => 0).ToArray();
+            return _props.Count;
+        }
+
+        public object GetNames() => _props.Count == 0 ? null : _props.Keys.ToArray();
+    }
+
+    public sealed class ConfigurationImpl : Configuration
+    {
+        private readonly ModelDocument _doc;
+        private readonly ConfigurationData _data;
+
+        internal ConfigurationImpl(ModelDocument doc, ConfigurationData data)
+        {
+            _doc = doc;
+            _data = data;
+        }
+
+        public string Name { get => _data.Name; set => _data.Name = value; }
+        public string Description { get => _data.Description; set => _data.Description = value; }
+        public string AlternateName { get; set; } = "";
+        public int BOMPartNoSource { get; set; } = 1;
+        public object GetParent() => null;
+
+        public Component2 GetRootComponent3(bool resolve) =>
+            _doc is AssemblyDocument assembly ? new ComponentImpl(assembly, null, null, 0) : null;
+    }
+
+    public sealed class ConfigurationManagerImpl : ConfigurationManager
+    {
+        private readonly ModelDocument _doc;
+        internal ConfigurationManagerImpl(ModelDocument doc) { _doc = doc; }
+        public Configuration ActiveConfiguration => _doc.IGetActiveConfiguration();
+    }
+
+    /// <summary>
+    /// A component of an assembly. The root component of an assembly has no data: its children are the
+    /// assembly's top-level components.
+    /// </summary>
+    public sealed class ComponentImpl : Component2
+    {
+        private readonly AssemblyDocument _owner;
+        private readonly ComponentImpl _parent;
+        private readonly ComponentData _data;
+        private readonly int _index;
+
+        internal ComponentImpl(AssemblyDocument owner, ComponentImpl parent, ComponentData data, int index)
+        {
+            _owner = owner;
+            _parent = parent;
+            _data = data;
+            _index = index;
+        }
+
+        internal ComponentData Data => _data;
+
+        private string OwnName => _data == null ? "" : (_data.Name ?? System.IO.Path.GetFileNameWithoutExtension(_data.File) + "-" + (_index + 1));
+
+        public string Name { get => Name2; set => Name2 = value; }
+        public string Name2
+        {
+            get => _data == null ? "" : (_parent == null || _parent._data == null ? OwnName : _parent.Name2 + "/" + OwnName);
+            set { if (_data != null) _data.Name = value; }
+        }
+
+        public string ReferencedConfiguration
+        {
+            get => _data?.Configuration ?? (GetModelDoc2() as ModelDocument)?.File.ActiveConfiguration ?? "Default";
+            set { if (_data != null) _data.Configuration = value; }
+        }
+
+        public bool ExcludeFromBOM
+        {
+            get => _data?.ExcludeFromBom ?? false;
+            set { if (_data != null) { _data.ExcludeFromBom = value; _owner.Dirty = true; } }
+        }
+
+        public string GetPathName()
+        {
+            if (_data == null) return _owner.GetPathName();
+            string file = _data.File ?? "";
+            return System.IO.Path.IsPathRooted(file) ? file : System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_owner.GetPathName()), file));
+        }
+
+        public object GetModelDoc2()
+        {
+            if (_data == null) return _owner;
+            return IsSuppressed() ? null : _owner.App.Load(GetPathName());
+        }
+
+        internal IEnumerable<ComponentImpl> Children()
+        {
+            if (_data == null) return _owner.TopComponents();
+            if (IsSuppressed() || !(_owner.App.Load(GetPathName()) is AssemblyDocument sub)) return Enumerable.Empty<ComponentImpl>();
+            return sub.File.Components.Select((c, i) => new ComponentImpl(sub, this, c, i));
+        }
+
+        public object GetChildren() => Children().Cast<object>().ToArray();
+
+        public bool IsSuppressed() => _data?.Suppressed ?? false;
+        public int GetSuppression() => IsSuppressed() ? (int)swComponentSuppressionState_e.swComponentSuppressed : (int)swComponentSuppressionState_e.swComponentFullyResolved;
+        public int GetSuppression2() => GetSuppression();
+
+        public int SetSuppression2(int state)
+        {
+            if (_data == null) return 0;
+            _data.Suppressed = state == (int)swComponentSuppressionState_e.swComponentSuppressed;
+            _owner.Dirty = true;
+            return 1;
+        }
+
+        public bool IsVirtual() => _data?.Virtual ?? false;
+        public bool IsRoot() => _data == null;
+        public bool IsFixed() => _index == 0;
+        public string GetSelectByIDString() => Name2 + "@" + System.IO.Path.GetFileNameWithoutExtension(_owner.GetPathName());
+
+        public bool Select4(bool append, object data, bool showPopup)
+        {
+            _owner.App.LastSelected = this;
+            return _data != null;
+        }
+    }
+}

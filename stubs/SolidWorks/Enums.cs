@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks: the swconst enumerations the add-in uses.
+namespace SolidWorks.Interop.swconst
+{
+    public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
+    public enum swOpenDocOptions_e { swOpenDocOptions_Silent = 1, swOpenDocOptions_ReadOnly = 2, swOpenDocOptions_LoadLightweight = 128 }
+    public enum swCustomInfoType_e { swCustomInfoUnknown = 0, swCustomInfoText = 30, swCustomInfoDate = 64, swCustomInfoNumber = 3, swCustomInfoDouble = 5, swCustomInfoYesOrNo = 11 }
+    public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyDeleteAndAdd = 1, swCustomPropertyReplaceValue = 2 }
+    public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentFullyResolved = 2, swComponentResolved = 3 }
+    public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1, swSaveAsOptions_Copy = 2, swSaveAsOptions_OverrideSaveEmodel = 1048576 }
+    public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
+}

@@ -1,0 +1,167 @@
+// Stand-in for SolidWorks: interop-shaped interfaces (SolidWorks.Interop.sldworks), only the members the add-in calls.
+namespace SolidWorks.Interop.sldworks
+{
+    public interface ISldWorks
+    {
+        object ActiveDoc { get; }
+        bool Visible { get; set; }
+        bool CommandInProgress { get; set; }
+        bool DocumentVisible(bool visible, int type);
+        bool SetAddinCallbackInfo(int module, object callback, int cookie);
+        CommandManager GetCommandManager(int cookie);
+        TaskpaneView CreateTaskpaneView3(object bitmaps, string toolTip);
+        ModelDoc2 OpenDoc6(string fileName, int type, int options, string configuration, ref int errors, ref int warnings);
+        object GetDocuments();
+        object GetFirstDocument();
+        ModelDoc2 GetOpenDocumentByName(string documentName);
+        ModelDoc2 ActivateDoc3(string name, bool useUserPreferences, int option, ref int errors);
+        bool CloseDoc(string name);
+        string RevisionNumber();
+        string GetExecutablePath();
+    }
+    public interface SldWorks : ISldWorks { }
+
+    public interface ICommandManager { }
+    public interface CommandManager : ICommandManager { }
+
+    public interface ITaskpaneView
+    {
+        object AddControl(string progId, string licenseKey);
+        object GetControl();
+        bool DeleteView();
+    }
+    public interface TaskpaneView : ITaskpaneView { }
+
+    public interface IModelDoc2
+    {
+        string GetPathName();
+        string GetTitle();
+        int GetType();
+        object GetConfigurationNames();
+        object GetActiveConfiguration();
+        Configuration IGetActiveConfiguration();
+        object GetConfigurationByName(string name);
+        bool ShowConfiguration2(string name);
+        ConfigurationManager ConfigurationManager { get; }
+        ModelDocExtension Extension { get; }
+        bool GetSaveFlag();
+        bool Save3(int options, ref int errors, ref int warnings);
+        bool EditRebuild3();
+        bool ForceRebuild3(bool topOnly);
+        void ClearSelection2(bool all);
+        void GraphicsRedraw2();
+    }
+    public interface ModelDoc2 : IModelDoc2 { }
+
+    public interface IPartDoc
+    {
+        string GetMaterialPropertyName2(string configName, out string database);
+        void SetMaterialPropertyName2(string configName, string database, string name);
+        object GetPartBox(bool exact);
+    }
+    public interface PartDoc : IPartDoc { }
+
+    public interface IAssemblyDoc
+    {
+        object GetComponents(bool toplevelOnly);
+        object GetComponentByName(string compName);
+        bool ResolveAllLightWeightComponents(bool warnUser);
+    }
+    public interface AssemblyDoc : IAssemblyDoc { }
+
+    public interface IDrawingDoc { }
+    public interface DrawingDoc : IDrawingDoc { }
+
+    public interface IModelDocExtension
+    {
+        CustomPropertyManager get_CustomPropertyManager(string configName);
+        bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
+    }
+    public interface ModelDocExtension : IModelDocExtension { }
+
+    public interface ICustomPropertyManager
+    {
+        int Count { get; }
+        int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting);
+        int Delete2(string fieldName);
+        bool Get4(string fieldName, bool useCached, out string valOut, out string resolvedValOut);
+        int Get5(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved);
+        int Get6(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved, out bool linkToProperty);
+        string Get2(string fieldName);
+        int GetAll3(ref object propNames, ref object propTypes, ref object propValues, ref object resolved, ref object propLink);
+        object GetNames();
+    }
+    public interface CustomPropertyManager : ICustomPropertyManager { }
+
+    public interface IConfiguration
+    {
+        string Name { get; set; }
+        string Description { get; set; }
+        string AlternateName { get; set; }
+        int BOMPartNoSource { get; set; }
+        object GetParent();
+        Component2 GetRootComponent3(bool resolve);
+    }
+    public interface Configuration : IConfiguration { }
+
+    public interface IConfigurationManager
+    {
+        Configuration ActiveConfiguration { get; }
+    }
+    public interface ConfigurationManager : IConfigurationManager { }
+
+    public interface IComponent2
+    {
+        string Name { get; set; }
+        string Name2 { get; set; }
+        string ReferencedConfiguration { get; set; }
+        bool ExcludeFromBOM { get; set; }
+        string GetPathName();
+        object GetModelDoc2();
+        object GetChildren();
+        bool IsSuppressed();
+        int GetSuppression();
+        int GetSuppression2();
+        int SetSuppression2(int state);
+        bool IsVirtual();
+        bool IsRoot();
+        bool IsFixed();
+        string GetSelectByIDString();
+        bool Select4(bool append, object data, bool showPopup);
+    }
+    public interface Component2 : IComponent2 { }
+}
+
+namespace SolidWorks.Interop.sldworks
+{
+    public interface IFeature
+    {
+        string Name { get; set; }
+        string GetTypeName();
+        string GetTypeName2();
+        object GetNextFeature();
+        object GetFirstSubFeature();
+        object GetNextSubFeature();
+        object GetFirstDisplayDimension();
+        object GetNextDisplayDimension(object displayDimension);
+        object GetDefinition();
+        object GetSpecificFeature2();
+        bool ModifyDefinition(object data, object topDoc, object component);
+        bool IsSuppressed();
+        object IsSuppressed2(int config, object configNames);
+        bool SetSuppression2(int suppressState, int config, object configNames);
+        bool Select2(bool append, int mark);
+        int GetErrorCode();
+        object GetFaces();
+    }
+    public interface Feature : IFeature { }
+
+    public interface IDisplayDimension { }
+    public interface DisplayDimension : IDisplayDimension { }
+    public interface ISelectionMgr { }
+    public interface SelectionMgr : ISelectionMgr { }
+    public interface ISketch { }
+    public interface Sketch : ISketch { }
+    public interface IBody2 { }
+    public interface Body2 : IBody2 { }
+}

@@ -1,0 +1,74 @@
+// Stand-in for SolidWorks: the model file format of the stand-in. A model file is JSON text saved under the
+// real extensions (.sldprt, .sldasm, .slddrw); SI units throughout, as the SolidWorks API uses.
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace SolidWorks.StandIn
+{
+    public sealed class ModelFile
+    {
+        [JsonProperty("type")] public string Type { get; set; } = "part";
+        [JsonProperty("material")] public string Material { get; set; } = "";
+        [JsonProperty("properties")] public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+        [JsonProperty("activeConfiguration")] public string ActiveConfiguration { get; set; } = "Default";
+        [JsonProperty("configurations")] public List<ConfigurationData> Configurations { get; set; } = new List<ConfigurationData>();
+        [JsonProperty("mass")] public MassData Mass { get; set; }
+        [JsonProperty("box")] public double[] Box { get; set; }
+        [JsonProperty("features")] public List<FeatureData> Features { get; set; } = new List<FeatureData>();
+        [JsonProperty("components")] public List<ComponentData> Components { get; set; } = new List<ComponentData>();
+        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
+
+        public static ModelFile Load(string path)
+        {
+            var file = JsonConvert.DeserializeObject<ModelFile>(File.ReadAllText(path)) ?? new ModelFile();
+            if (file.Configurations.Count == 0) file.Configurations.Add(new ConfigurationData { Name = file.ActiveConfiguration ?? "Default" });
+            return file;
+        }
+
+        public void Save(string path)
+        {
+            File.WriteAllText(path, JsonConvert.SerializeObject(this, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
+        }
+    }
+
+    public sealed class ConfigurationData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "Default";
+        [JsonProperty("description")] public string Description { get; set; } = "";
+        [JsonProperty("properties")] public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+        [JsonProperty("material")] public string Material { get; set; }
+        [JsonProperty("mass")] public MassData Mass { get; set; }
+        [JsonProperty("box")] public double[] Box { get; set; }
+        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
+    }
+
+    public sealed class MassData
+    {
+        [JsonProperty("mass")] public double Mass { get; set; }
+        [JsonProperty("volume")] public double Volume { get; set; }
+        [JsonProperty("area")] public double Area { get; set; }
+        [JsonProperty("density")] public double Density { get; set; }
+        [JsonProperty("centerOfMass")] public double[] CenterOfMass { get; set; } = new double[3];
+    }
+
+    public sealed class FeatureData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("type")] public string Type { get; set; } = "";
+        [JsonProperty("suppressed")] public bool Suppressed { get; set; }
+        [JsonExtensionData] public IDictionary<string, JToken> Parameters { get; set; } = new Dictionary<string, JToken>();
+    }
+
+    public sealed class ComponentData
+    {
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("file")] public string File { get; set; } = "";
+        [JsonProperty("configuration")] public string Configuration { get; set; }
+        [JsonProperty("suppressed")] public bool Suppressed { get; set; }
+        [JsonProperty("excludeFromBom")] public bool ExcludeFromBom { get; set; }
+        [JsonProperty("virtual")] public bool Virtual { get; set; }
+        [JsonProperty("transform")] public double[] Transform { get; set; }
+    }
+}
