@@ -48,7 +48,15 @@ namespace SolidWorks.StandIn
             string.IsNullOrEmpty(name) ? null : File.Configurations.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public object GetConfigurationNames() => File.Configurations.Select(c => c.Name).ToArray();
-        public object GetActiveConfiguration() => new ConfigurationImpl(this, ActiveConfigurationData);
+        public Configuration GetActiveConfiguration() => new ConfigurationImpl(this, ActiveConfigurationData);
+
+        internal SelectionMgrImpl Selection { get; } = new SelectionMgrImpl();
+        public object SelectionManager => Selection;
+
+        internal List<FeatureImpl> Features() => File.Features.Select((f, i) => new FeatureImpl(this, i)).ToList();
+        internal FeatureImpl FeatureByName(string name) =>
+            string.IsNullOrEmpty(name) ? null : Features().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+        public object FirstFeature() => Features().FirstOrDefault();
         public Configuration IGetActiveConfiguration() => new ConfigurationImpl(this, ActiveConfigurationData);
 
         public object GetConfigurationByName(string name)
@@ -78,7 +86,7 @@ namespace SolidWorks.StandIn
 
         public bool EditRebuild3() => true;
         public bool ForceRebuild3(bool topOnly) => true;
-        public void ClearSelection2(bool all) { }
+        public void ClearSelection2(bool all) => Selection.Clear();
         public void GraphicsRedraw2() { }
     }
 
@@ -101,6 +109,10 @@ namespace SolidWorks.StandIn
         }
 
         public object GetPartBox(bool exact) => ActiveConfigurationData.Box ?? File.Box;
+
+        public object GetBodies2(int bodyType, bool visibleOnly) => File.Bodies
+            .Where(b => bodyType == (int)swBodyType_e.swAllBodies || b.Sheet == (bodyType == (int)swBodyType_e.swSheetBody))
+            .Select(b => (object)new BodyImpl(this, b)).ToArray();
     }
 
     public sealed class AssemblyDocument : ModelDocument, AssemblyDoc
@@ -157,6 +169,8 @@ namespace SolidWorks.StandIn
             _doc.File.Save(name);
             return true;
         }
+
+        public MassProperty CreateMassProperty() => new MassPropertyImpl(_doc);
     }
 
     public sealed class CustomPropertyManagerImpl : CustomPropertyManager
@@ -347,6 +361,22 @@ namespace SolidWorks.StandIn
         }
 
         public bool IsVirtual() => _data?.Virtual ?? false;
+
+        /// <summary>
+        /// The transform holds a 3x3 rotation (row by row), a translation and a scale; a point p becomes
+        /// p·R + t. Nested components apply their parent's transform after their own.
+        /// </summary>
+        internal double[] TransformPoint(double[] p)
+        {
+            double[] t = _data?.Transform;
+            double[] result = p;
+            if (t != null && t.Length >= 12)
+            {
+                result = new double[3];
+                for (int j = 0; j < 3; j++) result[j] = p[0] * t[j] + p[1] * t[3 + j] + p[2] * t[6 + j] + t[9 + j];
+            }
+            return _parent == null ? result : _parent.TransformPoint(result);
+        }
         public bool IsRoot() => _data == null;
         public bool IsFixed() => _index == 0;
         public string GetSelectByIDString() => Name2 + "@" + System.IO.Path.GetFileNameWithoutExtension(_owner.GetPathName());

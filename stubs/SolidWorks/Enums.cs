@@ -8,4 +8,6 @@ namespace SolidWorks.Interop.swconst
     public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentFullyResolved = 2, swComponentResolved = 3 }
     public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1, swSaveAsOptions_Copy = 2, swSaveAsOptions_OverrideSaveEmodel = 1048576 }
     public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
+    public enum swSelectType_e { swSelNOTHING = 0, swSelEDGES = 1, swSelFACES = 2, swSelVERTICES = 3, swSelSKETCHES = 9, swSelCOMPONENTS = 20, swSelBODYFEATURES = 22 }
+    public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1 }
 }

@@ -38,7 +38,9 @@ namespace SolidWorks.Interop.sldworks
         string GetTitle();
         int GetType();
         object GetConfigurationNames();
-        object GetActiveConfiguration();
+        Configuration GetActiveConfiguration();
+        object SelectionManager { get; }
+        object FirstFeature();
         Configuration IGetActiveConfiguration();
         object GetConfigurationByName(string name);
         bool ShowConfiguration2(string name);
@@ -58,6 +60,7 @@ namespace SolidWorks.Interop.sldworks
         string GetMaterialPropertyName2(string configName, out string database);
         void SetMaterialPropertyName2(string configName, string database, string name);
         object GetPartBox(bool exact);
+        object GetBodies2(int bodyType, bool visibleOnly);
     }
     public interface PartDoc : IPartDoc { }
 
@@ -76,6 +79,7 @@ namespace SolidWorks.Interop.sldworks
     {
         CustomPropertyManager get_CustomPropertyManager(string configName);
         bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
+        MassProperty CreateMassProperty();
     }
     public interface ModelDocExtension : IModelDocExtension { }
 
@@ -158,10 +162,64 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IDisplayDimension { }
     public interface DisplayDimension : IDisplayDimension { }
-    public interface ISelectionMgr { }
+    public interface ISelectionMgr
+    {
+        int GetSelectedObjectCount2(int mark);
+        int GetSelectedObjectType3(int index, int mark);
+        object GetSelectedObject6(int index, int mark);
+        object GetSelectedObjectsComponent4(int index, int mark);
+    }
     public interface SelectionMgr : ISelectionMgr { }
+
+    public interface IMassProperty
+    {
+        bool UseSystemUnits { get; set; }
+        double Mass { get; }
+        double Volume { get; }
+        double SurfaceArea { get; }
+        double Density { get; }
+        object CenterOfMass { get; }
+    }
+    public interface MassProperty : IMassProperty { }
+
+    public interface IEntity
+    {
+        bool Select4(bool append, SelectData data);
+    }
+    public interface Entity : IEntity { }
+    public interface ISelectData { int Mark { get; set; } }
+    public interface SelectData : ISelectData { }
+
+    public interface IFace2
+    {
+        double GetArea();
+        object Normal { get; }
+        object GetSurface();
+        object GetBody();
+        object GetFeature();
+        object GetBox();
+    }
+    public interface Face2 : IFace2 { }
+
+    public interface ISurface
+    {
+        bool IsPlane();
+        bool IsCylinder();
+        bool IsCone();
+        bool IsSphere();
+        bool IsTorus();
+        object PlaneParams { get; }
+        object CylinderParams { get; }
+    }
+    public interface Surface : ISurface { }
     public interface ISketch { }
     public interface Sketch : ISketch { }
-    public interface IBody2 { }
+    public interface IBody2
+    {
+        string Name { get; set; }
+        object GetFaces();
+        int GetFaceCount();
+        object GetBodyBox();
+    }
     public interface Body2 : IBody2 { }
 }

@@ -18,6 +18,7 @@ namespace SolidWorks.StandIn
         [JsonProperty("box")] public double[] Box { get; set; }
         [JsonProperty("features")] public List<FeatureData> Features { get; set; } = new List<FeatureData>();
         [JsonProperty("components")] public List<ComponentData> Components { get; set; } = new List<ComponentData>();
+        [JsonProperty("bodies")] public List<BodyData> Bodies { get; set; } = new List<BodyData>();
         [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
 
         public static ModelFile Load(string path)
@@ -70,5 +71,24 @@ namespace SolidWorks.StandIn
         [JsonProperty("excludeFromBom")] public bool ExcludeFromBom { get; set; }
         [JsonProperty("virtual")] public bool Virtual { get; set; }
         [JsonProperty("transform")] public double[] Transform { get; set; }
+    }
+
+    public sealed class BodyData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("sheet")] public bool Sheet { get; set; }
+        [JsonProperty("faces")] public List<FaceData> Faces { get; set; } = new List<FaceData>();
+    }
+
+    /// <summary>A face: "plane" (normal, origin) or "cylinder" (radius, origin, axis), with its area in m².</summary>
+    public sealed class FaceData
+    {
+        [JsonProperty("type")] public string Type { get; set; } = "plane";
+        [JsonProperty("area")] public double Area { get; set; }
+        [JsonProperty("normal")] public double[] Normal { get; set; } = { 0, 0, 1 };
+        [JsonProperty("origin")] public double[] Origin { get; set; } = new double[3];
+        [JsonProperty("axis")] public double[] Axis { get; set; } = { 0, 0, 1 };
+        [JsonProperty("radius")] public double Radius { get; set; }
+        [JsonProperty("feature")] public string Feature { get; set; }
     }
 }

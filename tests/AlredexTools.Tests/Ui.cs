@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace AlredexTools.Tests
+{
+    /// <summary>Drives a form's own handlers and reads its state, as a click in the window would.</summary>
+    internal static class Ui
+    {
+        private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                foreach (MethodInfo m in t.GetMethods(All | BindingFlags.DeclaredOnly))
+                {
+                    if (m.Name == method && m.GetParameters().Length == args.Length)
+                    {
+                        try { return m.Invoke(target is Type ? null : target, args); }
+                        catch (TargetInvocationException ex) { throw ex.InnerException; }
+                    }
+                }
+            }
+            throw new MissingMethodException(type.Name, method);
+        }
+
+        public static T Get<T>(object target, string field)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, All | BindingFlags.DeclaredOnly);
+                if (f != null) return (T)f.GetValue(target);
+                PropertyInfo p = t.GetProperty(field, All | BindingFlags.DeclaredOnly);
+                if (p != null) return (T)p.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        public static void Click(object form, string handler) => Call(form, handler, form, EventArgs.Empty);
+
+        /// <summary>Runs the message loop until the condition holds (work posted with BeginInvoke runs there).</summary>
+        public static void PumpUntil(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("condition not met");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+    }
+}
