@@ -15,6 +15,7 @@ namespace SolidWorks.Interop.sldworks
         private readonly List<ModelDocument> _documents = new List<ModelDocument>();
         private readonly HashSet<int> _hiddenTypes = new HashSet<int>();
         private ModelDocument _active;
+        private readonly List<ModelDocument> _activated = new List<ModelDocument>();
 
         /// <summary>Task pane views created by add-ins and not yet deleted; the host shows their controls.</summary>
         public List<TaskpaneViewImpl> TaskpaneViews { get; } = new List<TaskpaneViewImpl>();
@@ -54,8 +55,9 @@ namespace SolidWorks.Interop.sldworks
             warnings = 0;
             var doc = Load(fileName);
             if (doc == null) { errors = 2; return null; }
+            doc.OpenedByUser = true;
             if (!string.IsNullOrEmpty(configuration)) doc.ShowConfiguration2(configuration);
-            if (!_hiddenTypes.Contains(doc.GetType())) _active = doc;
+            if (!_hiddenTypes.Contains(doc.GetType())) Activate(doc);
             return doc;
         }
 
@@ -69,6 +71,8 @@ namespace SolidWorks.Interop.sldworks
             if (!File.Exists(full)) return null;
             var doc = ModelDocument.Create(this, full, ModelFile.Load(full));
             _documents.Add(doc);
+            // As in SolidWorks, opening an assembly loads its unsuppressed components into memory.
+            if (doc is AssemblyDocument assembly) assembly.GetComponents(false);
             return doc;
         }
 
@@ -81,7 +85,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var doc = Find(name);
             errors = doc == null ? 1 : 0;
-            if (doc != null) _active = doc;
+            if (doc != null) Activate(doc);
             return doc;
         }
 
@@ -90,8 +94,24 @@ namespace SolidWorks.Interop.sldworks
             var doc = Find(name);
             if (doc == null) return false;
             _documents.Remove(doc);
-            if (_active == doc) _active = null;
+            _activated.Remove(doc);
+            doc.OpenedByUser = false;
+            // Documents that were in memory only as components of the closed one go with it.
+            var referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var assembly in _documents.OfType<AssemblyDocument>())
+                foreach (Component2 component in (object[])assembly.GetComponents(false))
+                    referenced.Add(component.GetPathName());
+            _documents.RemoveAll(d => !d.OpenedByUser && !referenced.Contains(d.GetPathName()));
+            // Closing the active document brings back the one that was active before it.
+            if (_active == doc) _active = _activated.LastOrDefault();
             return true;
+        }
+
+        private void Activate(ModelDocument doc)
+        {
+            _activated.Remove(doc);
+            _activated.Add(doc);
+            _active = doc;
         }
 
         private ModelDocument Find(string name)

@@ -17,6 +17,7 @@ namespace SolidWorks.StandIn
             Path = path;
             File = file;
             Extension = new ModelDocExtensionImpl(this);
+            FeatureManager = new FeatureManagerImpl(this);
             ConfigurationManager = new ConfigurationManagerImpl(this);
         }
 
@@ -24,6 +25,8 @@ namespace SolidWorks.StandIn
         public string Path { get; private set; }
         public ModelFile File { get; }
         public bool Dirty { get; set; }
+        /// <summary>Opened through OpenDoc6, not only loaded as a component of an open assembly.</summary>
+        internal bool OpenedByUser { get; set; }
 
         internal static ModelDocument Create(SldWorksClass app, string path, ModelFile file)
         {
@@ -39,6 +42,7 @@ namespace SolidWorks.StandIn
         public new abstract int GetType();
 
         public ModelDocExtension Extension { get; }
+        public FeatureManager FeatureManager { get; }
         public ConfigurationManager ConfigurationManager { get; }
 
         internal ConfigurationData ActiveConfigurationData =>
@@ -360,7 +364,7 @@ namespace SolidWorks.StandIn
             return 1;
         }
 
-        public bool IsVirtual() => _data?.Virtual ?? false;
+        public bool IsVirtual => _data?.Virtual ?? false;
 
         /// <summary>
         /// The transform holds a 3x3 rotation (row by row), a translation and a scale; a point p becomes

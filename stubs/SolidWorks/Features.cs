@@ -52,3 +52,76 @@ namespace SolidWorks.StandIn
         public override int GetHashCode() => _index;
     }
 }
+
+namespace SolidWorks.StandIn
+{
+    public sealed class FeatureManagerImpl : FeatureManager
+    {
+        private readonly ModelDocument _doc;
+        internal FeatureManagerImpl(ModelDocument doc) { _doc = doc; }
+
+        /// <summary>
+        /// The FeatureManager tree as it is shown: the document node, then its folders and features, and
+        /// for an assembly a node per component (with its sub-components under it) before the mates folder.
+        /// Both panes show the same tree.
+        /// </summary>
+        public TreeControlItem GetFeatureTreeRootItem2(int whichPane)
+        {
+            var root = new TreeItemImpl(_doc.GetTitle(), null, (int)swTreeControlItemType_e.swFeatureManagerItem_Unsupported);
+            root.Children.Add(new TreeItemImpl("Anotaciones", null, (int)swTreeControlItemType_e.swFeatureManagerItem_Unsupported));
+            root.Children.Add(new TreeItemImpl("Origen", null, (int)swTreeControlItemType_e.swFeatureManagerItem_Unsupported));
+            foreach (FeatureImpl feature in _doc.Features())
+                root.Children.Add(new TreeItemImpl(feature.Name, feature, (int)swTreeControlItemType_e.swFeatureManagerItem_Feature));
+            if (_doc is AssemblyDocument assembly)
+            {
+                foreach (ComponentImpl component in assembly.TopComponents()) root.Children.Add(ComponentNode(component));
+                root.Children.Add(new TreeItemImpl("Relaciones de posición", null, (int)swTreeControlItemType_e.swFeatureManagerItem_Unsupported));
+            }
+            return root;
+        }
+
+        private static TreeItemImpl ComponentNode(ComponentImpl component)
+        {
+            var node = new TreeItemImpl(component.Name2, component, (int)swTreeControlItemType_e.swFeatureManagerItem_Component);
+            foreach (ComponentImpl child in component.Children()) node.Children.Add(ComponentNode(child));
+            return node;
+        }
+    }
+
+    public sealed class TreeItemImpl : TreeControlItem
+    {
+        private TreeItemImpl _parent;
+        internal TreeItemImpl(string text, object item, int type)
+        {
+            Text = text;
+            Object = item;
+            ObjectType = type;
+            Children = new ChildList(this);
+        }
+
+        public int ObjectType { get; }
+        public object Object { get; }
+        public string Text { get; }
+        internal ChildList Children { get; }
+
+        public TreeControlItem GetFirstChild() => Children.Count > 0 ? Children[0] : null;
+
+        public TreeControlItem GetNext()
+        {
+            if (_parent == null) return null;
+            int index = _parent.Children.IndexOf(this);
+            return index + 1 < _parent.Children.Count ? _parent.Children[index + 1] : null;
+        }
+
+        internal sealed class ChildList : System.Collections.ObjectModel.Collection<TreeItemImpl>
+        {
+            private readonly TreeItemImpl _owner;
+            internal ChildList(TreeItemImpl owner) { _owner = owner; }
+            protected override void InsertItem(int index, TreeItemImpl item)
+            {
+                item._parent = _owner;
+                base.InsertItem(index, item);
+            }
+        }
+    }
+}

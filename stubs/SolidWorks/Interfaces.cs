@@ -41,6 +41,7 @@ namespace SolidWorks.Interop.sldworks
         Configuration GetActiveConfiguration();
         object SelectionManager { get; }
         object FirstFeature();
+        FeatureManager FeatureManager { get; }
         Configuration IGetActiveConfiguration();
         object GetConfigurationByName(string name);
         bool ShowConfiguration2(string name);
@@ -127,7 +128,7 @@ namespace SolidWorks.Interop.sldworks
         int GetSuppression();
         int GetSuppression2();
         int SetSuppression2(int state);
-        bool IsVirtual();
+        bool IsVirtual { get; }
         bool IsRoot();
         bool IsFixed();
         string GetSelectByIDString();
@@ -222,4 +223,23 @@ namespace SolidWorks.Interop.sldworks
         object GetBodyBox();
     }
     public interface Body2 : IBody2 { }
+}
+
+namespace SolidWorks.Interop.sldworks
+{
+    public interface IFeatureManager
+    {
+        TreeControlItem GetFeatureTreeRootItem2(int whichPane);
+    }
+    public interface FeatureManager : IFeatureManager { }
+
+    public interface ITreeControlItem
+    {
+        int ObjectType { get; }
+        object Object { get; }
+        string Text { get; }
+        TreeControlItem GetFirstChild();
+        TreeControlItem GetNext();
+    }
+    public interface TreeControlItem : ITreeControlItem { }
 }
