@@ -20,6 +20,7 @@ namespace GarsaLor
         [DataMember] public CompanySettings Company { get; set; } = new CompanySettings();
         [DataMember] public AIAgentSettings AIAgent { get; set; } = new AIAgentSettings();
         [DataMember] public DfmSettings Dfm { get; set; } = new DfmSettings();
+        [DataMember] public ListaProduccionSettings ListaProduccion { get; set; } = new ListaProduccionSettings();
 
         /// <summary>%LOCALAPPDATA%\AlredexTools: settings, licence and logs.</summary>
         public static string DataFolder => Path.Combine(
@@ -90,6 +91,7 @@ namespace GarsaLor
             if (Company == null) Company = new CompanySettings();
             if (AIAgent == null) AIAgent = new AIAgentSettings();
             if (Dfm == null) Dfm = new DfmSettings();
+            if (ListaProduccion == null) ListaProduccion = new ListaProduccionSettings();
         }
     }
 }

@@ -21,8 +21,6 @@ namespace SolidWorks.Interop.sldworks
         public List<TaskpaneViewImpl> TaskpaneViews { get; } = new List<TaskpaneViewImpl>();
         /// <summary>The add-in object and cookie given to SetAddinCallbackInfo.</summary>
         public object AddinCallback { get; private set; }
-        /// <summary>The object most recently selected through Select4 / Select2.</summary>
-        public object LastSelected { get; set; }
 
         public object ActiveDoc => _active;
         public bool Visible { get; set; } = true;
@@ -97,11 +95,11 @@ namespace SolidWorks.Interop.sldworks
             _activated.Remove(doc);
             doc.OpenedByUser = false;
             // Documents that were in memory only as components of the closed one go with it.
-            var referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var assembly in _documents.OfType<AssemblyDocument>())
+            var kept = new HashSet<ModelDocument>(_documents.Where(d => d.OpenedByUser));
+            foreach (var assembly in kept.OfType<AssemblyDocument>().ToList())
                 foreach (Component2 component in (object[])assembly.GetComponents(false))
-                    referenced.Add(component.GetPathName());
-            _documents.RemoveAll(d => !d.OpenedByUser && !referenced.Contains(d.GetPathName()));
+                    if (component.GetModelDoc2() is ModelDocument loaded) kept.Add(loaded);
+            _documents.RemoveAll(d => !kept.Contains(d));
             // Closing the active document brings back the one that was active before it.
             if (_active == doc) _active = _activated.LastOrDefault();
             return true;

@@ -91,6 +91,34 @@ namespace SolidWorks.StandIn
         public bool EditRebuild3() => true;
         public bool ForceRebuild3(bool topOnly) => true;
         public void ClearSelection2(bool all) => Selection.Clear();
+
+        public bool EditUnsuppress2() => SetSelectedSuppression(false);
+        public bool EditSuppress2() => SetSelectedSuppression(true);
+
+        private bool SetSelectedSuppression(bool suppressed)
+        {
+            var features = Enumerable.Range(1, Selection.GetSelectedObjectCount2(-1)).Select(i => Selection.GetSelectedObject6(i, -1)).OfType<FeatureImpl>().ToList();
+            foreach (var feature in features) feature.Data.Suppressed = suppressed;
+            if (features.Count > 0) Dirty = true;
+            return features.Count > 0;
+        }
+
+        /// <summary>Name of the document as SelectByID2 names it after '@': the file name without extension.</summary>
+        internal string SelectionSuffix => System.IO.Path.GetFileNameWithoutExtension(Path);
+
+        /// <summary>Finds what SelectByID2 names: a component (by its select id or name) or a feature.</summary>
+        internal object FindByID(string name, string type)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            string bare = name.EndsWith("@" + SelectionSuffix, StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - SelectionSuffix.Length - 1) : name;
+            if (string.Equals(type, "COMPONENT", StringComparison.OrdinalIgnoreCase))
+                return this is AssemblyDocument assembly
+                    ? ((object[])assembly.GetComponents(false)).Cast<ComponentImpl>().FirstOrDefault(c =>
+                        string.Equals(c.GetSelectByIDString(), name, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(c.Name2, bare, StringComparison.OrdinalIgnoreCase))
+                    : null;
+            return FeatureByName(bare);
+        }
         public void GraphicsRedraw2() { }
     }
 
@@ -112,7 +140,13 @@ namespace SolidWorks.StandIn
             Dirty = true;
         }
 
-        public object GetPartBox(bool exact) => ActiveConfigurationData.Box ?? File.Box;
+        /// <summary>The configuration's box; with the FlatPattern feature unsuppressed, the flat pattern's box.</summary>
+        public object GetPartBox(bool exact)
+        {
+            var flat = File.Features.FirstOrDefault(f => f.Type == "FlatPattern" && !f.Suppressed);
+            if (flat != null && flat.Parameters.TryGetValue("flatBox", out var flatBox)) return flatBox.ToObject<double[]>();
+            return ActiveConfigurationData.Box ?? File.Box;
+        }
 
         public object GetBodies2(int bodyType, bool visibleOnly) => File.Bodies
             .Where(b => bodyType == (int)swBodyType_e.swAllBodies || b.Sheet == (bodyType == (int)swBodyType_e.swSheetBody))
@@ -175,6 +209,13 @@ namespace SolidWorks.StandIn
         }
 
         public MassProperty CreateMassProperty() => new MassPropertyImpl(_doc);
+
+        public bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, Callout callout, int selectOption)
+        {
+            object item = _doc.FindByID(name, type);
+            if (item == null) return false;
+            return _doc.Selection.Select(item, append, mark);
+        }
     }
 
     public sealed class CustomPropertyManagerImpl : CustomPropertyManager
@@ -383,12 +424,14 @@ namespace SolidWorks.StandIn
         }
         public bool IsRoot() => _data == null;
         public bool IsFixed() => _index == 0;
-        public string GetSelectByIDString() => Name2 + "@" + System.IO.Path.GetFileNameWithoutExtension(_owner.GetPathName());
+        public string GetSelectByIDString() => Name2 + "@" + TopAssembly().SelectionSuffix;
 
-        public bool Select4(bool append, object data, bool showPopup)
-        {
-            _owner.App.LastSelected = this;
-            return _data != null;
-        }
+        public bool Select4(bool append, object data, bool showPopup) =>
+            _data != null && TopAssembly().Selection.Select(this, append, (data as SelectData)?.Mark ?? 0);
+
+        private ModelDocument TopAssembly() => _parent == null ? (ModelDocument)_owner : _parent.TopAssembly();
+
+        public override bool Equals(object obj) => obj is ComponentImpl other && other._data != null && ReferenceEquals(other._data, _data) && other.Name2 == Name2;
+        public override int GetHashCode() => _data?.GetHashCode() ?? 0;
     }
 }

@@ -12,4 +12,7 @@ namespace SolidWorks.Interop.swconst
     public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1 }
     public enum swFeatMgrPane_e { swFeatMgrPaneTop = 0, swFeatMgrPaneBottom = 1, swFeatMgrPaneTopHidden = 2, swFeatMgrPaneBottomHidden = 3 }
     public enum swTreeControlItemType_e { swFeatureManagerItem_Unsupported = 0, swFeatureManagerItem_Feature = 1, swFeatureManagerItem_Component = 2 }
+    public enum swRebuildOnActivation_e { swUserDecision = 0, swDontRebuildActiveDoc = 1, swRebuildActiveDoc = 2 }
+    public enum swInConfigurationOpts_e { swConfigPropertySuppressFeatures = 0, swThisConfiguration = 1, swAllConfiguration = 2, swSpecifyConfiguration = 3 }
+    public enum swFeatureSuppressionAction_e { swSuppressFeature = 0, swUnSuppressFeature = 1, swUnSuppressDependent = 2 }
 }

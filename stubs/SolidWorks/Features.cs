@@ -27,7 +27,8 @@ namespace SolidWorks.StandIn
         public object GetNextSubFeature() => null;
         public object GetFirstDisplayDimension() => null;
         public object GetNextDisplayDimension(object displayDimension) => null;
-        public object GetDefinition() => null;
+        public object GetDefinition() =>
+            string.Equals(Data.Type, "SheetMetal", StringComparison.OrdinalIgnoreCase) ? new SheetMetalFeatureDataImpl(this) : null;
         public object GetSpecificFeature2() => null;
         public bool ModifyDefinition(object data, object topDoc, object component) => false;
         public bool IsSuppressed() => Data.Suppressed;
@@ -35,7 +36,7 @@ namespace SolidWorks.StandIn
 
         public bool SetSuppression2(int suppressState, int config, object configNames)
         {
-            Data.Suppressed = suppressState == 0;
+            Data.Suppressed = suppressState == (int)swFeatureSuppressionAction_e.swSuppressFeature;
             _doc.Dirty = true;
             return true;
         }
@@ -55,6 +56,19 @@ namespace SolidWorks.StandIn
 
 namespace SolidWorks.StandIn
 {
+    /// <summary>Sheet-metal parameters kept on the SheetMetal feature: "thickness" and "bendRadius", in metres.</summary>
+    public sealed class SheetMetalFeatureDataImpl : SheetMetalFeatureData
+    {
+        private readonly FeatureImpl _feature;
+        internal SheetMetalFeatureDataImpl(FeatureImpl feature) { _feature = feature; }
+
+        private double Get(string key) => _feature.Data.Parameters.TryGetValue(key, out var v) ? (double)v : 0.0;
+        private void Set(string key, double value) => _feature.Data.Parameters[key] = value;
+
+        public double Thickness { get => Get("thickness"); set => Set("thickness", value); }
+        public double BendRadius { get => Get("bendRadius"); set => Set("bendRadius", value); }
+    }
+
     public sealed class FeatureManagerImpl : FeatureManager
     {
         private readonly ModelDocument _doc;

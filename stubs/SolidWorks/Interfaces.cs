@@ -42,6 +42,8 @@ namespace SolidWorks.Interop.sldworks
         object SelectionManager { get; }
         object FirstFeature();
         FeatureManager FeatureManager { get; }
+        bool EditUnsuppress2();
+        bool EditSuppress2();
         Configuration IGetActiveConfiguration();
         object GetConfigurationByName(string name);
         bool ShowConfiguration2(string name);
@@ -81,7 +83,9 @@ namespace SolidWorks.Interop.sldworks
         CustomPropertyManager get_CustomPropertyManager(string configName);
         bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
         MassProperty CreateMassProperty();
+        bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, Callout callout, int selectOption);
     }
+    public interface Callout { }
     public interface ModelDocExtension : IModelDocExtension { }
 
     public interface ICustomPropertyManager
@@ -242,4 +246,14 @@ namespace SolidWorks.Interop.sldworks
         TreeControlItem GetNext();
     }
     public interface TreeControlItem : ITreeControlItem { }
+}
+
+namespace SolidWorks.Interop.sldworks
+{
+    public interface ISheetMetalFeatureData
+    {
+        double Thickness { get; set; }
+        double BendRadius { get; set; }
+    }
+    public interface SheetMetalFeatureData : ISheetMetalFeatureData { }
 }

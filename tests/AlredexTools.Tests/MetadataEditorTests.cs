@@ -51,13 +51,13 @@ namespace AlredexTools.Tests
             using (var form = LoadFolder(app, folder))
             {
                 var rows = Ui.Get<System.Collections.Generic.List<MetaRow>>(form, "_rows");
-                Assert.Equal(new[] { "chapa", "eje", "soporte" }, rows.Select(r => r.FileName));
+                Assert.Equal(new[] { "chapa", "eje", "grupo_eje", "rodamiento", "soporte" }, rows.Select(r => r.FileName));
                 var eje = rows[1];
                 Assert.Equal("EJE-001", eje.PartNumber);
                 Assert.Equal("Eje 200 mm", eje.Description);
                 Assert.Equal("AISI 304", eje.Material);
                 Assert.Equal("A", eje.Revision);
-                Assert.Equal("Ensamblaje", rows[2].Tipo);
+                Assert.Equal("Ensamblaje", rows[4].Tipo);
                 // The scan closes what it opened.
                 Assert.Empty((object[])app.GetDocuments());
             }
@@ -105,7 +105,8 @@ namespace AlredexTools.Tests
                 Ui.Call(form, "CargarComponentes");
                 Ui.PumpUntil(() => Ui.Get<Button>(form, "_btnCargar").Enabled);
                 var rows = Ui.Get<System.Collections.Generic.List<MetaRow>>(form, "_rows");
-                Assert.Equal(new[] { "chapa", "eje" }, rows.Select(r => r.FileName));
+                Assert.Equal(new[] { "chapa", "grupo_eje", "└─ eje", "└─ rodamiento" }, rows.Select(r => r.FileName));
+                Assert.Equal(1, rows[2].Level);
                 Assert.All(rows, r => Assert.True(r.IsOpen));
                 Assert.Equal("CH-010", rows[0].PartNumber);
             }

@@ -41,7 +41,8 @@ namespace AlredexTools.Tests
             using (var form = Open(app))
             {
                 var data = Ui.Get<MassData>(form, "_currentData");
-                Assert.Equal(1.116836 + 2 * 0.324990, data.MassKg, 5);
+                // The suppressed bearing does not count; the sub-assembly adds its shaft and two bearings.
+                Assert.Equal(2 * 0.324990 + 1.116836 + 2 * 0.061767, data.MassKg, 5);
                 // The assembly has no material of its own and no Material property.
                 Assert.Equal("—", data.Material);
             }

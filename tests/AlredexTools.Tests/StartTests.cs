@@ -76,13 +76,14 @@ namespace AlredexTools.Tests
             var all = SWTaskpaneHost_AlredexTools.GetModelPaths(model, true);
             Assert.Contains(Path.Combine(folder, "chapa.sldprt"), all);
             Assert.Contains(Path.Combine(folder, "eje.sldprt"), all);
+            Assert.Contains(Path.Combine(folder, "grupo_eje.sldasm"), all);
 
             using (var dialog = new FormCopiarRutaConfirm(include => SWTaskpaneHost_AlredexTools.GetModelPaths(model, include), true))
             {
                 Assert.Equal(1, dialog.SelectedRoutesText.Split('\n').Length);
                 var toggle = TestEnvironment.Find<AlredexToggleChip>(dialog);
                 toggle.Checked = true;
-                Assert.Equal(3, dialog.SelectedRoutesText.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Length);
+                Assert.Equal(5, dialog.SelectedRoutesText.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Length);
             }
         }
 

@@ -39,6 +39,14 @@ namespace AlredexTools.Tests
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
+        /// <summary>The values of one property across a list of the form's private row objects.</summary>
+        public static object[] Column(System.Collections.IEnumerable rows, string property)
+        {
+            var values = new System.Collections.Generic.List<object>();
+            foreach (object row in rows) values.Add(Get<object>(row, property));
+            return values.ToArray();
+        }
+
         public static void Click(object form, string handler) => Call(form, handler, form, EventArgs.Empty);
 
         /// <summary>Runs the message loop until the condition holds (work posted with BeginInvoke runs there).</summary>
