@@ -645,10 +645,10 @@ namespace GarsaLor
                 {
                     // Reads the bottom pane first and falls back to the top pane. Either root may
                     // be null depending on how the panes are split.
-                    try { root = fm.GetFeatureTreeRootItem2((int)swFeMgrPane_e.swFeMgrPaneBottom); } catch { }
+                    try { root = fm.GetFeatureTreeRootItem2((int)swFeatMgrPane_e.swFeatMgrPaneBottom); } catch { }
                     if (root == null)
                     {
-                        try { root = fm.GetFeatureTreeRootItem2((int)swFeMgrPane_e.swFeMgrPaneTop); } catch { }
+                        try { root = fm.GetFeatureTreeRootItem2((int)swFeatMgrPane_e.swFeatMgrPaneTop); } catch { }
                     }
                 }
             }

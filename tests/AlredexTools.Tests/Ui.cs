@@ -47,6 +47,27 @@ namespace AlredexTools.Tests
             return values.ToArray();
         }
 
+        /// <summary>
+        /// Answers the next modal dialog whose type name contains the given text, as the user would: a
+        /// timer running inside the dialog's modal loop does what the user does there and closes it.
+        /// </summary>
+        public static void AnswerNextDialog(string typeName, DialogResult answer, Action<Form> act = null)
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form open in Application.OpenForms)
+                {
+                    if (open.GetType().Name.IndexOf(typeName, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    timer.Dispose();
+                    act?.Invoke(open);
+                    open.DialogResult = answer;
+                    return;
+                }
+            };
+            timer.Start();
+        }
+
         public static void Click(object form, string handler) => Call(form, handler, form, EventArgs.Empty);
 
         /// <summary>Runs the message loop until the condition holds (work posted with BeginInvoke runs there).</summary>
