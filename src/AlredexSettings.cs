@@ -21,6 +21,8 @@ namespace GarsaLor
         [DataMember] public AIAgentSettings AIAgent { get; set; } = new AIAgentSettings();
         [DataMember] public DfmSettings Dfm { get; set; } = new DfmSettings();
         [DataMember] public ListaProduccionSettings ListaProduccion { get; set; } = new ListaProduccionSettings();
+        [DataMember] public ExportToolSettings ExportTool { get; set; } = new ExportToolSettings();
+        [DataMember] public ChapaDxfSettings ChapaDxf { get; set; } = new ChapaDxfSettings();
 
         /// <summary>%LOCALAPPDATA%\AlredexTools: settings, licence and logs.</summary>
         public static string DataFolder => Path.Combine(
@@ -92,6 +94,8 @@ namespace GarsaLor
             if (AIAgent == null) AIAgent = new AIAgentSettings();
             if (Dfm == null) Dfm = new DfmSettings();
             if (ListaProduccion == null) ListaProduccion = new ListaProduccionSettings();
+            if (ExportTool == null) ExportTool = new ExportToolSettings();
+            if (ChapaDxf == null) ChapaDxf = new ChapaDxfSettings();
         }
     }
 }

@@ -873,8 +873,9 @@ namespace GarsaLor
                     // Restauramos la operación activa para no corromper otros trabajos.
                     RestoreModelAfterFlatExport(md, flatState);
                     // The temporary document is closed by the title taken before export, so the
-                    // close does not depend on the model still answering GetTitle.
-                    try { swApp.CloseDoc(tempDocTitle); } catch { }
+                    // close does not depend on the model still answering GetTitle. As in the listing
+                    // pass, the part that was active at the start is the user's and stays open.
+                    try { if (ShouldCloseTemporaryModel(md, SafeGetModelPath(activeDocInicial), SafeGetModelTitle(activeDocInicial))) swApp.CloseDoc(tempDocTitle); } catch { }
                 }
 
                 _progresoActual++;

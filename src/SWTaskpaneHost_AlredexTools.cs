@@ -104,6 +104,7 @@ namespace GarsaLor
             RegisterTool("Editor de Metadata", "Edita en bloque número de pieza, descripción, material y revisión", "metadata propiedades custom editar reemplazar revision material descripcion", "✎", () => new FormMetadataEditor(SwApp).Show());
             RegisterTool("Lista de Producción", "Piezas a fabricar del ensamblaje: cantidades, chapas, desarrollos", "produccion fabricacion chapa desarrollo cantidades lista despiece nesting", "☰", () => new FormListaProduccion(SwApp).Show());
             RegisterTool("BOM Avanzado", "Lista de materiales del ensamblaje: tipos, columnas, edición y exportación", "bom lista materiales despiece ensamblaje exportar excel", "▤", () => new FormBOM(SwApp).Show());
+            RegisterTool("Exportar Chapas DXF/DWG", "Desarrollos de chapa a DXF o DWG con material, espesor y cantidad", "chapa dxf dwg desplegado flat laser corte exportar", "⬚", () => new FormExportarChapaDXF(SwApp).Show());
             RegisterTool("Propiedades & Masa", "Masa, volumen, área y centro de gravedad por configuración", "masa peso volumen area cdg densidad configuraciones", "⚖", () => new FormAnalisisPropiedades(SwApp).Show());
 
             ApplyLicense(false, LicenseManager.Status, LicenseManager.MachineId);

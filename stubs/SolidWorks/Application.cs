@@ -91,17 +91,17 @@ namespace SolidWorks.Interop.sldworks
         {
             var doc = Find(name);
             if (doc == null) return false;
-            _documents.Remove(doc);
-            _activated.Remove(doc);
             doc.OpenedByUser = false;
-            // Documents that were in memory only as components of the closed one go with it.
+            _activated.Remove(doc);
+            // Closing the active document brings back the one that was active before it.
+            if (_active == doc) _active = _activated.LastOrDefault();
+            // What is no longer open, nor a component of an open assembly, leaves memory; a closed
+            // document that an open assembly uses stays loaded, as in SolidWorks.
             var kept = new HashSet<ModelDocument>(_documents.Where(d => d.OpenedByUser));
             foreach (var assembly in kept.OfType<AssemblyDocument>().ToList())
                 foreach (Component2 component in (object[])assembly.GetComponents(false))
                     if (component.GetModelDoc2() is ModelDocument loaded) kept.Add(loaded);
             _documents.RemoveAll(d => !kept.Contains(d));
-            // Closing the active document brings back the one that was active before it.
-            if (_active == doc) _active = _activated.LastOrDefault();
             return true;
         }
 

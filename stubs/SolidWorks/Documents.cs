@@ -148,6 +148,9 @@ namespace SolidWorks.StandIn
             return ActiveConfigurationData.Box ?? File.Box;
         }
 
+        public bool ExportToDWG2(string filePath, string modelName, int action, bool exportToSingleFile, object alignment, bool isXDirFlipped, bool isYDirFlipped, int sheetMetalOptions, object views) =>
+            Export.FlatPattern(this, filePath, sheetMetalOptions);
+
         public object GetBodies2(int bodyType, bool visibleOnly) => File.Bodies
             .Where(b => bodyType == (int)swBodyType_e.swAllBodies || b.Sheet == (bodyType == (int)swBodyType_e.swSheetBody))
             .Select(b => (object)new BodyImpl(this, b)).ToArray();

@@ -64,6 +64,7 @@ namespace SolidWorks.Interop.sldworks
         void SetMaterialPropertyName2(string configName, string database, string name);
         object GetPartBox(bool exact);
         object GetBodies2(int bodyType, bool visibleOnly);
+        bool ExportToDWG2(string filePath, string modelName, int action, bool exportToSingleFile, object alignment, bool isXDirFlipped, bool isYDirFlipped, int sheetMetalOptions, object views);
     }
     public interface PartDoc : IPartDoc { }
 

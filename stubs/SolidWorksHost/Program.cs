@@ -15,6 +15,9 @@ namespace SolidWorksHost
         private static int Main(string[] args)
         {
             Application.EnableVisualStyles();
+            // Like a .NET host, an exception thrown in a window's message handler is reported and the
+            // window goes on (Mono's default would end the message loop).
+            Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception);
             var app = new SldWorksClass();
             foreach (string file in args)
             {

@@ -51,13 +51,13 @@ namespace AlredexTools.Tests
             using (var form = LoadFolder(app, folder))
             {
                 var rows = Ui.Get<System.Collections.Generic.List<MetaRow>>(form, "_rows");
-                Assert.Equal(new[] { "chapa", "eje", "grupo_eje", "rodamiento", "soporte" }, rows.Select(r => r.FileName));
+                Assert.Equal(new[] { "chapa", "eje", "escuadra", "grupo_eje", "rodamiento", "soporte" }, rows.Select(r => r.FileName));
                 var eje = rows[1];
                 Assert.Equal("EJE-001", eje.PartNumber);
                 Assert.Equal("Eje 200 mm", eje.Description);
                 Assert.Equal("AISI 304", eje.Material);
                 Assert.Equal("A", eje.Revision);
-                Assert.Equal("Ensamblaje", rows[4].Tipo);
+                Assert.Equal("Ensamblaje", rows[5].Tipo);
                 // The scan closes what it opened.
                 Assert.Empty((object[])app.GetDocuments());
             }

@@ -18,6 +18,10 @@ namespace AlredexTools.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "data"));
+            // As a .NET host does, an exception thrown while a window paints is reported and the window
+            // goes on; Mono's default is to end the message loop. (Mono's DataGridView throws while
+            // painting a cell whose style has no font.)
+            Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception.Message);
         }
 
         public static string Root { get; }
