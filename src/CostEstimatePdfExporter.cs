@@ -33,7 +33,7 @@ namespace GarsaLor
         private static readonly BaseColor CViolet = new BaseColor(139, 92, 246);
         private static readonly BaseColor CBlue = new BaseColor(122, 162, 247);
         private static readonly BaseColor CRed = new BaseColor(220, 53, 53);
-        private static readonly BaseColor CWhite = BaseColor.WHITE;
+        private static readonly BaseColor CWhite = BaseColor.White;
         private static readonly BaseColor CTextDark = new BaseColor(15, 23, 42);
         private static readonly BaseColor CTextMid = new BaseColor(71, 85, 105);
         private static readonly BaseColor CTextLight = new BaseColor(148, 163, 184);
@@ -218,7 +218,7 @@ namespace GarsaLor
             // A missing quote number is shown as a dash, so the large number line never collapses.
             string nroPres = string.IsNullOrWhiteSpace(doc.QuoteNumber) ? "—" : doc.QuoteNumber;
             right.AddElement(Aligned(nroPres, F(BfB, 20, CWhite), Element.ALIGN_RIGHT));
-            if (!string.IsNullOrWhiteSpace(doc.Revision)) right.AddElement(Aligned("Rev. " + doc.Revision, F(BfR, 8f, CTextLight), Element.ALIGN_RIGHT));
+            if (!string.IsNullOrWhiteSpace(doc.Revision)) right.AddElement(Aligned((doc.Revision.TrimStart().StartsWith("Rev", StringComparison.OrdinalIgnoreCase) ? "" : "Rev. ") + doc.Revision, F(BfR, 8f, CTextLight), Element.ALIGN_RIGHT));
             right.AddElement(Gap(4));
 
             BaseColor statusClr = StatusColor(doc.Status);

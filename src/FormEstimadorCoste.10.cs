@@ -10,13 +10,6 @@ namespace GarsaLor
 {
     public sealed partial class FormEstimadorCoste : Form
     {
-        private enum SettingsPaneMode
-        {
-            Quote,
-            General,
-            Rates
-        }
-
         private sealed partial class zy
         {
             /// <summary>

@@ -490,6 +490,8 @@ namespace GarsaLor
                 dlg.Controls.Add(btnApplyA);
                 dlg.Controls.Add(btnApplyB);
                 dlg.Controls.Add(btnClose);
+                dlg.Controls.Add(editorA.NameBox.Parent);
+                dlg.Controls.Add(editorB.NameBox.Parent);
                 dlg.ShowDialog(this);
             }
         }

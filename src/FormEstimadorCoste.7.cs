@@ -13,21 +13,6 @@ namespace GarsaLor
 {
     public sealed partial class FormEstimadorCoste : Form
     {
-        sealed class ManualPriceEditState
-        {
-            public bool Saved { get; set; }
-            public bool Removed { get; set; }
-            public bool IsPurchased { get; set; }
-            public double ManualUnitPrice { get; set; }
-        }
-
-        sealed class LineDiscountEditState
-        {
-            public bool Saved { get; set; }
-            public bool Removed { get; set; }
-            public double DiscountPercent { get; set; }
-        }
-
         /// <summary>
         /// Returns the override that supplies a manual purchase price for this row, or null. All
         /// keys are compared after NormalizeOverrideKey with ordinal equality, so stored and live

@@ -96,6 +96,8 @@ namespace GarsaLor
             public TextBox PaymentBox { get; set; }
             public TextBox BreaksBox { get; set; }
             public Label PreviewLabel { get; set; }
+            public Label SummaryLabel { get; set; }
+            public Label ForecastLabel { get; set; }
         }
 
         private sealed class QuantityTierCard
@@ -234,7 +236,8 @@ namespace GarsaLor
                     .Replace(" mm", "<wbr> mm");
             }
 
-            if (columnIndex == COL_PATH)
+            // Export column 23 is "Ruta" (GetExportHeaders); the grid's COL_PATH is another position.
+            if (columnIndex == 23)
             {
                 // Permite cortes de línea seguros dentro de las rutas.
                 return encoded
@@ -436,10 +439,10 @@ namespace GarsaLor
             if (string.IsNullOrWhiteSpace(raw)) return 0;
 
             double parsed;
-            // Tries the invariant culture before the current one, so "2.5" reads as 2.5 on any
-            // machine. NumberStyles.Any also accepts thousands separators and currency symbols, so
-            // under the invariant culture "1,5" reads as 15. Text that fails both parses returns
-            // 0.
+            // A comma with no point is a decimal comma, as the ';' CSV form writes it: "1,95" reads
+            // as 1.95. Then the invariant culture is tried before the current one, so "2.5" reads
+            // as 2.5 on any machine. Text that fails both parses returns 0.
+            if (raw.IndexOf(',') >= 0 && raw.IndexOf('.') < 0) raw = raw.Replace(',', '.');
             if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
                 return parsed;
             if (double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed))
@@ -606,6 +609,98 @@ namespace GarsaLor
             }
             // Refreshes the preview after every field is filled, so it shows the loaded values.
             UpdateScenarioPreview(editor);
+        }
+
+        /// <summary>
+        /// One column of the A/B dialog: the scenario's fields, its price at the chosen lot, the
+        /// commercial breakdown and the price at each quantity break. The controls sit on a panel
+        /// (NameBox.Parent) that the dialog adds. Delivery, payment and breaks are shown read-only,
+        /// since the dialog keeps their stored values.
+        /// </summary>
+        private ScenarioEditorState BuildScenarioEditor(string key, int x, Color accent)
+        {
+            var panel = new Panel { Location = new Point(x, 80), Size = new Size(438, 380), BackColor = ClrCard };
+            panel.Paint += (s, e) =>
+            {
+                using (var br = new SolidBrush(accent)) e.Graphics.FillRectangle(br, 0, 0, 3, panel.Height);
+            };
+
+            var editor = new ScenarioEditorState
+            {
+                Key = key,
+                NameBox = MakeTextInput(200),
+                LotBox = MakeNumeric(1, 1000000, 1, 0),
+                DiscountBox = MakeNumeric(0, 100, 0.5m, 2),
+                TaxBox = MakeNumeric(0, 100, 0.5m, 2),
+                StatusBox = MakeCommercialStatusCombo(),
+                DeliveryBox = MakeTextInput(200),
+                PaymentBox = MakeTextInput(200),
+                BreaksBox = MakeTextInput(200),
+                PreviewLabel = new Label { ForeColor = accent, Font = FntSmallBold },
+                SummaryLabel = new Label { ForeColor = ClrTextSec, Font = FntSmall },
+                ForecastLabel = new Label { ForeColor = ClrTextPrim, Font = FntSmall }
+            };
+
+            var rows = new Control[] { editor.NameBox, editor.LotBox, editor.DiscountBox, editor.TaxBox, editor.StatusBox, editor.DeliveryBox, editor.PaymentBox, editor.BreaksBox };
+            var captions = new[] { "Escenario " + key, "Lote", "Descuento %", "Impuesto %", "Estado", "Entrega", "Pago", "Escalones" };
+            for (int i = 0; i < rows.Length; i++)
+            {
+                panel.Controls.Add(MakeLabel(captions[i], 14, 10 + i * 30));
+                rows[i].Location = new Point(130, 8 + i * 30);
+                rows[i].Width = 290;
+                panel.Controls.Add(rows[i]);
+            }
+            foreach (var box in new[] { editor.DeliveryBox, editor.PaymentBox, editor.BreaksBox }) box.ReadOnly = true;
+
+            editor.PreviewLabel.SetBounds(14, 252, 410, 20);
+            editor.SummaryLabel.SetBounds(14, 274, 410, 36);
+            editor.ForecastLabel.SetBounds(14, 312, 410, 60);
+            panel.Controls.AddRange(new Control[] { editor.PreviewLabel, editor.SummaryLabel, editor.ForecastLabel });
+
+            LoadScenarioIntoDialog(editor, ResolveStoredScenario(key));
+            var scenario = ReadScenario(editor);
+            UpdateScenarioSummaryBox(editor, CalculateScenarioTotals(scenario, out _));
+            UpdateScenarioForecastBox(editor, scenario);
+            return editor;
+        }
+
+        /// <summary>Refreshes the price line and shows how the total is made up.</summary>
+        private void UpdateScenarioSummaryBox(ScenarioEditorState editor, CommercialTotals totals)
+        {
+            UpdateScenarioPreview(editor);
+            editor.SummaryLabel.Text = _lastSnapshot == null || totals == null
+                ? ""
+                : "Subtotal " + FormatMoney(totals.Subtotal)
+                  + " | Desc. " + totals.DiscountPercent.ToString("0.##", CultureInfo.InvariantCulture) + "% -" + FormatMoney(totals.DiscountAmount)
+                  + " | Imp. " + totals.TaxPercent.ToString("0.##", CultureInfo.InvariantCulture) + "% +" + FormatMoney(totals.TaxAmount)
+                  + " | Total " + FormatMoney(totals.FinalTotal);
+        }
+
+        /// <summary>Prices the scenario at each of its quantity breaks (at most four, as the tier cards).</summary>
+        private void UpdateScenarioForecastBox(ScenarioEditorState editor, CostQuoteScenarioSettings scenario)
+        {
+            if (_lastSnapshot == null || scenario == null)
+            {
+                editor.ForecastLabel.Text = "";
+                return;
+            }
+
+            int lot = scenario.LotQuantity;
+            var lines = new List<string>();
+            try
+            {
+                foreach (int breakQty in ResolveQuantityBreaks(new CostEstimatorSettings { QuoteQuantityBreaksCsv = scenario.QuantityBreaksCsv }))
+                {
+                    scenario.LotQuantity = breakQty;
+                    CommercialTotals totals = CalculateScenarioTotals(scenario, out int qty);
+                    lines.Add("Lote " + qty.ToString(CultureInfo.InvariantCulture) + ": " + FormatMoney(totals.FinalTotal / qty) + " /u");
+                }
+            }
+            finally
+            {
+                scenario.LotQuantity = lot;
+            }
+            editor.ForecastLabel.Text = string.Join("   ", lines);
         }
     }
 }

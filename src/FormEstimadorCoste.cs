@@ -10,6 +10,13 @@ namespace GarsaLor
 {
     public sealed partial class FormEstimadorCoste : Form
     {
+        private enum SettingsPaneMode
+        {
+            Quote,
+            General,
+            Rates
+        }
+
         private const int HeaderHeight = 72;
         private const int ToolbarHeight = 64;
         private const int SummaryHeight = 60;

@@ -102,6 +102,7 @@ namespace GarsaLor
 
             RegisterTool("Copiar Ruta", "Copia al portapapeles las rutas del modelo activo", "ruta path copiar portapapeles archivo componentes", "📋", CopyModelPaths);
             RegisterTool("Editor de Metadata", "Edita en bloque número de pieza, descripción, material y revisión", "metadata propiedades custom editar reemplazar revision material descripcion", "✎", () => new FormMetadataEditor(SwApp).Show());
+            RegisterTool("Estimador de Coste", "Precio de la pieza o ensamblaje activo: tarifas, lote, presupuesto PDF", "coste costo precio presupuesto cotizacion tarifa estimador pdf", "$", () => new FormEstimadorCoste(SwApp).Show());
             RegisterTool("Lista de Producción", "Piezas a fabricar del ensamblaje: cantidades, chapas, desarrollos", "produccion fabricacion chapa desarrollo cantidades lista despiece nesting", "☰", () => new FormListaProduccion(SwApp).Show());
             RegisterTool("BOM Avanzado", "Lista de materiales del ensamblaje: tipos, columnas, edición y exportación", "bom lista materiales despiece ensamblaje exportar excel", "▤", () => new FormBOM(SwApp).Show());
             RegisterTool("Exportar Chapas DXF/DWG", "Desarrollos de chapa a DXF o DWG con material, espesor y cantidad", "chapa dxf dwg desplegado flat laser corte exportar", "⬚", () => new FormExportarChapaDXF(SwApp).Show());

@@ -9,6 +9,7 @@ namespace SolidWorks.Interop.swconst
     public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1, swSaveAsOptions_Copy = 2, swSaveAsOptions_OverrideSaveEmodel = 1048576 }
     public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
     public enum swSelectType_e { swSelNOTHING = 0, swSelEDGES = 1, swSelFACES = 2, swSelVERTICES = 3, swSelSKETCHES = 9, swSelCOMPONENTS = 20, swSelBODYFEATURES = 22 }
+    public enum swDocTemplateTypes_e { swDocTemplateTypeNONE = 0, swDocTemplateTypePART = 1, swDocTemplateTypeASSEMBLY = 2, swDocTemplateTypeDRAWING = 3 }
     public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1 }
     public enum swFeatMgrPane_e { swFeatMgrPaneTop = 0, swFeatMgrPaneBottom = 1, swFeatMgrPaneTopHidden = 2, swFeatMgrPaneBottomHidden = 3 }
     public enum swTreeControlItemType_e { swFeatureManagerItem_Unsupported = 0, swFeatureManagerItem_Feature = 1, swFeatureManagerItem_Component = 2 }

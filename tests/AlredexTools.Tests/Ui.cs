@@ -8,14 +8,14 @@ namespace AlredexTools.Tests
     /// <summary>Drives a form's own handlers and reads its state, as a click in the window would.</summary>
     internal static class Ui
     {
-        private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         public static object Call(object target, string method, params object[] args)
         {
             Type type = target as Type ?? target.GetType();
             for (Type t = type; t != null; t = t.BaseType)
             {
-                foreach (MethodInfo m in t.GetMethods(All | BindingFlags.DeclaredOnly))
+                foreach (MethodInfo m in t.GetMethods(Members | BindingFlags.DeclaredOnly))
                 {
                     if (m.Name == method && m.GetParameters().Length == args.Length)
                     {
@@ -31,9 +31,9 @@ namespace AlredexTools.Tests
         {
             for (Type t = target.GetType(); t != null; t = t.BaseType)
             {
-                FieldInfo f = t.GetField(field, All | BindingFlags.DeclaredOnly);
+                FieldInfo f = t.GetField(field, Members | BindingFlags.DeclaredOnly);
                 if (f != null) return (T)f.GetValue(target);
-                PropertyInfo p = t.GetProperty(field, All | BindingFlags.DeclaredOnly);
+                PropertyInfo p = t.GetProperty(field, Members | BindingFlags.DeclaredOnly);
                 if (p != null) return (T)p.GetValue(target);
             }
             throw new MissingFieldException(target.GetType().Name, field);
@@ -48,8 +48,9 @@ namespace AlredexTools.Tests
         }
 
         /// <summary>
-        /// Answers the next modal dialog whose type name contains the given text, as the user would: a
-        /// timer running inside the dialog's modal loop does what the user does there and closes it.
+        /// Answers the next modal dialog whose type name contains the given text, or whose title is that
+        /// text, as the user would: a timer running inside the dialog's modal loop does what the user does
+        /// there and, unless the answer is None (the action closes it), closes it with the answer.
         /// </summary>
         public static void AnswerNextDialog(string typeName, DialogResult answer, Action<Form> act = null)
         {
@@ -58,14 +59,24 @@ namespace AlredexTools.Tests
             {
                 foreach (Form open in Application.OpenForms)
                 {
-                    if (open.GetType().Name.IndexOf(typeName, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    if (open.Text != typeName && open.GetType().Name.IndexOf(typeName, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     timer.Dispose();
                     act?.Invoke(open);
-                    open.DialogResult = answer;
+                    if (answer != DialogResult.None) open.DialogResult = answer;
                     return;
                 }
             };
             timer.Start();
+        }
+
+        /// <summary>Every control under the given one, depth first.</summary>
+        public static System.Collections.Generic.IEnumerable<Control> All(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child)) yield return inner;
+            }
         }
 
         public static void Click(object form, string handler) => Call(form, handler, form, EventArgs.Empty);
