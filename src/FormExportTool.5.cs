@@ -586,7 +586,7 @@ namespace GarsaLor
                 return ExportSaveOutcome.Skip("Archivo destino existente (politica: omitir).");
 
             // En overwrite interactivo, pedimos confirmacion una sola vez por corrida.
-            if (_existingFilePolicy == ExistingFilePolicy.PromptInteractive && !_overwriteConfirmedForRun)
+            if (_existingFilePolicy == ExistingFilePolicy.AskBeforeOverwrite && !_overwriteConfirmedForRun)
             {
                 // Once the user confirms, the answer is kept for the rest of the run, so later
                 // existing files pass without a prompt. A refusal skips only this file and still

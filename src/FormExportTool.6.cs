@@ -1,4 +1,3 @@
-using PlantillaPlugin;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

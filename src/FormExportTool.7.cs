@@ -7,8 +7,6 @@ using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.swpublished;
-using GarsaLor.AlredexTools;
-using GarsaLor.AlredexTools.Features.ExportTool;
 
 namespace GarsaLor
 {
@@ -191,6 +189,11 @@ namespace GarsaLor
             var fontSmall = new Font("Segoe UI", 7.5f);
             var fontBold  = new Font("Segoe UI", 8.5f, FontStyle.Bold);
             var fontCheck  = new Font("Segoe UI", 8.0f);
+            var layout = new LayoutHelper { clrBorder = clrBorder, clrTextSec = clrTextSec, clrCheck = clrCheck, fontCheck = fontCheck, owner = this, clrTextPrim = clrTextPrim };
+            RadioButton CreateWinFormsRadio(string text, int left, int top, int width) => layout.CreateRadio(text, left, top, width);
+            CheckBox CreateWinFormsCheckbox(string text, int left, int top, int width) => layout.CreateCheck(text, left, top, width);
+            Panel CreateSectionBadge(string text, int top, Color accent) => layout.CreateSectionHeader(text, top, accent);
+            AlredexButton CreateToolbarButtonIconOnly(string icon, string main, string sub, Color accent, int x) => layout.CreateToolbarButton(icon, main, sub, accent, x);
 
             // ── Form ──────────────────────────────────────────────────────────
             Text                = "Export Tool - AlredexTools";
@@ -516,7 +519,7 @@ namespace GarsaLor
             {
                 Location       = new Point(0,49),
                 Size           = new Size(782,530),
-                View           = View.Details,
+                View           = System.Windows.Forms.View.Details,
                 FullRowSelect  = true,
                 CheckBoxes     = true,
                 GridLines      = true,

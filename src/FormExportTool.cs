@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using GarsaLor.Services;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;

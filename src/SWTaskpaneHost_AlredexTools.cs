@@ -105,6 +105,7 @@ namespace GarsaLor
             RegisterTool("Estimador de Coste", "Precio de la pieza o ensamblaje activo: tarifas, lote, presupuesto PDF", "coste costo precio presupuesto cotizacion tarifa estimador pdf", "$", () => new FormEstimadorCoste(SwApp).Show());
             RegisterTool("Lista de Producción", "Piezas a fabricar del ensamblaje: cantidades, chapas, desarrollos", "produccion fabricacion chapa desarrollo cantidades lista despiece nesting", "☰", () => new FormListaProduccion(SwApp).Show());
             RegisterTool("BOM Avanzado", "Lista de materiales del ensamblaje: tipos, columnas, edición y exportación", "bom lista materiales despiece ensamblaje exportar excel", "▤", () => new FormBOM(SwApp).Show());
+            RegisterTool("Export Tool", "Exportación masiva de modelos y planos a PDF, STEP, DXF, GLB…", "exportar lote masivo pdf step iges stl dxf dwg glb planos carpeta", "⇪", () => new FormExportTool(SwApp).Show());
             RegisterTool("Exportar Chapas DXF/DWG", "Desarrollos de chapa a DXF o DWG con material, espesor y cantidad", "chapa dxf dwg desplegado flat laser corte exportar", "⬚", () => new FormExportarChapaDXF(SwApp).Show());
             RegisterTool("Propiedades & Masa", "Masa, volumen, área y centro de gravedad por configuración", "masa peso volumen area cdg densidad configuraciones", "⚖", () => new FormAnalisisPropiedades(SwApp).Show());
 

@@ -22,6 +22,23 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>The add-in object and cookie given to SetAddinCallbackInfo.</summary>
         public object AddinCallback { get; private set; }
 
+        /// <summary>
+        /// User preference strings (GetUserPreferenceStringValue). The default templates are the stand-in's
+        /// own, in its templates folder.
+        /// </summary>
+        public Dictionary<int, string> StringPreferences { get; } = new Dictionary<int, string>
+        {
+            [(int)swUserPreferenceStringValue_e.swDefaultTemplatePart] = TemplatePath("Pieza.prtdot"),
+            [(int)swUserPreferenceStringValue_e.swDefaultTemplateAssembly] = TemplatePath("Ensamblaje.asmdot"),
+            [(int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing] = TemplatePath("Dibujo.drwdot"),
+            [(int)swUserPreferenceStringValue_e.swFileLocationsDocumentTemplates] = TemplatePath("")
+        };
+
+        private static string TemplatePath(string file) =>
+            Path.Combine(Path.GetDirectoryName(typeof(SldWorksClass).Assembly.Location) ?? "", "templates", file);
+
+        private int _untitledCount;
+
         public object ActiveDoc => _active;
         public bool Visible { get; set; } = true;
         public bool CommandInProgress { get; set; }
@@ -122,6 +139,55 @@ namespace SolidWorks.Interop.sldworks
         }
 
         public string RevisionNumber() => "32.0.0";
+
+        public string GetUserPreferenceStringValue(int userPreference) =>
+            StringPreferences.TryGetValue(userPreference, out string value) ? value : "";
+
+        /// <summary>
+        /// A new, unsaved document from a template file (a stand-in model file); a drawing's first sheet takes
+        /// the paper size asked for.
+        /// </summary>
+        public object NewDocument(string templateName, int paperSize, double width, double height)
+        {
+            if (string.IsNullOrWhiteSpace(templateName) || !File.Exists(templateName)) return null;
+            var file = ModelFile.Load(templateName);
+            string ext = Path.GetExtension(templateName).ToLowerInvariant();
+            file.Type = ext == ".drwdot" ? "drawing" : ext == ".asmdot" ? "assembly" : "part";
+            var doc = ModelDocument.Create(this, "", file);
+            doc.UntitledName = (file.Type == "drawing" ? "Dibujo" : file.Type == "assembly" ? "Ensamblaje" : "Pieza") + (++_untitledCount);
+            if (doc is DrawingDocument drawing)
+            {
+                var sheet = drawing.CurrentSheetData;
+                sheet.Template = templateName;
+                double[] size = PaperSize(paperSize, width, height);
+                sheet.Width = size[0];
+                sheet.Height = size[1];
+            }
+            doc.OpenedByUser = true;
+            _documents.Add(doc);
+            Activate(doc);
+            return doc;
+        }
+
+        private static double[] PaperSize(int paperSize, double width, double height)
+        {
+            switch ((swDwgPaperSizes_e)paperSize)
+            {
+                case swDwgPaperSizes_e.swDwgPaperA0size: return new[] { 1.189, 0.841 };
+                case swDwgPaperSizes_e.swDwgPaperA1size: return new[] { 0.841, 0.594 };
+                case swDwgPaperSizes_e.swDwgPaperA2size: return new[] { 0.594, 0.42 };
+                case swDwgPaperSizes_e.swDwgPaperA3size: return new[] { 0.42, 0.297 };
+                case swDwgPaperSizes_e.swDwgPaperA4size: return new[] { 0.297, 0.21 };
+                case swDwgPaperSizes_e.swDwgPaperAsize: return new[] { 0.2794, 0.2159 };
+                default: return width > 0 && height > 0 ? new[] { width, height } : new[] { 0.42, 0.297 };
+            }
+        }
+
+        public object ActivateDoc2(string name, bool silent, ref int errors) => ActivateDoc3(name, false, 0, ref errors);
+        public ModelDoc2 IActivateDoc3(string name, bool useUserPreferences, ref int errors) => ActivateDoc3(name, useUserPreferences, 0, ref errors);
+
+        public object GetExportFileData(int fileType) =>
+            fileType == (int)swExportDataFileType_e.swExportPdfData ? new ExportPdfDataImpl() : null;
         public string GetExecutablePath() => AppDomain.CurrentDomain.BaseDirectory;
     }
 

@@ -38,7 +38,10 @@ namespace SolidWorks.StandIn
         }
 
         public string GetPathName() => Path;
-        public string GetTitle() => System.IO.Path.GetFileName(Path);
+        /// <summary>Title of a document that was never saved, such as "Dibujo1".</summary>
+        internal string UntitledName { get; set; }
+        public string GetTitle() => string.IsNullOrEmpty(Path) ? UntitledName : System.IO.Path.GetFileName(Path);
+        internal void Rename(string path) => Path = path;
         public new abstract int GetType();
 
         public ModelDocExtension Extension { get; }
@@ -91,6 +94,9 @@ namespace SolidWorks.StandIn
         public bool EditRebuild3() => true;
         public bool ForceRebuild3(bool topOnly) => true;
         public void ClearSelection2(bool all) => Selection.Clear();
+
+        public bool SaveBMP(string fileName, int width, int height) => Export.Image(this, fileName);
+        public void ViewZoomtofit2() { }
 
         public bool EditUnsuppress2() => SetSelectedSuppression(false);
         public bool EditSuppress2() => SetSelectedSuppression(true);
@@ -185,7 +191,7 @@ namespace SolidWorks.StandIn
         public bool ResolveAllLightWeightComponents(bool warnUser) => true;
     }
 
-    public sealed class DrawingDocument : ModelDocument, DrawingDoc
+    public sealed partial class DrawingDocument : ModelDocument, DrawingDoc
     {
         internal DrawingDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
         public override int GetType() => (int)swDocumentTypes_e.swDocDRAWING;
@@ -203,13 +209,25 @@ namespace SolidWorks.StandIn
             return config == null ? null : new CustomPropertyManagerImpl(_doc, config.Properties);
         }
 
+        /// <summary>
+        /// Writes the document under its own type, or exports it to the format the extension names. Saving
+        /// under its own type without the Copy option makes the document that file, as in SolidWorks.
+        /// </summary>
         public bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings)
         {
-            errors = 0;
             warnings = 0;
-            _doc.File.Save(name);
-            return true;
+            bool ok = Export.Write(_doc, name, exportData);
+            errors = ok ? 0 : 1;
+            if (ok && Export.IsNative(_doc, name) && (options & (int)swSaveAsOptions_e.swSaveAsOptions_Copy) == 0)
+            {
+                _doc.Rename(System.IO.Path.GetFullPath(name));
+                _doc.Dirty = false;
+            }
+            return ok;
         }
+
+        public object GetMBD3DPdfData() => new MBD3DPdfDataImpl();
+        public int PublishTo3DPDF(object data) => (int)swPublishTo3DPDFError_e.swPublishTo3DPDFError_LicenseUnavailable;
 
         public MassProperty CreateMassProperty() => new MassPropertyImpl(_doc);
 
@@ -428,6 +446,8 @@ namespace SolidWorks.StandIn
         public bool IsRoot() => _data == null;
         public bool IsFixed() => _index == 0;
         public string GetSelectByIDString() => Name2 + "@" + TopAssembly().SelectionSuffix;
+
+        public Feature FirstFeature() => (GetModelDoc2() as ModelDocument)?.FirstFeature() as Feature;
 
         public bool Select4(bool append, object data, bool showPopup) =>
             _data != null && TopAssembly().Selection.Select(this, append, (data as SelectData)?.Mark ?? 0);

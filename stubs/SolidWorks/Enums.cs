@@ -16,4 +16,10 @@ namespace SolidWorks.Interop.swconst
     public enum swRebuildOnActivation_e { swUserDecision = 0, swDontRebuildActiveDoc = 1, swRebuildActiveDoc = 2 }
     public enum swInConfigurationOpts_e { swConfigPropertySuppressFeatures = 0, swThisConfiguration = 1, swAllConfiguration = 2, swSpecifyConfiguration = 3 }
     public enum swFeatureSuppressionAction_e { swSuppressFeature = 0, swUnSuppressFeature = 1, swUnSuppressDependent = 2 }
+    public enum swUserPreferenceStringValue_e { swFileLocationsDocumentTemplates = 0, swDefaultTemplatePart = 8, swDefaultTemplateAssembly = 9, swDefaultTemplateDrawing = 10 }
+    public enum swDwgPaperSizes_e { swDwgPaperAsize = 0, swDwgPaperA4size = 6, swDwgPaperA3size = 7, swDwgPaperA2size = 8, swDwgPaperA1size = 9, swDwgPaperA0size = 10, swDwgPapersUserDefined = 11 }
+    public enum swExportDataFileType_e { swExportPdfData = 1 }
+    public enum swExportDataSheetsToExport_e { swExportData_ExportCurrentSheet = 1, swExportData_ExportAllSheets = 2, swExportData_ExportSpecifiedSheets = 3 }
+    public enum swStandardViews_e { swFrontView = 1, swBackView = 2, swLeftView = 3, swRightView = 4, swTopView = 5, swBottomView = 6, swIsometricView = 7, swTrimetricView = 8, swDimetricView = 9 }
+    public enum swPublishTo3DPDFError_e { swPublishTo3DPDFError_NoError = 0, swPublishTo3DPDFError_InvalidFilePath = 1, swPublishTo3DPDFError_ThemeNotInitialized = 2, swPublishTo3DPDFError_LicenseUnavailable = 3, swPublishTo3DPDFError_NoPublishableDataFound = 4 }
 }

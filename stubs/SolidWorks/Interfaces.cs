@@ -17,6 +17,11 @@ namespace SolidWorks.Interop.sldworks
         ModelDoc2 ActivateDoc3(string name, bool useUserPreferences, int option, ref int errors);
         bool CloseDoc(string name);
         string RevisionNumber();
+        string GetUserPreferenceStringValue(int userPreference);
+        object NewDocument(string templateName, int paperSize, double width, double height);
+        object ActivateDoc2(string name, bool silent, ref int errors);
+        ModelDoc2 IActivateDoc3(string name, bool useUserPreferences, ref int errors);
+        object GetExportFileData(int fileType);
         string GetExecutablePath();
     }
     public interface SldWorks : ISldWorks { }
@@ -43,6 +48,8 @@ namespace SolidWorks.Interop.sldworks
         object FirstFeature();
         FeatureManager FeatureManager { get; }
         bool EditUnsuppress2();
+        bool SaveBMP(string fileName, int width, int height);
+        void ViewZoomtofit2();
         bool EditSuppress2();
         Configuration IGetActiveConfiguration();
         object GetConfigurationByName(string name);
@@ -76,7 +83,14 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface AssemblyDoc : IAssemblyDoc { }
 
-    public interface IDrawingDoc { }
+    public interface IDrawingDoc
+    {
+        object GetSheetNames();
+        bool ActivateSheet(string name);
+        object GetCurrentSheet();
+        View CreateDrawViewFromModelView3(string modelName, string viewName, double locX, double locY, double locZ);
+        object GetFirstView();
+    }
     public interface DrawingDoc : IDrawingDoc { }
 
     public interface IModelDocExtension
@@ -84,6 +98,8 @@ namespace SolidWorks.Interop.sldworks
         CustomPropertyManager get_CustomPropertyManager(string configName);
         bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
         MassProperty CreateMassProperty();
+        object GetMBD3DPdfData();
+        int PublishTo3DPDF(object data);
         bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, Callout callout, int selectOption);
     }
     public interface Callout { }
@@ -138,6 +154,7 @@ namespace SolidWorks.Interop.sldworks
         bool IsFixed();
         string GetSelectByIDString();
         bool Select4(bool append, object data, bool showPopup);
+        Feature FirstFeature();
     }
     public interface Component2 : IComponent2 { }
 }
@@ -257,4 +274,44 @@ namespace SolidWorks.Interop.sldworks
         double BendRadius { get; set; }
     }
     public interface SheetMetalFeatureData : ISheetMetalFeatureData { }
+}
+
+namespace SolidWorks.Interop.sldworks
+{
+    public interface ISheet
+    {
+        string GetName();
+        string GetTemplateName();
+    }
+    public interface Sheet : ISheet { }
+
+    public interface IView
+    {
+        string Name { get; set; }
+        object GetNextView();
+        string GetReferencedModelName();
+        string GetOrientationName();
+        string ReferencedConfiguration { get; set; }
+        object ScaleRatio { get; set; }
+        double ScaleDecimal { get; set; }
+        object Position { get; set; }
+        bool UseSheetScale { get; set; }
+    }
+    public interface View : IView { }
+
+    public interface IExportPdfData
+    {
+        bool ExportAs3D { get; set; }
+        bool SetSheets(int which, object sheets);
+    }
+    public interface ExportPdfData : IExportPdfData { }
+
+    public interface IMBD3DPdfData
+    {
+        string FilePath { get; set; }
+        string ThemeName { get; set; }
+        bool ViewPdfAfterSaving { get; set; }
+        bool SetStandardViews(object views);
+    }
+    public interface MBD3DPdfData : IMBD3DPdfData { }
 }

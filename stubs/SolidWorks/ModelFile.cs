@@ -19,11 +19,19 @@ namespace SolidWorks.StandIn
         [JsonProperty("features")] public List<FeatureData> Features { get; set; } = new List<FeatureData>();
         [JsonProperty("components")] public List<ComponentData> Components { get; set; } = new List<ComponentData>();
         [JsonProperty("bodies")] public List<BodyData> Bodies { get; set; } = new List<BodyData>();
+        [JsonProperty("sheets")] public List<SheetData> Sheets { get; set; } = new List<SheetData>();
+        [JsonProperty("currentSheet")] public string CurrentSheet { get; set; }
         [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
 
         public static ModelFile Load(string path)
         {
-            var file = JsonConvert.DeserializeObject<ModelFile>(File.ReadAllText(path)) ?? new ModelFile();
+            var file = Parse(File.ReadAllText(path));
+            return file;
+        }
+
+        public static ModelFile Parse(string json)
+        {
+            var file = JsonConvert.DeserializeObject<ModelFile>(json) ?? new ModelFile();
             if (file.Configurations.Count == 0) file.Configurations.Add(new ConfigurationData { Name = file.ActiveConfiguration ?? "Default" });
             return file;
         }
@@ -90,5 +98,30 @@ namespace SolidWorks.StandIn
         [JsonProperty("axis")] public double[] Axis { get; set; } = { 0, 0, 1 };
         [JsonProperty("radius")] public double Radius { get; set; }
         [JsonProperty("feature")] public string Feature { get; set; }
+    }
+
+    /// <summary>A drawing sheet: paper size in metres, scale as numerator and denominator, and its views.</summary>
+    public sealed class SheetData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "Hoja1";
+        [JsonProperty("template")] public string Template { get; set; } = "";
+        [JsonProperty("width")] public double Width { get; set; } = 0.42;
+        [JsonProperty("height")] public double Height { get; set; } = 0.297;
+        [JsonProperty("scale")] public double[] Scale { get; set; } = { 1, 1 };
+        [JsonProperty("views")] public List<ViewData> Views { get; set; } = new List<ViewData>();
+        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
+    }
+
+    /// <summary>A drawing view of a model: its file (relative to the drawing), orientation, centre on the sheet and scale.</summary>
+    public sealed class ViewData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("model")] public string Model { get; set; } = "";
+        [JsonProperty("configuration")] public string Configuration { get; set; } = "";
+        [JsonProperty("orientation")] public string Orientation { get; set; } = "*Front";
+        [JsonProperty("x")] public double X { get; set; }
+        [JsonProperty("y")] public double Y { get; set; }
+        [JsonProperty("scale")] public double[] Scale { get; set; }
+        [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
     }
 }

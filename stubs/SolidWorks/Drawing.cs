@@ -1,0 +1,178 @@
+// Stand-in for SolidWorks: drawings. A drawing keeps its sheets and their views in the model file
+// ("sheets"); a view records the model it shows, its orientation, its centre on the sheet and its scale.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+
+namespace SolidWorks.StandIn
+{
+    public sealed partial class DrawingDocument
+    {
+        internal static readonly string[] StandardViewNames = { "*Front", "*Back", "*Left", "*Right", "*Top", "*Bottom", "*Isometric", "*Trimetric", "*Dimetric" };
+
+        internal SheetData CurrentSheetData
+        {
+            get
+            {
+                if (File.Sheets.Count == 0) File.Sheets.Add(new SheetData());
+                return File.Sheets.FirstOrDefault(s => s.Name == File.CurrentSheet) ?? File.Sheets[0];
+            }
+        }
+
+        public object GetSheetNames() => File.Sheets.Select(s => s.Name).ToArray();
+
+        public bool ActivateSheet(string name)
+        {
+            var sheet = File.Sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (sheet == null) return false;
+            File.CurrentSheet = sheet.Name;
+            return true;
+        }
+
+        public object GetCurrentSheet() => new SheetImpl(this, CurrentSheetData);
+
+        /// <summary>The sheet comes first, as in SolidWorks; GetNextView then walks the sheet's drawing views.</summary>
+        public object GetFirstView() => new ViewImpl(this, CurrentSheetData, -1);
+
+        /// <summary>Adds a view of a saved model in one of its standard orientations, at the sheet's scale.</summary>
+        public View CreateDrawViewFromModelView3(string modelName, string viewName, double locX, double locY, double locZ)
+        {
+            if (string.IsNullOrWhiteSpace(modelName) || !System.IO.File.Exists(modelName)) return null;
+            if (!StandardViewNames.Contains(viewName, StringComparer.OrdinalIgnoreCase)) return null;
+            var sheet = CurrentSheetData;
+            int number = File.Sheets.Sum(s => s.Views.Count) + 1;
+            var model = App.Load(modelName);
+            sheet.Views.Add(new ViewData
+            {
+                Name = "Drawing View" + number,
+                Model = System.IO.Path.GetFullPath(modelName),
+                Configuration = model?.File.ActiveConfiguration ?? "",
+                Orientation = viewName,
+                X = locX,
+                Y = locY,
+                Scale = sheet.Scale.ToArray()
+            });
+            Dirty = true;
+            return new ViewImpl(this, sheet, sheet.Views.Count - 1);
+        }
+    }
+
+    public sealed class SheetImpl : Sheet
+    {
+        private readonly DrawingDocument _doc;
+        internal SheetImpl(DrawingDocument doc, SheetData data)
+        {
+            _doc = doc;
+            Data = data;
+        }
+
+        internal SheetData Data { get; }
+        public string GetName() => Data.Name;
+        public string GetTemplateName() => Data.Template ?? "";
+    }
+
+    /// <summary>A drawing view; index -1 is the sheet itself, as the first view of a sheet is in SolidWorks.</summary>
+    public sealed class ViewImpl : View
+    {
+        private readonly DrawingDocument _doc;
+        private readonly SheetData _sheet;
+        private readonly int _index;
+
+        internal ViewImpl(DrawingDocument doc, SheetData sheet, int index)
+        {
+            _doc = doc;
+            _sheet = sheet;
+            _index = index;
+        }
+
+        internal ViewData Data => _index >= 0 ? _sheet.Views[_index] : null;
+
+        public string Name
+        {
+            get => Data?.Name ?? _sheet.Name;
+            set { if (Data != null) Data.Name = value; else _sheet.Name = value; }
+        }
+
+        public object GetNextView() => _index + 1 < _sheet.Views.Count ? new ViewImpl(_doc, _sheet, _index + 1) : null;
+        /// <summary>The model's full path; a view stores it relative to the drawing's folder.</summary>
+        public string GetReferencedModelName()
+        {
+            if (Data == null) return "";
+            string folder = System.IO.Path.GetDirectoryName(_doc.GetPathName());
+            return System.IO.Path.IsPathRooted(Data.Model) || string.IsNullOrEmpty(folder) ? Data.Model : System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, Data.Model));
+        }
+        public string GetOrientationName() => Data?.Orientation ?? "";
+
+        public string ReferencedConfiguration
+        {
+            get => Data?.Configuration ?? "";
+            set { if (Data != null) Data.Configuration = value; }
+        }
+
+        private double[] Ratio => Data?.Scale ?? _sheet.Scale;
+
+        public object ScaleRatio
+        {
+            get => Ratio.ToArray();
+            set
+            {
+                if (!(value is double[] ratio) || ratio.Length < 2) return;
+                if (Data != null) Data.Scale = ratio.ToArray(); else _sheet.Scale = ratio.ToArray();
+                _doc.Dirty = true;
+            }
+        }
+
+        public double ScaleDecimal
+        {
+            get => Ratio[1] == 0 ? 0 : Ratio[0] / Ratio[1];
+            set => ScaleRatio = new[] { value, 1.0 };
+        }
+
+        public object Position
+        {
+            get => Data == null ? new[] { _sheet.Width / 2, _sheet.Height / 2 } : new[] { Data.X, Data.Y };
+            set
+            {
+                if (Data == null || !(value is double[] xy) || xy.Length < 2) return;
+                Data.X = xy[0];
+                Data.Y = xy[1];
+                _doc.Dirty = true;
+            }
+        }
+
+        public bool UseSheetScale
+        {
+            get => Data == null || Data.Scale == null;
+            set { if (Data != null && value) Data.Scale = null; }
+        }
+    }
+
+    public sealed class ExportPdfDataImpl : ExportPdfData
+    {
+        public bool ExportAs3D { get; set; }
+        /// <summary>The sheets named for the export; empty means the current sheet.</summary>
+        internal List<string> SheetNames { get; } = new List<string>();
+
+        public bool SetSheets(int which, object sheets)
+        {
+            SheetNames.Clear();
+            foreach (object item in sheets as object[] ?? new object[0])
+            {
+                object sheet = item is System.Runtime.InteropServices.DispatchWrapper wrapper ? wrapper.WrappedObject : item;
+                if (sheet is Sheet named) SheetNames.Add(named.GetName());
+            }
+            return true;
+        }
+    }
+
+    /// <summary>MBD 3D PDF publishing is a licensed SolidWorks product; the stand-in has no licence for it.</summary>
+    public sealed class MBD3DPdfDataImpl : MBD3DPdfData
+    {
+        public string FilePath { get; set; }
+        public string ThemeName { get; set; }
+        public bool ViewPdfAfterSaving { get; set; }
+        public bool SetStandardViews(object views) => true;
+    }
+}
