@@ -470,10 +470,10 @@ namespace GarsaLor
                     // The bottom pane is tried first and the top pane only if that returns null.
                     // Any failure simply leaves the root null, and the caller then falls back to
                     // the feature walk.
-                    try { root = fm.GetFeatureTreeRootItem2((int)swFeatureMgrPane_e.swFeatureMgrPaneBottom); } catch { }
+                    try { root = fm.GetFeatureTreeRootItem2((int)swFeatMgrPane_e.swFeatMgrPaneBottom); } catch { }
                     if (root == null)
                     {
-                        try { root = fm.GetFeatureTreeRootItem2((int)swFeatureMgrPane_e.swFeatureMgrPaneTop); } catch { }
+                        try { root = fm.GetFeatureTreeRootItem2((int)swFeatMgrPane_e.swFeatMgrPaneTop); } catch { }
                     }
                 }
             }

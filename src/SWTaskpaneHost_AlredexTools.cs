@@ -107,6 +107,9 @@ namespace GarsaLor
             RegisterTool("BOM Avanzado", "Lista de materiales del ensamblaje: tipos, columnas, edición y exportación", "bom lista materiales despiece ensamblaje exportar excel", "▤", () => new FormBOM(SwApp).Show());
             RegisterTool("Export Tool", "Exportación masiva de modelos y planos a PDF, STEP, DXF, GLB…", "exportar lote masivo pdf step iges stl dxf dwg glb planos carpeta", "⇪", () => new FormExportTool(SwApp).Show());
             RegisterTool("Exportar Chapas DXF/DWG", "Desarrollos de chapa a DXF o DWG con material, espesor y cantidad", "chapa dxf dwg desplegado flat laser corte exportar", "⬚", () => new FormExportarChapaDXF(SwApp).Show());
+            RegisterTool("Exportar 3DCIM", "GLB y archivo 3DCIM del ensamblaje activo con su árbol y propiedades", "3dcim glb visor ensamblaje nodos exportar", "◈", () => new FormExportar3DCIM(SwApp).Show());
+            RegisterTool("Web Viewer / Export glTF", "Página HTML con visor 3D, GLB y anotaciones del modelo", "web visor html gltf glb navegador 3d compartir", "◎", () => new FormWebViewer(SwApp).Show());
+            RegisterTool("Exportar Modelo 3D a HTML", "HTML de eDrawings del modelo activo", "html edrawings exportar 3d navegador", "⌂", () => new FormExportarHTML(SwApp).Show());
             RegisterTool("Propiedades & Masa", "Masa, volumen, área y centro de gravedad por configuración", "masa peso volumen area cdg densidad configuraciones", "⚖", () => new FormAnalisisPropiedades(SwApp).Show());
 
             ApplyLicense(false, LicenseManager.Status, LicenseManager.MachineId);

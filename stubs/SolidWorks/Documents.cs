@@ -97,6 +97,7 @@ namespace SolidWorks.StandIn
 
         public bool SaveBMP(string fileName, int width, int height) => Export.Image(this, fileName);
         public void ViewZoomtofit2() { }
+        public void ShowNamedView2(string viewName, int viewId) { }
 
         public bool EditUnsuppress2() => SetSelectedSuppression(false);
         public bool EditSuppress2() => SetSelectedSuppression(true);
@@ -189,6 +190,7 @@ namespace SolidWorks.StandIn
             ((object[])GetComponents(false)).Cast<ComponentImpl>().FirstOrDefault(c => string.Equals(c.Name2, compName, StringComparison.OrdinalIgnoreCase));
 
         public bool ResolveAllLightWeightComponents(bool warnUser) => true;
+        public bool ForceRebuild2(bool topOnly) => true;
     }
 
     public sealed partial class DrawingDocument : ModelDocument, DrawingDoc
@@ -303,11 +305,8 @@ namespace SolidWorks.StandIn
         public bool Get4(string fieldName, bool useCached, out string valOut, out string resolvedValOut) =>
             Get6(fieldName, useCached, out valOut, out resolvedValOut, out _, out _) == 0;
 
-        public string Get2(string fieldName)
-        {
-            Get6(fieldName, false, out _, out string resolved, out _, out _);
-            return resolved;
-        }
+        public void Get2(string fieldName, out string valOut, out string resolvedValOut) =>
+            Get6(fieldName, false, out valOut, out resolvedValOut, out _, out _);
 
         public int GetAll3(ref object propNames, ref object propTypes, ref object propValues, ref object resolved, ref object propLink)
         {
@@ -371,7 +370,18 @@ namespace SolidWorks.StandIn
 
         internal ComponentData Data => _data;
 
-        private string OwnName => _data == null ? "" : (_data.Name ?? System.IO.Path.GetFileNameWithoutExtension(_data.File) + "-" + (_index + 1));
+        /// <summary>Instance name as SolidWorks gives it: the file's name and its instance number among its siblings.</summary>
+        private string OwnName
+        {
+            get
+            {
+                if (_data == null) return "";
+                if (_data.Name != null) return _data.Name;
+                string stem = System.IO.Path.GetFileNameWithoutExtension(_data.File);
+                int number = 1 + _owner.File.Components.Take(_index).Count(c => string.Equals(System.IO.Path.GetFileNameWithoutExtension(c.File), stem, StringComparison.OrdinalIgnoreCase));
+                return stem + "-" + number;
+            }
+        }
 
         public string Name { get => Name2; set => Name2 = value; }
         public string Name2
@@ -432,6 +442,22 @@ namespace SolidWorks.StandIn
         /// The transform holds a 3x3 rotation (row by row), a translation and a scale; a point p becomes
         /// p·R + t. Nested components apply their parent's transform after their own.
         /// </summary>
+        /// <summary>The component's transform within its assembly (identity when the file gives none).</summary>
+        public MathTransform Transform2
+        {
+            get => new MathTransformImpl(_data?.Transform ?? MathTransformImpl.Identity);
+            set { if (_data != null && value?.ArrayData is double[] data) { _data.Transform = data.ToArray(); _owner.Dirty = true; } }
+        }
+
+        /// <summary>The transform from the component to the top assembly: its own, then its parents'.</summary>
+        public MathTransform GetTotalTransform(bool bReadOnly)
+        {
+            double[] m = _data?.Transform ?? MathTransformImpl.Identity;
+            for (var parent = _parent; parent?._data != null; parent = parent._parent)
+                m = MathTransformImpl.Multiply(m, parent._data.Transform ?? MathTransformImpl.Identity);
+            return new MathTransformImpl(m);
+        }
+
         internal double[] TransformPoint(double[] p)
         {
             double[] t = _data?.Transform;
@@ -456,5 +482,31 @@ namespace SolidWorks.StandIn
 
         public override bool Equals(object obj) => obj is ComponentImpl other && other._data != null && ReferenceEquals(other._data, _data) && other.Name2 == Name2;
         public override int GetHashCode() => _data?.GetHashCode() ?? 0;
+    }
+}
+
+namespace SolidWorks.StandIn
+{
+    /// <summary>A SolidWorks transform array: a 3x3 rotation (row by row), a translation and a scale.</summary>
+    public sealed class MathTransformImpl : MathTransform
+    {
+        internal static readonly double[] Identity = { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 };
+
+        internal MathTransformImpl(double[] data) { ArrayData = data.ToArray(); }
+
+        public object ArrayData { get; set; }
+
+        /// <summary>The transform of applying a, then b (points are row vectors: p·R + t).</summary>
+        internal static double[] Multiply(double[] a, double[] b)
+        {
+            var m = new double[16];
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    m[i * 3 + j] = a[i * 3] * b[j] + a[i * 3 + 1] * b[3 + j] + a[i * 3 + 2] * b[6 + j];
+            for (int j = 0; j < 3; j++)
+                m[9 + j] = a[9] * b[j] + a[10] * b[3 + j] + a[11] * b[6 + j] + b[9 + j];
+            m[12] = 1;
+            return m;
+        }
     }
 }

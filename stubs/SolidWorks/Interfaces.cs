@@ -49,6 +49,7 @@ namespace SolidWorks.Interop.sldworks
         FeatureManager FeatureManager { get; }
         bool EditUnsuppress2();
         bool SaveBMP(string fileName, int width, int height);
+        void ShowNamedView2(string viewName, int viewId);
         void ViewZoomtofit2();
         bool EditSuppress2();
         Configuration IGetActiveConfiguration();
@@ -80,6 +81,7 @@ namespace SolidWorks.Interop.sldworks
         object GetComponents(bool toplevelOnly);
         object GetComponentByName(string compName);
         bool ResolveAllLightWeightComponents(bool warnUser);
+        bool ForceRebuild2(bool topOnly);
     }
     public interface AssemblyDoc : IAssemblyDoc { }
 
@@ -113,7 +115,7 @@ namespace SolidWorks.Interop.sldworks
         bool Get4(string fieldName, bool useCached, out string valOut, out string resolvedValOut);
         int Get5(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved);
         int Get6(string fieldName, bool useCached, out string valOut, out string resolvedValOut, out bool wasResolved, out bool linkToProperty);
-        string Get2(string fieldName);
+        void Get2(string fieldName, out string valOut, out string resolvedValOut);
         int GetAll3(ref object propNames, ref object propTypes, ref object propValues, ref object resolved, ref object propLink);
         object GetNames();
     }
@@ -155,7 +157,15 @@ namespace SolidWorks.Interop.sldworks
         string GetSelectByIDString();
         bool Select4(bool append, object data, bool showPopup);
         Feature FirstFeature();
+        MathTransform Transform2 { get; set; }
+        MathTransform GetTotalTransform(bool bReadOnly);
     }
+
+    public interface IMathTransform
+    {
+        object ArrayData { get; set; }
+    }
+    public interface MathTransform : IMathTransform { }
     public interface Component2 : IComponent2 { }
 }
 

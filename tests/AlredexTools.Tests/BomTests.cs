@@ -78,7 +78,8 @@ namespace AlredexTools.Tests
             eje.Save3(1, ref e, ref w);
 
             var reopened = new SldWorksClass().OpenDoc6(Path.Combine(folder, "eje.sldprt"), 1, 0, "", ref e, ref w);
-            Assert.Equal("EJE-777", reopened.Extension.get_CustomPropertyManager("Default").Get2("Part Number"));
+            reopened.Extension.get_CustomPropertyManager("Default").Get2("Part Number", out string value, out _);
+            Assert.Equal("EJE-777", value);
         }
 
         [Fact]

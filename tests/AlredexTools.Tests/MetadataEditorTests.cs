@@ -25,7 +25,8 @@ namespace AlredexTools.Tests
             var app = new SldWorksClass();
             int e = 0, w = 0;
             var doc = app.OpenDoc6(file, 0, 0, "", ref e, ref w);
-            return doc.Extension.get_CustomPropertyManager("").Get2(name);
+            doc.Extension.get_CustomPropertyManager("").Get2(name, out _, out string resolved);
+            return resolved;
         }
 
         private static void Replace(FormMetadataEditor form, int field, string find, string replace, bool onlyEmpty)
