@@ -23,6 +23,7 @@ namespace GarsaLor
         [DataMember] public ListaProduccionSettings ListaProduccion { get; set; } = new ListaProduccionSettings();
         [DataMember] public ExportToolSettings ExportTool { get; set; } = new ExportToolSettings();
         [DataMember] public ChapaDxfSettings ChapaDxf { get; set; } = new ChapaDxfSettings();
+        [DataMember] public GeneradorPlanosSettings GeneradorPlanos { get; set; } = new GeneradorPlanosSettings();
 
         /// <summary>%LOCALAPPDATA%\AlredexTools: settings, licence and logs.</summary>
         public static string DataFolder => Path.Combine(
@@ -96,6 +97,7 @@ namespace GarsaLor
             if (ListaProduccion == null) ListaProduccion = new ListaProduccionSettings();
             if (ExportTool == null) ExportTool = new ExportToolSettings();
             if (ChapaDxf == null) ChapaDxf = new ChapaDxfSettings();
+            if (GeneradorPlanos == null) GeneradorPlanos = new GeneradorPlanosSettings();
         }
     }
 }

@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using View = SolidWorks.Interop.sldworks.View;
 
 namespace GarsaLor
 {
@@ -326,7 +327,7 @@ namespace GarsaLor
             {
                 // GetBox is called through reflection, so any failure is caught and leaves the
                 // defaults in place.
-                object? boxObj = model.GetType().InvokeMember(
+                object? boxObj = ((object)model).GetType().InvokeMember(
                     "GetBox", System.Reflection.BindingFlags.InvokeMethod,
                     null, model, new object[] { (short)0 });
                 if (boxObj is double[] box && box.Length >= 6)

@@ -487,7 +487,7 @@ namespace GarsaLor
             this.ResumeLayout(false);
         }
 
-        private static void AddAssemblyTemplateDir(string dir, ref TemplateCatalog cat)
+        private static void AddAssemblyTemplateDir(string dir, ref TemplateFolderSet cat)
         {
             if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
                 cat.dirs.Add(dir);

@@ -561,7 +561,7 @@ namespace GarsaLor
 
                 // For a part the single row is checked by default when no saved selection exists;
                 // assembly rows default to unchecked.
-                ApplySavedComponentSelections(defaultWhenNoSaved: true);
+                ApplySavedComponentSelections(defaultCheckedForPart: true);
                 UpdateCompLabel();
                 return;
             }
@@ -711,7 +711,7 @@ namespace GarsaLor
 
             // Saved selections are reapplied after every rebuild, so the checks survive a change
             // of filter or template.
-            ApplySavedComponentSelections(defaultWhenNoSaved: false);
+            ApplySavedComponentSelections(defaultCheckedForPart: false);
             UpdateCompLabel();
         }
 

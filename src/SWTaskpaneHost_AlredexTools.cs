@@ -110,6 +110,7 @@ namespace GarsaLor
             RegisterTool("Exportar 3DCIM", "GLB y archivo 3DCIM del ensamblaje activo con su árbol y propiedades", "3dcim glb visor ensamblaje nodos exportar", "◈", () => new FormExportar3DCIM(SwApp).Show());
             RegisterTool("Web Viewer / Export glTF", "Página HTML con visor 3D, GLB y anotaciones del modelo", "web visor html gltf glb navegador 3d compartir", "◎", () => new FormWebViewer(SwApp).Show());
             RegisterTool("Exportar Modelo 3D a HTML", "HTML de eDrawings del modelo activo", "html edrawings exportar 3d navegador", "⌂", () => new FormExportarHTML(SwApp).Show());
+            RegisterTool("Generador de Planos", "Planos de la pieza o de los componentes del ensamblaje: vistas, escala, PDF/DXF/DWG", "plano dibujo drawing vistas escala generar slddrw pdf", "▭", () => new FormGeneradorPlanos(SwApp).Show());
             RegisterTool("Propiedades & Masa", "Masa, volumen, área y centro de gravedad por configuración", "masa peso volumen area cdg densidad configuraciones", "⚖", () => new FormAnalisisPropiedades(SwApp).Show());
 
             ApplyLicense(false, LicenseManager.Status, LicenseManager.MachineId);

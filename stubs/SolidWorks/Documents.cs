@@ -96,6 +96,33 @@ namespace SolidWorks.StandIn
         public void ClearSelection2(bool all) => Selection.Clear();
 
         public bool SaveBMP(string fileName, int width, int height) => Export.Image(this, fileName);
+        public object GetModelViewNames() => DrawingDocument.StandardViewNames.ToArray();
+
+        /// <summary>The document's unit settings as stored in its file (length unit first).</summary>
+        public object GetUnits() => (File.Units ?? new[] { File.LengthUnit, 0, 0, 2, 0 }).ToArray();
+
+        public bool SetUnits(short unitType, short fractBase, short fractDenom, short sigDigits, bool roundToFraction)
+        {
+            File.Units = new int[] { unitType, fractBase, fractDenom, sigDigits, roundToFraction ? 1 : 0 };
+            Dirty = true;
+            return true;
+        }
+
+        public int LengthUnit
+        {
+            get => File.LengthUnit;
+            set { File.LengthUnit = value; Dirty = true; }
+        }
+
+        public bool SetUserPreferenceToggle(int userPreferenceValue, bool onFlag)
+        {
+            File.Toggles[userPreferenceValue.ToString(System.Globalization.CultureInfo.InvariantCulture)] = onFlag;
+            Dirty = true;
+            return true;
+        }
+
+        /// <summary>The model's bounding box in its active configuration (read by reflection by the drawing generator).</summary>
+        public object GetBox(short options) => (ActiveConfigurationData.Box ?? File.Box)?.ToArray();
         public void ViewZoomtofit2() { }
         public void ShowNamedView2(string viewName, int viewId) { }
 
@@ -229,6 +256,13 @@ namespace SolidWorks.StandIn
         }
 
         public object GetMBD3DPdfData() => new MBD3DPdfDataImpl();
+
+        public bool SaveAs3(string name, int version, int options, object exportData, object advancedSaveAsOptions, ref int errors, ref int warnings) =>
+            SaveAs(name, version, options, exportData, ref errors, ref warnings);
+
+        public bool SetUserPreferenceToggle(int userPreference, int userPreferenceOption, bool value) => _doc.SetUserPreferenceToggle(userPreference, value);
+
+        public int ToolboxPartType => _doc.File.ToolboxPartType;
         public int PublishTo3DPDF(object data) => (int)swPublishTo3DPDFError_e.swPublishTo3DPDFError_LicenseUnavailable;
 
         public MassProperty CreateMassProperty() => new MassPropertyImpl(_doc);

@@ -36,6 +36,36 @@ namespace SolidWorks.StandIn
         /// <summary>The sheet comes first, as in SolidWorks; GetNextView then walks the sheet's drawing views.</summary>
         public object GetFirstView() => new ViewImpl(this, CurrentSheetData, -1);
 
+        public object InsertModelAnnotations3(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch) =>
+            InsertModelAnnotations4(source, types, allViews, duplicateDims, hiddenFeatureDims, usePlacementInSketch, false, false);
+
+        /// <summary>
+        /// Imports the model dimensions into the views of the current sheet: those marked for drawings when
+        /// the types ask for them (32768), the others when they ask for unmarked ones (524288). Each view
+        /// gets the dimensions of the model it shows, so a dimension can land in several views.
+        /// </summary>
+        public object InsertModelAnnotations4(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch, bool hiddenSketchDims, bool hiddenAnnotations)
+        {
+            const int markedForDrawing = 32768, notMarkedForDrawing = 524288;
+            var added = new List<object>();
+            var sheet = CurrentSheetData;
+            for (int i = 0; i < sheet.Views.Count; i++)
+            {
+                var view = new ViewImpl(this, sheet, i);
+                var model = App.Load(view.GetReferencedModelName());
+                if (model == null) continue;
+                foreach (var dim in model.File.Dimensions)
+                {
+                    bool wanted = dim.MarkedForDrawing ? (types & markedForDrawing) != 0 : (types & notMarkedForDrawing) != 0;
+                    if (!wanted || view.Data.Dimensions.Any(d => d.Name == dim.Name)) continue;
+                    view.Data.Dimensions.Add(new ViewDimensionData { Name = dim.Name, Value = dim.Value });
+                    added.Add(dim.Name);
+                }
+            }
+            if (added.Count > 0) Dirty = true;
+            return added.ToArray();
+        }
+
         /// <summary>Adds a view of a saved model in one of its standard orientations, at the sheet's scale.</summary>
         public View CreateDrawViewFromModelView3(string modelName, string viewName, double locX, double locY, double locZ)
         {
@@ -71,6 +101,18 @@ namespace SolidWorks.StandIn
         internal SheetData Data { get; }
         public string GetName() => Data.Name;
         public string GetTemplateName() => Data.Template ?? "";
+
+        /// <summary>Paper size, template, scale numerator and denominator, first angle, width, height, same custom properties.</summary>
+        public object GetProperties() => new double[] { 0, 0, Data.Scale[0], Data.Scale[1], 0, Data.Width, Data.Height, 1 };
+
+        public bool SetProperties(double paperSize, double template, double scale1, double scale2, double firstAngle, double width, double height, double sameCustomProps)
+        {
+            if (scale1 <= 0 || scale2 <= 0) return false;
+            Data.Scale = new[] { scale1, scale2 };
+            if (width > 0.01 && height > 0.01) { Data.Width = width; Data.Height = height; }
+            _doc.Dirty = true;
+            return true;
+        }
     }
 
     /// <summary>A drawing view; index -1 is the sheet itself, as the first view of a sheet is in SolidWorks.</summary>
@@ -100,8 +142,8 @@ namespace SolidWorks.StandIn
         public string GetReferencedModelName()
         {
             if (Data == null) return "";
-            string folder = System.IO.Path.GetDirectoryName(_doc.GetPathName());
-            return System.IO.Path.IsPathRooted(Data.Model) || string.IsNullOrEmpty(folder) ? Data.Model : System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, Data.Model));
+            if (System.IO.Path.IsPathRooted(Data.Model) || string.IsNullOrEmpty(_doc.GetPathName())) return Data.Model;
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_doc.GetPathName()), Data.Model));
         }
         public string GetOrientationName() => Data?.Orientation ?? "";
 
@@ -142,10 +184,53 @@ namespace SolidWorks.StandIn
             }
         }
 
+        public DisplayDimension GetFirstDisplayDimension5() =>
+            Data != null && Data.Dimensions.Count > 0 ? new DisplayDimensionImpl(this, Data, 0) : null;
+
         public bool UseSheetScale
         {
             get => Data == null || Data.Scale == null;
             set { if (Data != null && value) Data.Scale = null; }
+        }
+    }
+
+    /// <summary>A model dimension shown in a drawing view.</summary>
+    public sealed class DisplayDimensionImpl : DisplayDimension, Dimension, Annotation
+    {
+        private readonly ViewImpl _view;
+        private readonly ViewData _data;
+        private readonly int _index;
+
+        internal DisplayDimensionImpl(ViewImpl view, ViewData data, int index)
+        {
+            _view = view;
+            _data = data;
+            _index = index;
+        }
+
+        private ViewDimensionData Item => _data.Dimensions[_index];
+
+        /// <summary>The value in millimetres for the main text (0); the other texts are empty.</summary>
+        public string GetText(int whichText) =>
+            whichText == 0 ? (Item.Value * 1000.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
+        public string GetLinkedText() => "";
+        public string GetLowerText() => "";
+        public bool SetUnits(bool useDoc, int uType, int fractBase, int fractDenom, bool roundToFraction) => true;
+        public bool IsHoleCallout() => false;
+        public object GetNext5() => _index + 1 < _data.Dimensions.Count ? new DisplayDimensionImpl(_view, _data, _index + 1) : null;
+        public string GetNameForSelection() => Item.Name + "@" + _view.Name;
+        public object GetDimension2(int index) => this;
+        public object GetAnnotation() => this;
+
+        public string Name { get => Item.Name.Split('@')[0]; set { } }
+        public string FullName => Item.Name;
+        public double SystemValue { get => Item.Value; set => Item.Value = value; }
+
+        /// <summary>0 shown, 3 hidden, as the drawing generator sets it for duplicates.</summary>
+        public int Visible
+        {
+            get => Item.Hidden ? 3 : 0;
+            set => Item.Hidden = value == 3;
         }
     }
 

@@ -22,4 +22,10 @@ namespace SolidWorks.Interop.swconst
     public enum swExportDataSheetsToExport_e { swExportData_ExportCurrentSheet = 1, swExportData_ExportAllSheets = 2, swExportData_ExportSpecifiedSheets = 3 }
     public enum swStandardViews_e { swFrontView = 1, swBackView = 2, swLeftView = 3, swRightView = 4, swTopView = 5, swBottomView = 6, swIsometricView = 7, swTrimetricView = 8, swDimetricView = 9 }
     public enum swPublishTo3DPDFError_e { swPublishTo3DPDFError_NoError = 0, swPublishTo3DPDFError_InvalidFilePath = 1, swPublishTo3DPDFError_ThemeNotInitialized = 2, swPublishTo3DPDFError_LicenseUnavailable = 3, swPublishTo3DPDFError_NoPublishableDataFound = 4 }
+    /// <summary>Toggles are passed as plain numbers by the add-in (see sw-surface notes); no named member is used.</summary>
+    public enum swUserPreferenceToggle_e { }
+    public enum swImportModelItemsSource_e { swImportModelItemsFromEntireModel = 0, swImportModelItemsFromSelectedComponent = 1, swImportModelItemsFromSelectedFeature = 2 }
+    public enum swUserPreferenceOption_e { swDetailingNoOptionSpecified = 0 }
+    public enum swToolboxPartType_e { swNotAToolboxPart = 0, swToolboxStandardPart = 1, swToolboxCopiedPart = 2 }
+    public enum swLengthUnit_e { swMM = 0, swCM = 1, swMETER = 2, swINCHES = 3, swFEET = 4, swFEETINCHES = 5, swMICRON = 8, swMIL = 9 }
 }

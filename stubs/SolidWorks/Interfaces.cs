@@ -49,6 +49,11 @@ namespace SolidWorks.Interop.sldworks
         FeatureManager FeatureManager { get; }
         bool EditUnsuppress2();
         bool SaveBMP(string fileName, int width, int height);
+        object GetModelViewNames();
+        object GetUnits();
+        bool SetUnits(short unitType, short fractBase, short fractDenom, short sigDigits, bool roundToFraction);
+        int LengthUnit { get; set; }
+        bool SetUserPreferenceToggle(int userPreferenceValue, bool onFlag);
         void ShowNamedView2(string viewName, int viewId);
         void ViewZoomtofit2();
         bool EditSuppress2();
@@ -92,6 +97,8 @@ namespace SolidWorks.Interop.sldworks
         object GetCurrentSheet();
         View CreateDrawViewFromModelView3(string modelName, string viewName, double locX, double locY, double locZ);
         object GetFirstView();
+        object InsertModelAnnotations3(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch);
+        object InsertModelAnnotations4(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch, bool hiddenSketchDims, bool hiddenAnnotations);
     }
     public interface DrawingDoc : IDrawingDoc { }
 
@@ -101,6 +108,9 @@ namespace SolidWorks.Interop.sldworks
         bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
         MassProperty CreateMassProperty();
         object GetMBD3DPdfData();
+        bool SaveAs3(string name, int version, int options, object exportData, object advancedSaveAsOptions, ref int errors, ref int warnings);
+        bool SetUserPreferenceToggle(int userPreference, int userPreferenceOption, bool value);
+        int ToolboxPartType { get; }
         int PublishTo3DPDF(object data);
         bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, Callout callout, int selectOption);
     }
@@ -193,8 +203,33 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface Feature : IFeature { }
 
-    public interface IDisplayDimension { }
+    public interface IDisplayDimension
+    {
+        string GetText(int whichText);
+        string GetLinkedText();
+        string GetLowerText();
+        bool SetUnits(bool useDoc, int uType, int fractBase, int fractDenom, bool roundToFraction);
+        bool IsHoleCallout();
+        object GetNext5();
+        string GetNameForSelection();
+        object GetDimension2(int index);
+        object GetAnnotation();
+    }
     public interface DisplayDimension : IDisplayDimension { }
+
+    public interface IDimension
+    {
+        string Name { get; set; }
+        string FullName { get; }
+        double SystemValue { get; set; }
+    }
+    public interface Dimension : IDimension { }
+
+    public interface IAnnotation
+    {
+        int Visible { get; set; }
+    }
+    public interface Annotation : IAnnotation { }
     public interface ISelectionMgr
     {
         int GetSelectedObjectCount2(int mark);
@@ -306,6 +341,7 @@ namespace SolidWorks.Interop.sldworks
         double ScaleDecimal { get; set; }
         object Position { get; set; }
         bool UseSheetScale { get; set; }
+        DisplayDimension GetFirstDisplayDimension5();
     }
     public interface View : IView { }
 

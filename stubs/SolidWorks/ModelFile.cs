@@ -20,6 +20,11 @@ namespace SolidWorks.StandIn
         [JsonProperty("components")] public List<ComponentData> Components { get; set; } = new List<ComponentData>();
         [JsonProperty("bodies")] public List<BodyData> Bodies { get; set; } = new List<BodyData>();
         [JsonProperty("sheets")] public List<SheetData> Sheets { get; set; } = new List<SheetData>();
+        [JsonProperty("dimensions")] public List<DimensionData> Dimensions { get; set; } = new List<DimensionData>();
+        [JsonProperty("units")] public int[] Units { get; set; }
+        [JsonProperty("lengthUnit")] public int LengthUnit { get; set; }
+        [JsonProperty("toggles")] public Dictionary<string, bool> Toggles { get; set; } = new Dictionary<string, bool>();
+        [JsonProperty("toolboxPartType")] public int ToolboxPartType { get; set; }
         [JsonProperty("currentSheet")] public string CurrentSheet { get; set; }
         [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
 
@@ -122,6 +127,23 @@ namespace SolidWorks.StandIn
         [JsonProperty("x")] public double X { get; set; }
         [JsonProperty("y")] public double Y { get; set; }
         [JsonProperty("scale")] public double[] Scale { get; set; }
+        [JsonProperty("dimensions")] public List<ViewDimensionData> Dimensions { get; set; } = new List<ViewDimensionData>();
         [JsonExtensionData] public IDictionary<string, JToken> Extra { get; set; }
+    }
+
+    /// <summary>A model dimension ("D1@Saliente-Extruir1"), its value in metres, and whether it is marked for drawings.</summary>
+    public sealed class DimensionData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("value")] public double Value { get; set; }
+        [JsonProperty("markedForDrawing")] public bool MarkedForDrawing { get; set; } = true;
+    }
+
+    /// <summary>A model dimension shown in a drawing view; a hidden one stays in the view but is not shown.</summary>
+    public sealed class ViewDimensionData
+    {
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("value")] public double Value { get; set; }
+        [JsonProperty("hidden")] public bool Hidden { get; set; }
     }
 }
