@@ -28,7 +28,8 @@ namespace GarsaLor
         Conversation,
         CadQuery,
         CadMutation,
-        Ambiguous
+        Ambiguous,
+        None
     }
 
     /// <summary>
@@ -82,7 +83,8 @@ namespace GarsaLor
         ReadOnly,
         ReversibleMutation,
         FileSystem,
-        Destructive
+        Destructive,
+        Mutating
     }
 
     /// <summary>
@@ -94,14 +96,16 @@ namespace GarsaLor
         NoRollbackNeeded,
         UndoGroup,
         SnapshotRequired,
-        CompensatingAction
+        CompensatingAction,
+        Reopen
     }
 
     internal enum CadRollbackCertificationStatus
     {
         NotApplicable,
         Candidate,
-        Certified
+        Certified,
+        NotCertified
     }
 
     internal enum CadTaskOperationMode
@@ -111,6 +115,7 @@ namespace GarsaLor
         Create,
         Modify,
         Delete,
-        Export
+        Export,
+        Measure
     }
 }

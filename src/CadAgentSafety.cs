@@ -223,6 +223,7 @@ namespace GarsaLor
         public double Volume { get; set; }
         public double SurfaceArea { get; set; }
         public int FeatureCount { get; set; }
+        public int SketchCount { get; set; }
         public int SelectedObjectCount { get; set; }
         public bool HasSelectedFace { get; set; }
         public List<string> SelectedObjectKinds { get; set; } = new List<string>();
@@ -372,7 +373,10 @@ namespace GarsaLor
                     // The last sketch or profile feature in tree order is kept as the active
                     // sketch's name source. It may not be the sketch actually open for editing.
                     if (type.IndexOf("Sketch", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("ProfileFeature", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
                         activeProfileFeature = feature;
+                        state.SketchCount++;
+                    }
                 }
                 state.FeatureCount = state.Features.Count;
                 if (state.HasActiveSketch)

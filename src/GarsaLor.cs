@@ -47,6 +47,15 @@ namespace GarsaLor
             }
         }
 
+        /// <summary>Event with its data given as name/value pairs: Write("x", "a", 1, "b", 2).</summary>
+        public static void Write(string eventName, params object[] pairs)
+        {
+            var data = new Dictionary<string, object>();
+            for (int i = 0; pairs != null && i + 1 < pairs.Length; i += 2)
+                data[Convert.ToString(pairs[i], CultureInfo.InvariantCulture) ?? ""] = pairs[i + 1];
+            Write(eventName, (object)data);
+        }
+
         private static void RotateIfNeeded()
         {
             var info = new FileInfo(FilePath);

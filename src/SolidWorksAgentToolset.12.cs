@@ -1145,7 +1145,7 @@ namespace GarsaLor
                         SocketDepth = requestedSocketDepth,
                         SuppressesOriginal = false,
                         FeatureNames = new List<string> { cylinderHead.Name, thinnedHead.Name, cylinderSocket.Name },
-                        EntityRefs = TrackFeatures(model, cylinderHead, thinnedHead, cylinderSocket)
+                        EntityRefs = TrackFeatures(model, new[] { cylinderHead, thinnedHead, cylinderSocket })
                     });
                     _lastMetricScrew = state;
                     SaveMetricScrewState(model, state);

@@ -90,7 +90,7 @@ namespace GarsaLor
             {
                 candidate.CandidateEdges = DescribeFaceOuterLineEdges(candidate.Faces, minimumLength);
                 candidate.ResolvedOuterEdges = ResolveRimBoundaryEdges(
-                    candidate.CandidateEdges, candidate.Normal, cx, cy, cz, thickness, replaceOffsets: true);
+                    candidate.CandidateEdges, candidate.Normal, cx, cy, cz, thickness, chooseOuter: true);
                 // A boundary with fewer than three straight edges cannot enclose an outline, so it
                 // gets no coverage or score.
                 if (candidate.ResolvedOuterEdges.Count < 3) continue;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
@@ -401,6 +402,231 @@ namespace GarsaLor {
             if (sketch == null) { error = "No hay croquis activo."; return false; }
             error = "";
             return true;
+        }
+    
+        // ── Sketch entity helpers ────────────────────────────────────────
+        private static object[] GetSketchSegments(Sketch sketch)
+        {
+            try { return sketch?.GetSketchSegments() as object[] ?? new object[0]; }
+            catch { return new object[0]; }
+        }
+
+        private static object[] GetSketchPoints(Sketch sketch)
+        {
+            try { return sketch?.GetSketchPoints2() as object[] ?? new object[0]; }
+            catch { return new object[0]; }
+        }
+
+        /// <summary>Position of a segment in the sketch's segment list, or -1.</summary>
+        private static int GetSketchSegmentIndex(Sketch sketch, object segment) => Array.IndexOf(GetSketchSegments(sketch), segment);
+
+        private CadEntityRef TrackSketchEntity(ModelDoc2 model, object segment, string kind)
+        {
+            if (model == null || segment == null) return null;
+            try { return _identityStore.Track(model, segment, "sketch_segment", kind, kind); }
+            catch { return null; }
+        }
+
+        private static double Distance3(double x1, double y1, double z1, double x2, double y2, double z2) =>
+            Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1) + (z2 - z1) * (z2 - z1));
+
+        /// <summary>
+        /// Points as a JSON array of [x, y] / [x, y, z] arrays or {x, y, z} objects, or else as text
+        /// "x,y[,z];x,y[,z]". Coordinates are in metres; a missing Z is 0.
+        /// </summary>
+        private static List<double[]> ParseSketchPoints(JToken points, string coordinates)
+        {
+            var result = new List<double[]>();
+            if (points is JArray array)
+            {
+                foreach (JToken item in array)
+                {
+                    if (item is JArray xyz && xyz.Count >= 2)
+                        result.Add(new[] { xyz[0].Value<double>(), xyz[1].Value<double>(), xyz.Count > 2 ? xyz[2].Value<double>() : 0.0 });
+                    else if (item is JObject p && p["x"] != null && p["y"] != null)
+                        result.Add(new[] { p["x"].Value<double>(), p["y"].Value<double>(), p["z"]?.Value<double>() ?? 0.0 });
+                }
+                return result;
+            }
+            foreach (string pair in (coordinates ?? "").Split(new[] { ';', '|' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var values = new List<double>();
+                foreach (string part in pair.Split(','))
+                    if (double.TryParse(part.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v)) values.Add(v);
+                if (values.Count >= 2) result.Add(new[] { values[0], values[1], values.Count > 2 ? values[2] : 0.0 });
+            }
+            return result;
+        }
+
+        /// <summary>Integer indices from the first of the given keys present: a JSON array or text "0,1,2".</summary>
+        private static List<int> ParseIndices(JObject args, params string[] keys)
+        {
+            var result = new List<int>();
+            foreach (string key in keys)
+            {
+                JToken token = args?[key];
+                if (token == null || token.Type == JTokenType.Null) continue;
+                IEnumerable<string> items = token is JArray array ? (IEnumerable<string>)array.Select(t => t.ToString()) : token.ToString().Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string item in items)
+                    if (int.TryParse(item.Trim(), out int index)) result.Add(index);
+                break;
+            }
+            return result;
+        }
+
+        /// <summary>The SolidWorks relation id (for SketchAddConstraints) of a relation name in English or Spanish; empty when unknown.</summary>
+        private static string NormalizeSketchRelation(string relation)
+        {
+            switch ((relation ?? "").Trim().ToLowerInvariant())
+            {
+                case "horizontal": return "sgHORIZONTAL2D";
+                case "vertical": return "sgVERTICAL2D";
+                case "coincident": case "coincidente": return "sgCOINCIDENT";
+                case "tangent": case "tangente": return "sgTANGENT";
+                case "concentric": case "concentrico": case "concéntrico": return "sgCONCENTRIC";
+                case "equal": case "igual": return "sgSAMELENGTH";
+                case "parallel": case "paralelo": return "sgPARALLEL";
+                case "perpendicular": return "sgPERPENDICULAR";
+                case "fixed": case "fijo": return "sgFIXED";
+                case "midpoint": case "punto medio": return "sgATMIDDLE";
+                case "collinear": case "colineal": return "sgCOLINEAR";
+                case "coradial": return "sgCORADIAL";
+                default: return "";
+            }
+        }
+
+        /// <summary>Entity references ("segment:0", "start:1", "point:2", ...) from a JSON array or comma-separated text.</summary>
+        private static List<string> ParseEntitySpecs(JToken entities, string refs)
+        {
+            IEnumerable<string> items = entities is JArray array
+                ? array.Select(t => t.ToString())
+                : (entities?.ToString() ?? refs ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            return items.Select(x => x.Trim().ToLowerInvariant()).Where(x => x.Contains(":")).ToList();
+        }
+
+        /// <summary>Selects each referenced entity: a segment, one of its points (start, end, center, major, minor) or a sketch point.</summary>
+        private static bool SelectSketchEntitySpecs(ModelDoc2 model, Sketch sketch, List<string> specs, out string error)
+        {
+            var segments = GetSketchSegments(sketch);
+            var points = GetSketchPoints(sketch);
+            model.ClearSelection2(true);
+            for (int n = 0; n < specs.Count; n++)
+            {
+                string[] parts = specs[n].Split(':');
+                if (parts.Length != 2 || !int.TryParse(parts[1], out int index)) { error = "Referencia de entidad no valida: " + specs[n] + "."; return false; }
+                object target;
+                if (parts[0] == "point") target = index >= 0 && index < points.Length ? points[index] : null;
+                else
+                {
+                    object segment = index >= 0 && index < segments.Length ? segments[index] : null;
+                    string member = parts[0] == "start" ? "GetStartPoint2" : parts[0] == "end" ? "GetEndPoint2" : parts[0] == "center" ? "GetCenterPoint2"
+                        : parts[0] == "major" ? "GetMajorPoint2" : parts[0] == "minor" ? "GetMinorPoint2" : null;
+                    target = segment;
+                    if (member != null && segment != null) target = TryInvokeCom(segment, member, null, out object point) ? point : null;
+                }
+                if (target == null) { error = "No existe la entidad " + specs[n] + " en el croquis activo."; return false; }
+                if (!SelectComObject(target, n > 0)) { error = "No se pudo seleccionar " + specs[n] + "."; return false; }
+            }
+            error = "";
+            return true;
+        }
+
+        private static bool SelectSketchSegmentIndices(ModelDoc2 model, Sketch sketch, List<int> indices, out string error)
+        {
+            var segments = GetSketchSegments(sketch);
+            model.ClearSelection2(true);
+            for (int n = 0; n < indices.Count; n++)
+            {
+                int i = indices[n];
+                if (i < 0 || i >= segments.Length) { error = "Indice de segmento fuera de rango: " + i + "."; return false; }
+                if (!SelectComObject(segments[i], n > 0)) { error = "No se pudo seleccionar el segmento " + i + "."; return false; }
+            }
+            error = "";
+            return true;
+        }
+
+        /// <summary>Name of a sketch's constrained status: 2 under, 3 fully, 4 over defined.</summary>
+        private static string SketchStatusName(int status)
+        {
+            switch (status)
+            {
+                case 2: return "under_defined";
+                case 3: return "fully_defined";
+                case 4: return "over_defined";
+                case 5: return "no_solution";
+                case 6: return "invalid_solution";
+                case 7: return "autosolve_off";
+                default: return "unknown";
+            }
+        }
+
+        private static string SegmentKind(object segment)
+        {
+            if (segment is SketchLine) return "line";
+            if (segment is SketchArc arc) return arc.IsCircle() != 0 ? "circle" : "arc";
+            if (TryInvokeCom(segment, "GetType", null, out object type) && type is int kind)
+                return kind == 0 ? "line" : kind == 1 ? "arc" : kind == 2 ? "ellipse" : kind == 3 ? "spline" : kind == 4 ? "text" : kind == 5 ? "parabola" : "segment";
+            return "segment";
+        }
+
+        private static string SketchEntityNativeId(object segment) =>
+            TryInvokeCom(segment, "GetID", null, out object id) && id is int[] parts ? string.Join("-", parts) : "";
+
+        private static void SetComProperty(object target, string property, object value) => TrySetComProperty(target, property, value);
+
+        private static bool GetComBooleanProperty(object target, string property)
+        {
+            if (target == null) return false;
+            try { return Convert.ToBoolean(target.GetType().InvokeMember(property, System.Reflection.BindingFlags.GetProperty, null, target, new object[0])); }
+            catch { return false; }
+        }
+
+        /// <summary>An integer from a method or, failing that, a property of the same name; -1 when neither answers.</summary>
+        private static int InvokeComInt(object target, string member)
+        {
+            if (TryInvokeCom(target, member, null, out object result)) { try { return Convert.ToInt32(result); } catch { } }
+            try { return Convert.ToInt32(target.GetType().InvokeMember(member, System.Reflection.BindingFlags.GetProperty, null, target, new object[0])); }
+            catch { return -1; }
+        }
+
+        /// <summary>Rebuilds the model and, if the rebuild closed the sketch being edited, opens it again.</summary>
+        private static bool RebuildAndRestoreActiveSketch(ModelDoc2 model, out string error)
+        {
+            error = "";
+            Feature active = model.GetActiveSketch2() as Feature;
+            string name = active?.Name;
+            model.EditRebuild3();
+            if (name == null || model.GetActiveSketch2() != null) return true;
+            if (!model.Extension.SelectByID2(name, "SKETCH", 0, 0, 0, false, 0, null, 0)) { error = "No se pudo volver a seleccionar el croquis " + name + "."; return false; }
+            model.EditSketch();
+            model.ClearSelection2(true);
+            if (model.GetActiveSketch2() != null) return true;
+            error = "No se pudo reabrir el croquis " + name + " tras reconstruir.";
+            return false;
+        }
+
+        /// <summary>Puts a dimension back to its previous value and rebuilds.</summary>
+        private static bool RestoreDimensionValue(ModelDoc2 model, Dimension dimension, double previous)
+        {
+            try
+            {
+                dimension.SetSystemValue3(previous, 1, null);
+                model.EditRebuild3();
+                return Math.Abs(dimension.SystemValue - previous) < 1e-9;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>Selects an entity late-bound: Select4(append, null), then Select2(append, 0), then Select(append, 0).</summary>
+        private static bool SelectComObject(object entity, bool append)
+        {
+            if (entity == null) return false;
+            object result;
+            if (TryInvokeCom(entity, "Select4", new object[] { append, null }, out result)
+                || TryInvokeCom(entity, "Select2", new object[] { append, 0 }, out result)
+                || TryInvokeCom(entity, "Select", new object[] { append, 0 }, out result))
+                return result is bool selected && selected;
+            return false;
         }
     }
 }

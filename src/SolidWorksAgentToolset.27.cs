@@ -21,22 +21,22 @@ namespace GarsaLor
                     {
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
-                        double thickness = this.LengthArg(args, "thickness", 0);
+                        double thickness = LengthArg(args, "thickness", 0);
                         if (thickness <= 0) return Error("thickness debe ser mayor que cero.");
                         // The selected faces become the openings, so at least one selection is
                         // required.
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona una o mas caras que se abriran en el vaciado.");
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona una o mas caras que se abriran en el vaciado.");
                         // The feature names are snapshotted before insertion; the new feature is
                         // found afterwards as whatever is absent from this set.
                         HashSet<string> baseline = CaptureFeatureNames(model);
                         // The return value of the shell call is ignored; success is judged
                         // afterwards by whether a new feature appears in the tree.
-                        model.InsertFeatureShell(thickness, this.BoolArg(args, "outward", false));
+                        model.InsertFeatureShell(thickness, BoolArg(args, "outward", false));
                         return CompleteFeatureOperation(
                             model,
                             baseline,
                             "SolidWorks no pudo crear el vaciado.",
-                            delegate(SolidWorks.Interop.sldworks.Feature feature) { return new { feature = feature.Name, thickness = thickness, outward = this.BoolArg(args, "outward", false) }; });
+                            delegate(SolidWorks.Interop.sldworks.Feature feature) { return new { feature = feature.Name, thickness = thickness, outward = BoolArg(args, "outward", false) }; });
                     }));
 
             this._tools.Add(
@@ -49,11 +49,11 @@ namespace GarsaLor
                     {
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
-                        double height = this.LengthArg(args, "height", 0);
+                        double height = LengthArg(args, "height", 0);
                         if (height <= 0) return Error("height debe ser mayor que cero.");
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona las caras que recibiran la cupula.");
-                        bool reverse = this.BoolArg(args, "reverse", false);
-                        bool elliptical = this.BoolArg(args, "elliptical", true);
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona las caras que recibiran la cupula.");
+                        bool reverse = BoolArg(args, "reverse", false);
+                        bool elliptical = BoolArg(args, "elliptical", true);
                         HashSet<string> baseline = CaptureFeatureNames(model);
                         model.InsertDome(height, reverse, elliptical);
                         return CompleteFeatureOperation(
@@ -76,26 +76,26 @@ namespace GarsaLor
                         // An open sketch must be closed first. When nothing is selected, the last
                         // sketch is selected automatically.
                         if (model.GetActiveSketch2() != null) return Error("Cierra el croquis antes de crear el nervio.");
-                        double thickness = this.LengthArg(args, "thickness", 0);
+                        double thickness = LengthArg(args, "thickness", 0);
                         if (thickness <= 0) return Error("thickness debe ser mayor que cero.");
                         // An empty selection is accepted only if a sketch can be selected
                         // automatically.
-                        if (this.SelectedObjectCount(model) == 0 && !SelectSketchForFeature(model)) return Error("Selecciona un croquis abierto para crear el nervio.");
+                        if (SelectedObjectCount(model) == 0 && !SelectSketchForFeature(model)) return Error("Selecciona un croquis abierto para crear el nervio.");
                         // The draft angle is given in degrees and converted to radians. The sign
                         // selects the outward direction and the magnitude is passed. Any value at
                         // or below 1e-12 radians disables the draft.
-                        double draft = this.D(args, "draft_degrees", 0) * Math.PI / 180.0;
+                        double draft = D(args, "draft_degrees", 0) * Math.PI / 180.0;
                         HashSet<string> baseline = CaptureFeatureNames(model);
                         model.InsertRib2(
-                            this.BoolArg(args, "both_sides", true),
-                            this.BoolArg(args, "reverse_thickness", false),
+                            BoolArg(args, "both_sides", true),
+                            BoolArg(args, "reverse_thickness", false),
                             thickness,
                             0,
-                            this.BoolArg(args, "reverse_material", false),
+                            BoolArg(args, "reverse_material", false),
                             Math.Abs(draft) > 1e-12,
                             draft < 0,
                             Math.Abs(draft),
-                            this.BoolArg(args, "normal_to_sketch", true));
+                            BoolArg(args, "normal_to_sketch", true));
                         // The remembered sketch name is cleared once the rib consumes it, so a
                         // later tool does not pick it again.
                         this._lastSketchName = null;
@@ -118,8 +118,8 @@ namespace GarsaLor
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
                         // At least two selections are needed: the neutral reference and one or
                         // more faces.
-                        if (this.SelectedObjectCount(model) < 2) return Error("Selecciona la referencia neutra y al menos una cara para el desmoldeo.");
-                        double angle = this.D(args, "angle_degrees", 0) * Math.PI / 180.0;
+                        if (SelectedObjectCount(model) < 2) return Error("Selecciona la referencia neutra y al menos una cara para el desmoldeo.");
+                        double angle = D(args, "angle_degrees", 0) * Math.PI / 180.0;
                         // Zero and anything at or above 90 degrees is rejected. A negative angle
                         // is allowed and becomes a flip: magnitude |angle| with flip XOR (angle <
                         // 0).
@@ -127,10 +127,10 @@ namespace GarsaLor
                         SolidWorks.Interop.sldworks.FeatureManager featureManager = model.FeatureManager;
                         SolidWorks.Interop.sldworks.Feature feature = featureManager == null ? null : featureManager.InsertMultiFaceDraft(
                             Math.Abs(angle),
-                            this.BoolArg(args, "flip", false) ^ angle < 0,
-                            this.BoolArg(args, "edge_draft", false),
+                            BoolArg(args, "flip", false) ^ angle < 0,
+                            BoolArg(args, "edge_draft", false),
                             0,
-                            this.BoolArg(args, "step_draft", false),
+                            BoolArg(args, "step_draft", false),
                             false);
                         return FinalizeReturnedFeature(model, feature, "SolidWorks no pudo crear el desmoldeo.", new { angle_degrees = angle * 180.0 / Math.PI });
                     }));
@@ -145,15 +145,15 @@ namespace GarsaLor
                     {
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona las features o cuerpos semilla de la matriz.");
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona las features o cuerpos semilla de la matriz.");
                         // count1 and spacing1 fall back to the generic "count" and "spacing" keys
                         // when the numbered keys are absent.
-                        int count1 = this.IntArg(args, "count1", this.IntArg(args, "count", 0));
-                        int count2 = this.IntArg(args, "count2", 1);
-                        double spacing1 = this.LengthArg(args, "spacing1", this.LengthArg(args, "spacing", 0));
-                        double spacing2 = this.LengthArg(args, "spacing2", 0);
-                        string direction1 = this.S(args, "direction1", "");
-                        string direction2 = this.S(args, "direction2", "");
+                        int count1 = IntArg(args, "count1", IntArg(args, "count", 0));
+                        int count2 = IntArg(args, "count2", 1);
+                        double spacing1 = LengthArg(args, "spacing1", LengthArg(args, "spacing", 0));
+                        double spacing2 = LengthArg(args, "spacing2", 0);
+                        string direction1 = S(args, "direction1", "");
+                        string direction2 = S(args, "direction2", "");
                         if (count1 < 2 || count1 > 1000) return Error("count1 debe estar entre 2 y 1000.");
                         if (spacing1 <= 0) return Error("spacing1 debe ser mayor que cero.");
                         if (string.IsNullOrWhiteSpace(direction1)) return Error("direction1 es obligatorio.");
@@ -164,7 +164,7 @@ namespace GarsaLor
                         // Seeds need mark 4 and the first direction mark 1, and the second
                         // direction mark 2. Marks are set before the references are added, so the
                         // references keep their own marks.
-                        if (!this.SetAllSelectionMarks(model, 4)) return Error("No se pudo marcar la feature semilla para la matriz lineal.");
+                        if (!SetAllSelectionMarks(model, 4)) return Error("No se pudo marcar la feature semilla para la matriz lineal.");
                         if (!SelectPatternReference(model, direction1, 1)) return Error("No se pudo seleccionar direction1='" + direction1 + "' como referencia de la matriz lineal.");
                         if (count2 > 1 && !SelectPatternReference(model, direction2, 2)) return Error("No se pudo seleccionar direction2='" + direction2 + "' como referencia de la matriz lineal.");
                         SolidWorks.Interop.sldworks.FeatureManager featureManager = model.FeatureManager;
@@ -173,11 +173,11 @@ namespace GarsaLor
                             spacing1,
                             count2,
                             spacing2,
-                            this.BoolArg(args, "reverse1", false),
-                            this.BoolArg(args, "reverse2", false),
+                            BoolArg(args, "reverse1", false),
+                            BoolArg(args, "reverse2", false),
                             direction1,
                             direction2,
-                            this.BoolArg(args, "geometry_pattern", true),
+                            BoolArg(args, "geometry_pattern", true),
                             false,
                             false,
                             false,
@@ -204,10 +204,10 @@ namespace GarsaLor
                     {
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona las features o cuerpos semilla de la matriz.");
-                        int count = this.IntArg(args, "count", 0);
-                        double angle = this.D(args, "total_angle_degrees", 360) * Math.PI / 180.0;
-                        string axis = this.S(args, "axis_name", this.S(args, "direction", ""));
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona las features o cuerpos semilla de la matriz.");
+                        int count = IntArg(args, "count", 0);
+                        double angle = D(args, "total_angle_degrees", 360) * Math.PI / 180.0;
+                        string axis = S(args, "axis_name", S(args, "direction", ""));
                         if (count < 2 || count > 1000) return Error("count debe estar entre 2 y 1000.");
                         // The accepted range is above 0 and up to a full 360 degrees inclusive, so
                         // a full turn is allowed.
@@ -218,15 +218,15 @@ namespace GarsaLor
                         // every attempt clears the selection and reselects them from this list.
                         IList<SolidWorks.Interop.sldworks.Feature> seedFeatures = CaptureSelectedPatternFeatures(model);
                         if (seedFeatures.Count == 0) return Error("La seleccion de matriz no contiene ninguna feature semilla valida.");
-                        if (!this.SetAllSelectionMarks(model, 4)) return Error("No se pudo marcar la feature semilla para la matriz circular.");
+                        if (!SetAllSelectionMarks(model, 4)) return Error("No se pudo marcar la feature semilla para la matriz circular.");
                         if (!SelectPatternReference(model, axis, 1)) return Error("No se pudo seleccionar axis_name='" + axis + "' como eje de la matriz circular.");
 
                         SolidWorks.Interop.sldworks.FeatureManager featureManager = model.FeatureManager;
                         // A negative total angle turns into the opposite direction with a positive
                         // magnitude. For example, -90 degrees becomes pi/2 radians with reverse
                         // toggled.
-                        bool reverse = this.BoolArg(args, "reverse", false) ^ (angle < 0);
-                        bool geometryPattern = this.BoolArg(args, "geometry_pattern", true);
+                        bool reverse = BoolArg(args, "reverse", false) ^ (angle < 0);
+                        bool geometryPattern = BoolArg(args, "geometry_pattern", true);
                         bool appliedGeometryPattern = geometryPattern;
                         SolidWorks.Interop.sldworks.Feature feature = TryCreateCircularPattern(
                             model,
@@ -237,8 +237,8 @@ namespace GarsaLor
                             Math.Abs(angle),
                             reverse,
                             geometryPattern,
-                            this.BoolArg(args, "equal_spacing", true),
-                            this.BoolArg(args, "symmetric", false));
+                            BoolArg(args, "equal_spacing", true),
+                            BoolArg(args, "symmetric", false));
                         // If the geometry pattern fails, the pattern is retried once without it.
                         // The response reports what was asked for in geometry_pattern and what was
                         // used in geometry_pattern_applied.
@@ -254,8 +254,8 @@ namespace GarsaLor
                                 Math.Abs(angle),
                                 reverse,
                                 false,
-                                this.BoolArg(args, "equal_spacing", true),
-                                this.BoolArg(args, "symmetric", false));
+                                BoolArg(args, "equal_spacing", true),
+                                BoolArg(args, "symmetric", false));
                         }
 
                         if (feature == null)
@@ -281,26 +281,26 @@ namespace GarsaLor
                     {
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona uno o mas cuerpos solidos.");
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona uno o mas cuerpos solidos.");
                         // Bodies must carry mark 1 for move/copy. Any failure to mark stops the
                         // tool before the feature is inserted.
-                        if (!this.SetAllSelectionMarks(model, 1)) return Error("No se pudo preparar la seleccion de cuerpos para mover o copiar.");
+                        if (!SetAllSelectionMarks(model, 1)) return Error("No se pudo preparar la seleccion de cuerpos para mover o copiar.");
 
-                        double x = this.SignedLengthArg(args, "translation_x", 0);
-                        double y = this.SignedLengthArg(args, "translation_y", 0);
-                        double z = this.SignedLengthArg(args, "translation_z", 0);
+                        double x = SignedLengthArg(args, "translation_x", 0);
+                        double y = SignedLengthArg(args, "translation_y", 0);
+                        double z = SignedLengthArg(args, "translation_z", 0);
                         double distance = Math.Sqrt(x * x + y * y + z * z);
-                        double rotationX = this.D(args, "rotation_x_degrees", 0) * Math.PI / 180.0;
-                        double rotationY = this.D(args, "rotation_y_degrees", 0) * Math.PI / 180.0;
-                        double rotationZ = this.D(args, "rotation_z_degrees", 0) * Math.PI / 180.0;
+                        double rotationX = D(args, "rotation_x_degrees", 0) * Math.PI / 180.0;
+                        double rotationY = D(args, "rotation_y_degrees", 0) * Math.PI / 180.0;
+                        double rotationZ = D(args, "rotation_z_degrees", 0) * Math.PI / 180.0;
                         // The 1e-12 threshold treats near-zero vectors and angles as absent, so
                         // rounding noise does not count as a movement.
                         bool hasTranslation = distance >= 1e-12;
                         bool hasRotation = Math.Abs(rotationX) >= 1e-12 || Math.Abs(rotationY) >= 1e-12 || Math.Abs(rotationZ) >= 1e-12;
-                        bool copy = this.BoolArg(args, "copy", false);
+                        bool copy = BoolArg(args, "copy", false);
                         // The number of copies is clamped to 1..1000 when copying and is forced to
                         // 0 when moving.
-                        int copies = copy ? Math.Max(1, Math.Min(1000, this.IntArg(args, "copies", 1))) : 0;
+                        int copies = copy ? Math.Max(1, Math.Min(1000, IntArg(args, "copies", 1))) : 0;
                         if (!hasTranslation && !hasRotation) return Error("Indica una traslacion o rotacion distinta de cero.");
                         // Translation and rotation must be requested in separate calls; a request
                         // with both is rejected up front.
@@ -312,9 +312,9 @@ namespace GarsaLor
                             hasTranslation ? y : 0,
                             hasTranslation ? z : 0,
                             0,
-                            this.SignedLengthArg(args, "rotation_point_x", 0),
-                            this.SignedLengthArg(args, "rotation_point_y", 0),
-                            this.SignedLengthArg(args, "rotation_point_z", 0),
+                            SignedLengthArg(args, "rotation_point_x", 0),
+                            SignedLengthArg(args, "rotation_point_y", 0),
+                            SignedLengthArg(args, "rotation_point_z", 0),
                             hasRotation ? rotationX : 0,
                             hasRotation ? rotationY : 0,
                             hasRotation ? rotationZ : 0,
@@ -334,7 +334,7 @@ namespace GarsaLor
                         SolidWorks.Interop.sldworks.ModelDoc2 model; string error;
                         if (!this.TryGetActivePart(out model, out error)) return Error(error);
                         if (model.GetActiveSketch2() != null) return Error("Cierra el croquis antes de usarlo como herramienta de division.");
-                        if (this.SelectedObjectCount(model) == 0) return Error("Selecciona al menos un plano, cara, superficie o croquis como herramienta de division.");
+                        if (SelectedObjectCount(model) == 0) return Error("Selecciona al menos un plano, cara, superficie o croquis como herramienta de division.");
 
                         SolidWorks.Interop.sldworks.FeatureManager featureManager = model.FeatureManager;
                         if (featureManager == null) return Error("No se pudo acceder al administrador de operaciones de SolidWorks.");
@@ -373,7 +373,7 @@ namespace GarsaLor
                             "") as SolidWorks.Interop.sldworks.Feature;
                         if (feature == null) return Error("SolidWorks no pudo crear la operacion de division con la herramienta seleccionada.");
 
-                        string requestedName = this.S(args, "name", "");
+                        string requestedName = S(args, "name", "");
                         if (!string.IsNullOrWhiteSpace(requestedName))
                         {
                             // Renaming is best effort. A rejected name, such as a duplicate,
@@ -430,7 +430,7 @@ namespace GarsaLor
                         if (bodies.Count < 2) return Error("Selecciona al menos dos cuerpos solidos; el primero sera el cuerpo principal.");
                         // Spanish aliases are accepted. Anything unrecognised, including an empty
                         // string, becomes add.
-                        string operation = (this.S(args, "operation", "add") ?? "add").Trim().ToLowerInvariant();
+                        string operation = (S(args, "operation", "add") ?? "add").Trim().ToLowerInvariant();
                         int swOperation = operation == "subtract" || operation == "restar"
                             ? (int)swBodyOperationType_e.SWBODYCUT
                             : operation == "intersect" || operation == "interseccion"

@@ -145,7 +145,7 @@ namespace GarsaLor
 
         private static bool IsCheckpointStateRestored(SldWorks sw, CadTransactionCheckpoint checkpoint)
         {
-            var current = CadSessionState.Capture(sw, captureFingerprint: false);
+            var current = CadSessionState.Capture(sw, rebuild: false);
             // Task-scope checkpoints use the task comparer. All others use the general comparer,
             // which also receives a null baseline when the checkpoint is null.
             return checkpoint != null && checkpoint.IsTaskScope
@@ -257,7 +257,7 @@ namespace GarsaLor
                 }
                 // Copying must not disturb the open document. The session is recaptured and
                 // compared with the baseline, and any difference aborts the snapshot.
-                var currentAfterSnapshot = CadSessionState.Capture(sw, captureFingerprint: false);
+                var currentAfterSnapshot = CadSessionState.Capture(sw, rebuild: false);
                 if (!CadGeometryProgress.AreEquivalentForReadOnly(
                     checkpoint.BaselineState,
                     currentAfterSnapshot))
@@ -385,7 +385,7 @@ namespace GarsaLor
                 // The restore path clears RestoredFromSnapshot before comparing states.
                 // CleanupTaskSnapshot only skips deletion while this flag is true.
                 checkpoint.RestoredFromSnapshot = false;
-                var currentState = CadSessionState.Capture(sw, captureFingerprint: false);
+                var currentState = CadSessionState.Capture(sw, rebuild: false);
                 bool ok = CadGeometryProgress.AreEquivalentForReadOnly(
                     checkpoint.BaselineState,
                     currentState);
@@ -811,7 +811,7 @@ namespace GarsaLor
             return t.Value<double?>() ?? fallback;
         }
 
-        private static bool B(JObject args, string key, bool fallback)
+        private static bool B(JObject args, string key, bool fallback = false)
         {
             JToken t;
             if (args == null || !args.TryGetValue(key, out t) || t == null) return fallback;
@@ -826,7 +826,7 @@ namespace GarsaLor
             return args != null && args.TryGetValue(key, out t) && t != null && t.Type != JTokenType.Null;
         }
 
-        private static string S(JObject args, string key, string fallback)
+        private static string S(JObject args, string key, string fallback = null)
         {
             JToken t;
             if (args == null || !args.TryGetValue(key, out t) || t == null) return fallback;

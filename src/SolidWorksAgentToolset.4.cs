@@ -9,13 +9,13 @@ using SolidWorks.Interop.swconst;
 
 namespace GarsaLor {
     internal sealed partial class SolidWorksAgentToolset {
-        AgentTool UiTool(string name, string description, string schema, bool mutating, Func<JObject, object> body) {
+        AgentTool UiTool(string name, string description, string schema, bool mutating, Func<JObject, object> exec) {
             return new AgentTool {
                 Name = name, Description = description, ArgsSchemaHint = schema, Mutating = mutating,
-                ExecuteAsync = (args, ct) => RunOnUi(() => body(args ?? new JObject()))
+                ExecuteAsync = (args, ct) => RunOnUi(() => exec(args ?? new JObject()))
             };
         }
-        static bool BoolArg(JObject args, string key, bool fallback) {
+        static bool BoolArg(JObject args, string key, bool fallback = false) {
             JToken token; if (args == null || !args.TryGetValue(key, out token) || token == null || token.Type == JTokenType.Null) return fallback;
             if (token.Type == JTokenType.Boolean) return token.Value<bool>();
             string s = (token.Value<string>() ?? "").Trim().ToLowerInvariant();

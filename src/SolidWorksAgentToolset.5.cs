@@ -125,7 +125,7 @@ namespace GarsaLor
 
             // Picks the matching circular edge at the top (maximum Y) by default, or at the bottom
             // when preferMinY is set.
-            var edge = FindCircularEdge(part, diameter, maxY: !preferMinY, minY: preferMinY);
+            var edge = FindCircularEdge(part, diameter, preferMaxY: !preferMinY, preferMinY: preferMinY);
             if (edge == null) return null;
 
             model.ClearSelection2(true);
@@ -246,7 +246,7 @@ namespace GarsaLor
             var part = model as PartDoc;
             if (part == null) return null;
 
-            var edge = FindCircularEdge(part, diameter, maxY: !preferMinY, minY: preferMinY);
+            var edge = FindCircularEdge(part, diameter, preferMaxY: !preferMinY, preferMinY: preferMinY);
             if (edge == null) return null;
 
             FeatureManager featureManager = model.FeatureManager;

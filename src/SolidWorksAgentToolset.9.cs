@@ -33,7 +33,7 @@ namespace GarsaLor
                 result.Tip = ApplyChamferToCircularEdge(model, diameter, false, true, tipChamfer);
                 // A chamfer that exists but does not match the requested size counts as a failure.
                 // The method then returns before any thread is attempted.
-                if (result.Tip == null || !this.HasExpectedChamfer(model, result.Tip, tipChamfer))
+                if (result.Tip == null || !HasExpectedChamfer(model, result.Tip, tipChamfer))
                 {
                     result.Tip = null;
                     result.TipFailed = true;

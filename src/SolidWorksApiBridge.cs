@@ -79,9 +79,8 @@ namespace GarsaLor
             RefreshContext();
             var sw = _swProvider();
             var model = sw?.ActiveDoc as SolidWorks.Interop.sldworks.ModelDoc2;
-            return new
+            return Ok(new
             {
-                success = true,
                 static_targets = RootInterfaceTypes.Keys.ToArray(),
                 active_doc = model == null ? null : new
                 {
@@ -90,7 +89,7 @@ namespace GarsaLor
                     model_type = Safe(() => model.GetType())
                 },
                 handles = _handles.Select(kv => new { handle = kv.Key, api_type = kv.Value.ApiType.FullName, summary = kv.Value.Summary }).ToArray()
-            };
+            });
         }
 
         /// <summary>
@@ -118,15 +117,14 @@ namespace GarsaLor
                 if (t == null) return Error("No se encontro el tipo API: " + exactType);
                 var members = GetMembers(t, query, kind, limit).ToArray();
                 var evidence = members.Length == 0 ? null : StoreCatalogEvidence(t, members);
-                return new
+                return Ok(new
                 {
-                    success = true,
                     type = t.FullName,
                     members,
                     catalog_token = evidence?.Token,
                     catalog_expires_utc = evidence?.CreatedAtUtc.Add(CatalogEvidenceLifetime),
                     chainable = evidence != null
-                };
+                });
             }
 
             var q = query;
@@ -142,7 +140,7 @@ namespace GarsaLor
                     enum_values = t.IsEnum ? GetEnumValues(t, 20).ToArray() : null
                 })
                 .ToArray();
-            return new { success = true, query = query, items = items };
+            return Ok(new { query = query, items = items });
         }
 
         /// <summary>
@@ -256,9 +254,8 @@ namespace GarsaLor
             try
             {
                 var result = method.Invoke(target, converted);
-                return new
+                return Ok(new
                 {
-                    success = true,
                     target = requestedTarget,
                     apiType = apiType.FullName,
                     member = method.Name,
@@ -270,7 +267,7 @@ namespace GarsaLor
                     catalog_confirmed = true,
                     expected_effect = expectedEffect,
                     effect_applied = true
-                };
+                });
             }
             catch (TargetInvocationException tie)
             {
@@ -292,9 +289,8 @@ namespace GarsaLor
             if (prop == null || !prop.CanRead)
                 return Error("No existe la propiedad legible acreditada '" + member + "' en " + apiType.FullName + ".");
             ConsumeCatalogEvidence(evidence);
-            return new
+            return Ok(new
             {
-                success = true,
                 target = requestedTarget,
                 apiType = apiType.FullName,
                 member = prop.Name,
@@ -305,7 +301,7 @@ namespace GarsaLor
                 catalog_confirmed = true,
                 expected_effect = expectedEffect,
                 effect_applied = true
-            };
+            });
         }
 
         /// <summary>
@@ -322,9 +318,8 @@ namespace GarsaLor
             if (!TryConvert(token, prop.PropertyType, out var converted, out var convertError)) return Error(convertError);
             ConsumeCatalogEvidence(evidence);
             prop.SetValue(target, converted, null);
-            return new
+            return Ok(new
             {
-                success = true,
                 target = requestedTarget,
                 apiType = apiType.FullName,
                 member = prop.Name,
@@ -335,7 +330,7 @@ namespace GarsaLor
                 catalog_confirmed = true,
                 expected_effect = expectedEffect,
                 effect_applied = true
-            };
+            });
         }
 
         /// <summary>
@@ -1000,7 +995,8 @@ namespace GarsaLor
         private static int I(JObject args, string key, int fallback) { return args != null && args.TryGetValue(key, out var t) && t != null ? t.Value<int?>() ?? fallback : fallback; }
         private static bool B(JObject args, string key, bool fallback) { return args != null && args.TryGetValue(key, out var t) && t != null ? t.Value<bool?>() ?? fallback : fallback; }
         private static string S(JObject args, string key, string fallback) { return args != null && args.TryGetValue(key, out var t) && t != null ? t.Value<string>() ?? fallback : fallback; }
-        private static object Error(string msg) { return new { success = false, error = msg }; }
+        private static object Error(string msg) { return new { ok = false, error = msg }; }
+        private static object Ok(object data) { return new { ok = true, data = data }; }
         private static T Safe<T>(Func<T> func) { try { return func(); } catch { return default(T); } }
         private sealed class ApiHandle
         {

@@ -10,7 +10,7 @@ using SolidWorks.StandIn;
 
 namespace SolidWorks.Interop.sldworks
 {
-    public class SldWorksClass : SldWorks
+    public partial class SldWorksClass : SldWorks
     {
         private readonly List<ModelDocument> _documents = new List<ModelDocument>();
         private readonly HashSet<int> _hiddenTypes = new HashSet<int>();
@@ -191,9 +191,9 @@ namespace SolidWorks.Interop.sldworks
         public string GetExecutablePath() => AppDomain.CurrentDomain.BaseDirectory;
     }
 
-    public sealed class CommandManagerImpl : CommandManager { }
+    public sealed partial class CommandManagerImpl : CommandManager { }
 
-    public sealed class TaskpaneViewImpl : TaskpaneView
+    public sealed partial class TaskpaneViewImpl : TaskpaneView
     {
         private readonly SldWorksClass _app;
         private Control _control;

@@ -9,7 +9,7 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.StandIn
 {
-    public abstract class ModelDocument : ModelDoc2
+    public abstract partial class ModelDocument : ModelDoc2
     {
         protected ModelDocument(SldWorksClass app, string path, ModelFile file)
         {
@@ -156,7 +156,7 @@ namespace SolidWorks.StandIn
         public void GraphicsRedraw2() { }
     }
 
-    public sealed class PartDocument : ModelDocument, PartDoc
+    public sealed partial class PartDocument : ModelDocument, PartDoc
     {
         internal PartDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
         public override int GetType() => (int)swDocumentTypes_e.swDocPART;
@@ -190,7 +190,7 @@ namespace SolidWorks.StandIn
             .Select(b => (object)new BodyImpl(this, b)).ToArray();
     }
 
-    public sealed class AssemblyDocument : ModelDocument, AssemblyDoc
+    public sealed partial class AssemblyDocument : ModelDocument, AssemblyDoc
     {
         internal AssemblyDocument(SldWorksClass app, string path, ModelFile file) : base(app, path, file) { }
         public override int GetType() => (int)swDocumentTypes_e.swDocASSEMBLY;
@@ -226,7 +226,7 @@ namespace SolidWorks.StandIn
         public override int GetType() => (int)swDocumentTypes_e.swDocDRAWING;
     }
 
-    public sealed class ModelDocExtensionImpl : ModelDocExtension
+    public sealed partial class ModelDocExtensionImpl : ModelDocExtension
     {
         private readonly ModelDocument _doc;
         internal ModelDocExtensionImpl(ModelDocument doc) { _doc = doc; }
@@ -275,7 +275,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public sealed class CustomPropertyManagerImpl : CustomPropertyManager
+    public sealed partial class CustomPropertyManagerImpl : CustomPropertyManager
     {
         private readonly ModelDocument _doc;
         private readonly Dictionary<string, string> _props;
@@ -355,7 +355,7 @@ namespace SolidWorks.StandIn
         public object GetNames() => _props.Count == 0 ? null : _props.Keys.ToArray();
     }
 
-    public sealed class ConfigurationImpl : Configuration
+    public sealed partial class ConfigurationImpl : Configuration
     {
         private readonly ModelDocument _doc;
         private readonly ConfigurationData _data;
@@ -376,7 +376,7 @@ namespace SolidWorks.StandIn
             _doc is AssemblyDocument assembly ? new ComponentImpl(assembly, null, null, 0) : null;
     }
 
-    public sealed class ConfigurationManagerImpl : ConfigurationManager
+    public sealed partial class ConfigurationManagerImpl : ConfigurationManager
     {
         private readonly ModelDocument _doc;
         internal ConfigurationManagerImpl(ModelDocument doc) { _doc = doc; }
@@ -387,7 +387,7 @@ namespace SolidWorks.StandIn
     /// A component of an assembly. The root component of an assembly has no data: its children are the
     /// assembly's top-level components.
     /// </summary>
-    public sealed class ComponentImpl : Component2
+    public sealed partial class ComponentImpl : Component2
     {
         private readonly AssemblyDocument _owner;
         private readonly ComponentImpl _parent;
@@ -522,7 +522,7 @@ namespace SolidWorks.StandIn
 namespace SolidWorks.StandIn
 {
     /// <summary>A SolidWorks transform array: a 3x3 rotation (row by row), a translation and a scale.</summary>
-    public sealed class MathTransformImpl : MathTransform
+    public sealed partial class MathTransformImpl : MathTransform
     {
         internal static readonly double[] Identity = { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 };
 

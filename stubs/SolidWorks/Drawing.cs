@@ -89,7 +89,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public sealed class SheetImpl : Sheet
+    public sealed partial class SheetImpl : Sheet
     {
         private readonly DrawingDocument _doc;
         internal SheetImpl(DrawingDocument doc, SheetData data)
@@ -116,7 +116,7 @@ namespace SolidWorks.StandIn
     }
 
     /// <summary>A drawing view; index -1 is the sheet itself, as the first view of a sheet is in SolidWorks.</summary>
-    public sealed class ViewImpl : View
+    public sealed partial class ViewImpl : View
     {
         private readonly DrawingDocument _doc;
         private readonly SheetData _sheet;
@@ -187,15 +187,16 @@ namespace SolidWorks.StandIn
         public DisplayDimension GetFirstDisplayDimension5() =>
             Data != null && Data.Dimensions.Count > 0 ? new DisplayDimensionImpl(this, Data, 0) : null;
 
-        public bool UseSheetScale
+        /// <summary>1 when the view follows the sheet's scale; setting 1 drops the view's own scale.</summary>
+        public int UseSheetScale
         {
-            get => Data == null || Data.Scale == null;
-            set { if (Data != null && value) Data.Scale = null; }
+            get => Data == null || Data.Scale == null ? 1 : 0;
+            set { if (Data != null && value != 0) Data.Scale = null; }
         }
     }
 
     /// <summary>A model dimension shown in a drawing view.</summary>
-    public sealed class DisplayDimensionImpl : DisplayDimension, Dimension, Annotation
+    public sealed partial class DisplayDimensionImpl : DisplayDimension, Dimension, Annotation
     {
         private readonly ViewImpl _view;
         private readonly ViewData _data;
@@ -219,7 +220,7 @@ namespace SolidWorks.StandIn
         public bool IsHoleCallout() => false;
         public object GetNext5() => _index + 1 < _data.Dimensions.Count ? new DisplayDimensionImpl(_view, _data, _index + 1) : null;
         public string GetNameForSelection() => Item.Name + "@" + _view.Name;
-        public object GetDimension2(int index) => this;
+        public Dimension GetDimension2(int index) => this;
         public object GetAnnotation() => this;
 
         public string Name { get => Item.Name.Split('@')[0]; set { } }
@@ -234,7 +235,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public sealed class ExportPdfDataImpl : ExportPdfData
+    public sealed partial class ExportPdfDataImpl : ExportPdfData
     {
         public bool ExportAs3D { get; set; }
         /// <summary>The sheets named for the export; empty means the current sheet.</summary>
@@ -253,7 +254,7 @@ namespace SolidWorks.StandIn
     }
 
     /// <summary>MBD 3D PDF publishing is a licensed SolidWorks product; the stand-in has no licence for it.</summary>
-    public sealed class MBD3DPdfDataImpl : MBD3DPdfData
+    public sealed partial class MBD3DPdfDataImpl : MBD3DPdfData
     {
         public string FilePath { get; set; }
         public string ThemeName { get; set; }

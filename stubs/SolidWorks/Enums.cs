@@ -28,4 +28,32 @@ namespace SolidWorks.Interop.swconst
     public enum swUserPreferenceOption_e { swDetailingNoOptionSpecified = 0 }
     public enum swToolboxPartType_e { swNotAToolboxPart = 0, swToolboxStandardPart = 1, swToolboxCopiedPart = 2 }
     public enum swLengthUnit_e { swMM = 0, swCM = 1, swMETER = 2, swINCHES = 3, swFEET = 4, swFEETINCHES = 5, swMICRON = 8, swMIL = 9 }
+    public enum swAddComponentConfigOptions_e { swAddComponentConfigOptions_CurrentSelectedConfig = 0 }
+    public enum swAddMateError_e { swAddMateError_NoError = 0 }
+    public enum swBOMConfigurationAnchorType_e { swBOMConfigurationAnchor_TopLeft = 0 }
+    public enum swBendAllowanceTypes_e { swBendAllowanceKFactor = 0 }
+    public enum swBodyOperationType_e { SWBODYADD = 15901, SWBODYCUT = 15902, SWBODYINTERSECT = 15903 }
+    public enum swBomType_e { swBomType_TopLevelOnly = 0, swBomType_PartsOnly = 1, swBomType_Indented = 2 }
+    public enum swChamferType_e { swChamferAngleDistance = 0 }
+    public enum swDeleteSelectionOptions_e { swDelete_Children = 0 }
+    public enum swDwgTemplates_e { swDwgTemplateA4size = 0, swDwgTemplateA3size = 1, swDwgTemplateA2size = 2, swDwgTemplateA1size = 3, swDwgTemplateA0size = 4 }
+    public enum swEndConditions_e { swEndCondBlind = 0, swEndCondThroughAll = 1, swEndCondMidPlane = 2 }
+    public enum swExportToDWG_e { swExportToDWG_ExportSheetMetal = 0 }
+    public enum swFeatureChamferType_e { swFeatureChamferAngleDistance = 0 }
+    public enum swFeatureError_e { swFeatureErrorNone = 0 }
+    public enum swHelixDefinedBy_e { swHelixDefinedByHeightAndPitch = 0 }
+    public enum swLeaderStyle_e { swNO_LEADER = 0 }
+    public enum swMateAlign_e { swMateAlignALIGNED = 0, swMateAlignANTI_ALIGNED = 1, swMateAlignCLOSEST = 2 }
+    public enum swMateType_e { swMateCONCENTRIC = 0, swMateDISTANCE = 1, swMateANGLE = 2, swMateLOCK = 3, swMatePARALLEL = 4, swMatePERPENDICULAR = 5, swMateTANGENT = 6 }
+    public enum swMateWidthOptions_e { swMateWidth_Centered = 0 }
+    public enum swRefPlaneReferenceConstraints_e { swRefPlaneReferenceConstraint_Distance = 1, swRefPlaneReferenceConstraint_OptionFlip = 2 }
+    public enum swSelectOption_e { swSelectOptionDefault = 0 }
+    public enum swSheetMetalFlangeDimensionOrigin_e { swFlangeOrigin_OuterVirtual_Sharp = 0 }
+    public enum swSketchTrimChoice_e { swSketchTrimClosest = 0, swSketchTrimCorner = 1, swSketchTrimInside = 2, swSketchTrimOutside = 3 }
+    public enum swSmTopHemLocation_e { swSmTopHemFromInside = 0, swSmTopHemFromOutside = 1 }
+    public enum swSmTopHemType_e { swSmTopHemClosed = 0, swSmTopHemOpen = 1, swSmTopHemTeardrop = 2, swSmTopHemRolled = 3, swSmTopHemDouble = 4 }
+    public enum swStartConditions_e { swStartSketchPlane = 0 }
+    public enum swTangencyType_e { swTangencyNone = 0 }
+    public enum swThinWallType_e { swThinWallOneDirection = 0 }
+    public enum SheetMetalLimitTypeConstants { swSmLimitTypeNone = 0 }
 }

@@ -6,7 +6,7 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.StandIn
 {
-    public sealed class FeatureImpl : Feature
+    public sealed partial class FeatureImpl : Feature
     {
         private readonly ModelDocument _doc;
         private readonly int _index;
@@ -57,7 +57,7 @@ namespace SolidWorks.StandIn
 namespace SolidWorks.StandIn
 {
     /// <summary>Sheet-metal parameters kept on the SheetMetal feature: "thickness" and "bendRadius", in metres.</summary>
-    public sealed class SheetMetalFeatureDataImpl : SheetMetalFeatureData
+    public sealed partial class SheetMetalFeatureDataImpl : SheetMetalFeatureData
     {
         private readonly FeatureImpl _feature;
         internal SheetMetalFeatureDataImpl(FeatureImpl feature) { _feature = feature; }
@@ -69,7 +69,7 @@ namespace SolidWorks.StandIn
         public double BendRadius { get => Get("bendRadius"); set => Set("bendRadius", value); }
     }
 
-    public sealed class FeatureManagerImpl : FeatureManager
+    public sealed partial class FeatureManagerImpl : FeatureManager
     {
         private readonly ModelDocument _doc;
         internal FeatureManagerImpl(ModelDocument doc) { _doc = doc; }
@@ -102,7 +102,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public sealed class TreeItemImpl : TreeControlItem
+    public sealed partial class TreeItemImpl : TreeControlItem
     {
         private TreeItemImpl _parent;
         internal TreeItemImpl(string text, object item, int type)

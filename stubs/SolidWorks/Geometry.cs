@@ -8,7 +8,7 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.StandIn
 {
-    public sealed class BodyImpl : Body2
+    public sealed partial class BodyImpl : Body2
     {
         internal BodyImpl(ModelDocument doc, BodyData data)
         {
@@ -22,9 +22,10 @@ namespace SolidWorks.StandIn
         public object GetFaces() => Data.Faces.Select(f => (object)new FaceImpl(this, f)).ToArray();
         public int GetFaceCount() => Data.Faces.Count;
         public object GetBodyBox() => Doc.ActiveConfigurationData.Box ?? Doc.File.Box;
+        public bool Select(bool append, int mark) => Doc.Selection.Select(this, append, mark);
     }
 
-    public sealed class FaceImpl : Face2, Entity, Surface
+    public sealed partial class FaceImpl : Face2, Entity, Surface
     {
         private readonly BodyImpl _body;
         internal FaceImpl(BodyImpl body, FaceData data)
@@ -57,13 +58,13 @@ namespace SolidWorks.StandIn
         public override int GetHashCode() => Data.GetHashCode();
     }
 
-    public sealed class SelectDataImpl : SelectData
+    public sealed partial class SelectDataImpl : SelectData
     {
         public int Mark { get; set; }
     }
 
     /// <summary>The selection of one document: objects in the order they were selected, each with its mark.</summary>
-    public sealed class SelectionMgrImpl : SelectionMgr
+    public sealed partial class SelectionMgrImpl : SelectionMgr
     {
         private readonly List<KeyValuePair<object, int>> _items = new List<KeyValuePair<object, int>>();
 
@@ -106,7 +107,7 @@ namespace SolidWorks.StandIn
     /// the file's figures; otherwise an assembly adds up its unsuppressed components, moving each centre
     /// of mass by the component's transform.
     /// </summary>
-    public sealed class MassPropertyImpl : MassProperty
+    public sealed partial class MassPropertyImpl : MassProperty
     {
         private readonly MassData _data;
         internal MassPropertyImpl(ModelDocument doc) { _data = Compute(doc, 0); }

@@ -1,7 +1,7 @@
 // Stand-in for SolidWorks: interop-shaped interfaces (SolidWorks.Interop.sldworks), only the members the add-in calls.
 namespace SolidWorks.Interop.sldworks
 {
-    public interface ISldWorks
+    public partial interface ISldWorks
     {
         object ActiveDoc { get; }
         bool Visible { get; set; }
@@ -24,20 +24,20 @@ namespace SolidWorks.Interop.sldworks
         object GetExportFileData(int fileType);
         string GetExecutablePath();
     }
-    public interface SldWorks : ISldWorks { }
+    public partial interface SldWorks : ISldWorks { }
 
-    public interface ICommandManager { }
-    public interface CommandManager : ICommandManager { }
+    public partial interface ICommandManager { }
+    public partial interface CommandManager : ICommandManager { }
 
-    public interface ITaskpaneView
+    public partial interface ITaskpaneView
     {
         object AddControl(string progId, string licenseKey);
         object GetControl();
         bool DeleteView();
     }
-    public interface TaskpaneView : ITaskpaneView { }
+    public partial interface TaskpaneView : ITaskpaneView { }
 
-    public interface IModelDoc2
+    public partial interface IModelDoc2
     {
         string GetPathName();
         string GetTitle();
@@ -69,9 +69,9 @@ namespace SolidWorks.Interop.sldworks
         void ClearSelection2(bool all);
         void GraphicsRedraw2();
     }
-    public interface ModelDoc2 : IModelDoc2 { }
+    public partial interface ModelDoc2 : IModelDoc2 { }
 
-    public interface IPartDoc
+    public partial interface IPartDoc
     {
         string GetMaterialPropertyName2(string configName, out string database);
         void SetMaterialPropertyName2(string configName, string database, string name);
@@ -79,18 +79,18 @@ namespace SolidWorks.Interop.sldworks
         object GetBodies2(int bodyType, bool visibleOnly);
         bool ExportToDWG2(string filePath, string modelName, int action, bool exportToSingleFile, object alignment, bool isXDirFlipped, bool isYDirFlipped, int sheetMetalOptions, object views);
     }
-    public interface PartDoc : IPartDoc { }
+    public partial interface PartDoc : IPartDoc { }
 
-    public interface IAssemblyDoc
+    public partial interface IAssemblyDoc
     {
         object GetComponents(bool toplevelOnly);
         object GetComponentByName(string compName);
         bool ResolveAllLightWeightComponents(bool warnUser);
         bool ForceRebuild2(bool topOnly);
     }
-    public interface AssemblyDoc : IAssemblyDoc { }
+    public partial interface AssemblyDoc : IAssemblyDoc { }
 
-    public interface IDrawingDoc
+    public partial interface IDrawingDoc
     {
         object GetSheetNames();
         bool ActivateSheet(string name);
@@ -100,9 +100,9 @@ namespace SolidWorks.Interop.sldworks
         object InsertModelAnnotations3(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch);
         object InsertModelAnnotations4(int source, int types, bool allViews, bool duplicateDims, bool hiddenFeatureDims, bool usePlacementInSketch, bool hiddenSketchDims, bool hiddenAnnotations);
     }
-    public interface DrawingDoc : IDrawingDoc { }
+    public partial interface DrawingDoc : IDrawingDoc { }
 
-    public interface IModelDocExtension
+    public partial interface IModelDocExtension
     {
         CustomPropertyManager get_CustomPropertyManager(string configName);
         bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings);
@@ -114,10 +114,10 @@ namespace SolidWorks.Interop.sldworks
         int PublishTo3DPDF(object data);
         bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, Callout callout, int selectOption);
     }
-    public interface Callout { }
-    public interface ModelDocExtension : IModelDocExtension { }
+    public partial interface Callout { }
+    public partial interface ModelDocExtension : IModelDocExtension { }
 
-    public interface ICustomPropertyManager
+    public partial interface ICustomPropertyManager
     {
         int Count { get; }
         int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting);
@@ -129,9 +129,9 @@ namespace SolidWorks.Interop.sldworks
         int GetAll3(ref object propNames, ref object propTypes, ref object propValues, ref object resolved, ref object propLink);
         object GetNames();
     }
-    public interface CustomPropertyManager : ICustomPropertyManager { }
+    public partial interface CustomPropertyManager : ICustomPropertyManager { }
 
-    public interface IConfiguration
+    public partial interface IConfiguration
     {
         string Name { get; set; }
         string Description { get; set; }
@@ -140,15 +140,15 @@ namespace SolidWorks.Interop.sldworks
         object GetParent();
         Component2 GetRootComponent3(bool resolve);
     }
-    public interface Configuration : IConfiguration { }
+    public partial interface Configuration : IConfiguration { }
 
-    public interface IConfigurationManager
+    public partial interface IConfigurationManager
     {
         Configuration ActiveConfiguration { get; }
     }
-    public interface ConfigurationManager : IConfigurationManager { }
+    public partial interface ConfigurationManager : IConfigurationManager { }
 
-    public interface IComponent2
+    public partial interface IComponent2
     {
         string Name { get; set; }
         string Name2 { get; set; }
@@ -171,17 +171,17 @@ namespace SolidWorks.Interop.sldworks
         MathTransform GetTotalTransform(bool bReadOnly);
     }
 
-    public interface IMathTransform
+    public partial interface IMathTransform
     {
         object ArrayData { get; set; }
     }
-    public interface MathTransform : IMathTransform { }
-    public interface Component2 : IComponent2 { }
+    public partial interface MathTransform : IMathTransform { }
+    public partial interface Component2 : IComponent2 { }
 }
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface IFeature
+    public partial interface IFeature
     {
         string Name { get; set; }
         string GetTypeName();
@@ -201,9 +201,9 @@ namespace SolidWorks.Interop.sldworks
         int GetErrorCode();
         object GetFaces();
     }
-    public interface Feature : IFeature { }
+    public partial interface Feature : IFeature { }
 
-    public interface IDisplayDimension
+    public partial interface IDisplayDimension
     {
         string GetText(int whichText);
         string GetLinkedText();
@@ -212,34 +212,34 @@ namespace SolidWorks.Interop.sldworks
         bool IsHoleCallout();
         object GetNext5();
         string GetNameForSelection();
-        object GetDimension2(int index);
+        Dimension GetDimension2(int index);
         object GetAnnotation();
     }
-    public interface DisplayDimension : IDisplayDimension { }
+    public partial interface DisplayDimension : IDisplayDimension { }
 
-    public interface IDimension
+    public partial interface IDimension
     {
         string Name { get; set; }
         string FullName { get; }
         double SystemValue { get; set; }
     }
-    public interface Dimension : IDimension { }
+    public partial interface Dimension : IDimension { }
 
-    public interface IAnnotation
+    public partial interface IAnnotation
     {
         int Visible { get; set; }
     }
-    public interface Annotation : IAnnotation { }
-    public interface ISelectionMgr
+    public partial interface Annotation : IAnnotation { }
+    public partial interface ISelectionMgr
     {
         int GetSelectedObjectCount2(int mark);
         int GetSelectedObjectType3(int index, int mark);
         object GetSelectedObject6(int index, int mark);
         object GetSelectedObjectsComponent4(int index, int mark);
     }
-    public interface SelectionMgr : ISelectionMgr { }
+    public partial interface SelectionMgr : ISelectionMgr { }
 
-    public interface IMassProperty
+    public partial interface IMassProperty
     {
         bool UseSystemUnits { get; set; }
         double Mass { get; }
@@ -248,17 +248,17 @@ namespace SolidWorks.Interop.sldworks
         double Density { get; }
         object CenterOfMass { get; }
     }
-    public interface MassProperty : IMassProperty { }
+    public partial interface MassProperty : IMassProperty { }
 
-    public interface IEntity
+    public partial interface IEntity
     {
         bool Select4(bool append, SelectData data);
     }
-    public interface Entity : IEntity { }
-    public interface ISelectData { int Mark { get; set; } }
-    public interface SelectData : ISelectData { }
+    public partial interface Entity : IEntity { }
+    public partial interface ISelectData { int Mark { get; set; } }
+    public partial interface SelectData : ISelectData { }
 
-    public interface IFace2
+    public partial interface IFace2
     {
         double GetArea();
         object Normal { get; }
@@ -267,9 +267,9 @@ namespace SolidWorks.Interop.sldworks
         object GetFeature();
         object GetBox();
     }
-    public interface Face2 : IFace2 { }
+    public partial interface Face2 : IFace2 { }
 
-    public interface ISurface
+    public partial interface ISurface
     {
         bool IsPlane();
         bool IsCylinder();
@@ -278,29 +278,31 @@ namespace SolidWorks.Interop.sldworks
         bool IsTorus();
         object PlaneParams { get; }
         object CylinderParams { get; }
+        Curve MakeIsoCurve2(bool UorV, ref double UvValue);
     }
-    public interface Surface : ISurface { }
-    public interface ISketch { }
-    public interface Sketch : ISketch { }
-    public interface IBody2
+    public partial interface Surface : ISurface { }
+    public partial interface ISketch { }
+    public partial interface Sketch : ISketch { }
+    public partial interface IBody2
     {
         string Name { get; set; }
         object GetFaces();
         int GetFaceCount();
         object GetBodyBox();
+        bool Select(bool append, int mark);
     }
-    public interface Body2 : IBody2 { }
+    public partial interface Body2 : IBody2 { }
 }
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface IFeatureManager
+    public partial interface IFeatureManager
     {
         TreeControlItem GetFeatureTreeRootItem2(int whichPane);
     }
-    public interface FeatureManager : IFeatureManager { }
+    public partial interface FeatureManager : IFeatureManager { }
 
-    public interface ITreeControlItem
+    public partial interface ITreeControlItem
     {
         int ObjectType { get; }
         object Object { get; }
@@ -308,29 +310,29 @@ namespace SolidWorks.Interop.sldworks
         TreeControlItem GetFirstChild();
         TreeControlItem GetNext();
     }
-    public interface TreeControlItem : ITreeControlItem { }
+    public partial interface TreeControlItem : ITreeControlItem { }
 }
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface ISheetMetalFeatureData
+    public partial interface ISheetMetalFeatureData
     {
         double Thickness { get; set; }
         double BendRadius { get; set; }
     }
-    public interface SheetMetalFeatureData : ISheetMetalFeatureData { }
+    public partial interface SheetMetalFeatureData : ISheetMetalFeatureData { }
 }
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface ISheet
+    public partial interface ISheet
     {
         string GetName();
         string GetTemplateName();
     }
-    public interface Sheet : ISheet { }
+    public partial interface Sheet : ISheet { }
 
-    public interface IView
+    public partial interface IView
     {
         string Name { get; set; }
         object GetNextView();
@@ -340,24 +342,64 @@ namespace SolidWorks.Interop.sldworks
         object ScaleRatio { get; set; }
         double ScaleDecimal { get; set; }
         object Position { get; set; }
-        bool UseSheetScale { get; set; }
+        int UseSheetScale { get; set; }
         DisplayDimension GetFirstDisplayDimension5();
     }
-    public interface View : IView { }
+    public partial interface View : IView { }
 
-    public interface IExportPdfData
+    public partial interface IExportPdfData
     {
         bool ExportAs3D { get; set; }
         bool SetSheets(int which, object sheets);
     }
-    public interface ExportPdfData : IExportPdfData { }
+    public partial interface ExportPdfData : IExportPdfData { }
 
-    public interface IMBD3DPdfData
+    public partial interface IMBD3DPdfData
     {
         string FilePath { get; set; }
         string ThemeName { get; set; }
         bool ViewPdfAfterSaving { get; set; }
         bool SetStandardViews(object views);
     }
-    public interface MBD3DPdfData : IMBD3DPdfData { }
+    public partial interface MBD3DPdfData : IMBD3DPdfData { }
+}
+
+namespace SolidWorks.Interop.sldworks
+{
+    public partial interface ICurve { }
+    public partial interface Curve : ICurve { }
+    public partial interface IEdge { }
+    public partial interface Edge : IEdge { }
+    public partial interface ILoop2 { }
+    public partial interface Loop2 : ILoop2 { }
+    public partial interface ISketchSegment { }
+    public partial interface SketchSegment : ISketchSegment { }
+    public partial interface ISketchLine { }
+    public partial interface SketchLine : ISketchLine { }
+    public partial interface ThreadFeatureData { }
+    public partial interface IEdgeFlangeFeatureData { }
+    public partial interface ISketchManager { }
+    public partial interface SketchManager : ISketchManager { }
+    public partial interface CosmeticThreadFeatureData { }
+    public partial interface HelixFeatureData { }
+    public partial interface CustomBendAllowance { }
+    public partial interface InterferenceDetectionMgr { }
+    public partial interface CurveParamData { }
+    public partial interface SketchPoint { }
+    public partial interface ModelView { }
+    public partial interface SketchArc { }
+    public partial interface Note { }
+    public partial interface MathUtility { }
+    public partial interface FaultEntity { }
+    public partial interface IChamferFeatureData2 { }
+    public partial interface ChamferFeatureData { }
+    public partial interface ExtrudeFeatureData2 { }
+    public partial interface MathPoint { }
+    public partial interface MathVector { }
+    public partial interface EquationMgr { }
+    public partial interface MassProperty2 { }
+    public partial interface RefPlane { }
+    public partial interface RefAxis { }
+    public partial interface BomTableAnnotation { }
+    public partial interface Mate2 { }
 }

@@ -6,6 +6,8 @@ namespace AlredexTools.Tests
 {
     public class SettingsTests
     {
+        public SettingsTests() { _ = TestEnvironment.Root; }
+
         [Fact]
         public void DfmThresholdsAreSavedToTheSettingsFileAndReadBack()
         {

@@ -30,7 +30,7 @@ namespace AlredexTools.Tests
         {
             get
             {
-                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location));
                 while (dir != null && !File.Exists(Path.Combine(dir.FullName, "AlredexTools.sln"))) dir = dir.Parent;
                 return dir?.FullName ?? throw new InvalidOperationException("AlredexTools.sln not found");
             }

@@ -1,0 +1,150 @@
+#!/usr/bin/env python3
+"""Stand-in LLM server: a plain replacement for an OpenAI-compatible service and for Ollama, so
+the add-in's providers can be run and tested on this machine. It is not a language model: every
+answer is made from the request. A chat reply repeats the last user message; an answer to a JSON
+schema fills the schema's required fields; an answer to a tools request calls the tool whose name
+the last user message names, with the numbers of that message as its required numeric arguments.
+A model the server does not list is refused with an error, as a real server does.
+
+    python3 stubs/llm-server/llm_server.py PORT [MODEL ...]
+
+Binds 127.0.0.1:PORT. OpenAI-compatible: GET /v1/models, POST /v1/chat/completions (streamed or
+not). Ollama: GET /api/tags, GET /api/ps, POST /api/chat (streamed or not, with format, with tools).
+"""
+import json
+import re
+import sys
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+MODELS = sys.argv[2:] or ["standin-chat", "standin-coder"]
+
+
+def last_user_text(messages):
+    for message in reversed(messages or []):
+        if message.get("role") == "user":
+            return message.get("content") or ""
+    return ""
+
+
+def numbers(text):
+    return [float(n.replace(",", ".")) for n in re.findall(r"-?\d+(?:[.,]\d+)?", text)]
+
+
+def fill(schema, text, nums):
+    """A value for the schema: its required properties filled, numbers taken from the text in order."""
+    kind = schema.get("type")
+    if isinstance(kind, list):
+        kind = next((k for k in kind if k != "null"), "string")
+    if "enum" in schema and schema["enum"]:
+        return schema["enum"][0]
+    if kind == "object" or "properties" in schema:
+        props = schema.get("properties") or {}
+        return {name: fill(props.get(name) or {}, text, nums) for name in schema.get("required") or []}
+    if kind == "array":
+        return []
+    if kind in ("number", "integer"):
+        value = nums.pop(0) if nums else 0
+        return int(value) if kind == "integer" else value
+    if kind == "boolean":
+        return False
+    return text
+
+
+def named_tool(tools, text):
+    """The tool whose name the text names (the longest match)."""
+    names = [t.get("function", {}).get("name") or t.get("name") for t in tools or []]
+    found = [n for n in names if n and re.search(r"\b" + re.escape(n) + r"\b", text)]
+    return max(found, key=len) if found else None
+
+
+def tool_for(tools, name):
+    return next(t for t in tools if (t.get("function", {}).get("name") or t.get("name")) == name)
+
+
+def pieces(text):
+    return re.findall(r"\S+\s*|\s+", text) or [""]
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def log_message(self, fmt, *args):
+        sys.stderr.write("llm-server: " + (fmt % args) + "\n")
+
+    def send_json(self, status, value):
+        data = json.dumps(value).encode("utf-8")
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def send_stream(self, content_type, chunks):
+        self.send_response(200)
+        self.send_header("Content-Type", content_type)
+        self.send_header("Transfer-Encoding", "chunked")
+        self.end_headers()
+        for chunk in chunks:
+            data = chunk.encode("utf-8")
+            self.wfile.write(b"%x\r\n%s\r\n" % (len(data), data))
+            self.wfile.flush()
+        self.wfile.write(b"0\r\n\r\n")
+
+    def do_GET(self):
+        path = self.path.split("?")[0].rstrip("/")
+        if path in ("/models", "/v1/models"):
+            self.send_json(200, {"object": "list", "data": [{"id": m, "object": "model"} for m in MODELS]})
+        elif path == "/api/tags":
+            self.send_json(200, {"models": [{"name": m, "model": m} for m in MODELS]})
+        elif path == "/api/ps":
+            self.send_json(200, {"models": [{"name": m, "model": m, "context_length": 8192} for m in MODELS]})
+        else:
+            self.send_json(404, {"error": "not found: " + path})
+
+    def do_POST(self):
+        path = self.path.split("?")[0].rstrip("/")
+        body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+        model = body.get("model")
+        openai = path in ("/chat/completions", "/v1/chat/completions")
+        if not openai and path != "/api/chat":
+            return self.send_json(404, {"error": "not found: " + path})
+        if model not in MODELS:
+            message = "model '%s' not found" % model
+            return self.send_json(404, {"error": {"message": message, "type": "not_found"}} if openai else {"error": message})
+        messages = body.get("messages") or []
+        text = last_user_text(messages)
+        if openai:
+            return self.openai_chat(body, model, text)
+        self.ollama_chat(body, model, messages, text)
+
+    def openai_chat(self, body, model, text):
+        if not body.get("stream"):
+            return self.send_json(200, {"object": "chat.completion", "model": model,
+                                        "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}]})
+        frames = ["data: " + json.dumps({"model": model, "choices": [{"index": 0, "delta": {"content": p}}]}) + "\n\n" for p in pieces(text)]
+        frames.append("data: [DONE]\n\n")
+        self.send_stream("text/event-stream", frames)
+
+    def ollama_chat(self, body, model, messages, text):
+        message = {"role": "assistant", "content": text}
+        schema = body.get("format")
+        tools = body.get("tools")
+        last = messages[-1] if messages else {}
+        if isinstance(schema, dict):
+            message["content"] = json.dumps(fill(schema, text, numbers(text)))
+        elif tools and last.get("role") == "user" and named_tool(tools, text):
+            name = named_tool(tools, text)
+            parameters = tool_for(tools, name).get("function", {}).get("parameters") or {}
+            message["content"] = ""
+            message["tool_calls"] = [{"function": {"name": name, "arguments": fill(parameters, text, numbers(text))}}]
+        if not body.get("stream", True):
+            return self.send_json(200, {"model": model, "message": message, "done": True, "done_reason": "stop"})
+        frames = [json.dumps({"model": model, "message": {"role": "assistant", "content": p}, "done": False}) + "\n" for p in pieces(message["content"])]
+        frames.append(json.dumps({"model": model, "message": {"role": "assistant", "content": ""}, "done": True, "done_reason": "stop"}) + "\n")
+        self.send_stream("application/x-ndjson", frames)
+
+
+if __name__ == "__main__":
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
+    print("llm-server listening on 127.0.0.1:%d" % server.server_address[1], flush=True)
+    server.serve_forever()
