@@ -96,8 +96,7 @@ namespace GarsaLor
         NoRollbackNeeded,
         UndoGroup,
         SnapshotRequired,
-        CompensatingAction,
-        Reopen
+        CompensatingAction
     }
 
     internal enum CadRollbackCertificationStatus

@@ -34,7 +34,7 @@ namespace GarsaLor
                    "- Las longitudes de las herramientas van en metros y los angulos en grados salvo que el esquema diga otra cosa.";
         }
 
-        static JObject PlanSchema()
+        static JObject PlanSchema(IEnumerable<AgentTool> tools)
         {
             JObject str = new JObject { ["type"] = "string" };
             return new JObject
@@ -53,12 +53,14 @@ namespace GarsaLor
                     ["steps"] = new JObject
                     {
                         ["type"] = "array",
+                        ["minItems"] = 1,
                         ["items"] = new JObject
                         {
                             ["type"] = "object",
                             ["properties"] = new JObject
                             {
-                                ["id"] = str, ["phase"] = str, ["description"] = str, ["capability"] = str, ["preferred_tool"] = str,
+                                ["id"] = str, ["phase"] = str, ["description"] = str, ["capability"] = str,
+                                ["preferred_tool"] = new JObject { ["type"] = "string", ["enum"] = new JArray(tools.Select(t => t.Name).ToArray()) },
                                 ["arguments"] = new JObject { ["type"] = "object" },
                                 ["depends_on"] = new JObject { ["type"] = "array", ["items"] = str },
                                 ["expected_outcome"] = str,
@@ -98,7 +100,7 @@ namespace GarsaLor
                     new AIChatMessage { Role = AIRole.System, Content = prompt.ToString() },
                     new AIChatMessage { Role = AIRole.User, Content = taskText }
                 };
-                plan = Parse(await AskAsync(provider, model, apiKey, baseUrl, messages, ct).ConfigureAwait(false));
+                plan = Parse(await AskAsync(provider, model, apiKey, baseUrl, messages, catalog, ct).ConfigureAwait(false));
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -155,7 +157,7 @@ namespace GarsaLor
                     new AIChatMessage { Role = AIRole.System, Content = "Eres el planificador CAD. Corrige el plan tras el fallo de una herramienta.\n" + BuildPermanentSelectionPolicy() },
                     new AIChatMessage { Role = AIRole.User, Content = content }
                 };
-                repaired = Parse(await AskAsync(provider, model, apiKey, baseUrl, messages, ct).ConfigureAwait(false));
+                repaired = Parse(await AskAsync(provider, model, apiKey, baseUrl, messages, catalog, ct).ConfigureAwait(false));
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception) { return false; }
@@ -176,12 +178,12 @@ namespace GarsaLor
             return true;
         }
 
-        static async Task<string> AskAsync(IAIProvider provider, string model, string apiKey, string baseUrl, IList<AIChatMessage> messages, CancellationToken ct)
+        static async Task<string> AskAsync(IAIProvider provider, string model, string apiKey, string baseUrl, IList<AIChatMessage> messages, IEnumerable<AgentTool> tools, CancellationToken ct)
         {
             var structured = provider as IStructuredAIProvider;
             if (structured != null)
-                return await structured.GetStructuredResponseAsync(messages, model, apiKey, baseUrl, PlanSchema(), ct).ConfigureAwait(false);
-            messages[0].Content += "\nEsquema JSON del plan: " + PlanSchema().ToString(Formatting.None);
+                return await structured.GetStructuredResponseAsync(messages, model, apiKey, baseUrl, PlanSchema(tools), ct).ConfigureAwait(false);
+            messages[0].Content += "\nEsquema JSON del plan: " + PlanSchema(tools).ToString(Formatting.None);
             return await provider.StreamChatAsync(messages, model, apiKey, baseUrl, null, ct).ConfigureAwait(false);
         }
 

@@ -247,8 +247,8 @@ namespace GarsaLor
                     : "";
                 AgentTool toolDef = string.IsNullOrWhiteSpace(toolName) ? null : Find(toolName);
                 // A document counts as disk-backed only when it has no unsaved changes and its
-                // file exists, so reopening from disk returns exactly the baseline; otherwise a
-                // snapshot must be taken.
+                // file exists: only then can a file-copy snapshot restore exactly the baseline;
+                // otherwise (or with no document) the rollback is a compensating action.
                 bool diskBacked = model != null && !model.GetSaveFlag()
                     && !string.IsNullOrWhiteSpace(model.GetPathName())
                     && System.IO.File.Exists(model.GetPathName());
@@ -256,10 +256,10 @@ namespace GarsaLor
                     ? new CadRollbackProfile
                     {
                         Strategy = diskBacked
-                            ? CadRollbackStrategy.Reopen
-                            : CadRollbackStrategy.SnapshotRequired,
+                            ? CadRollbackStrategy.SnapshotRequired
+                            : CadRollbackStrategy.CompensatingAction,
                         Status = CadRollbackCertificationStatus.Candidate,
-                        Scope = "cad_request"
+                        Scope = "task"
                     }
                     : CadRollbackCertification.Resolve(toolName, toolDef != null && toolDef.Mutating);
                 CadSessionState baseline = CadSessionState.Capture(sw, false);

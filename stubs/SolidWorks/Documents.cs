@@ -24,7 +24,11 @@ namespace SolidWorks.StandIn
         internal SldWorksClass App { get; }
         public string Path { get; private set; }
         public ModelFile File { get; }
-        public bool Dirty { get; set; }
+        private bool _dirty;
+        /// <summary>Unsaved changes; each change also advances the update stamp.</summary>
+        public bool Dirty { get => _dirty; set { _dirty = value; if (value) _updateStamp++; } }
+        private int _updateStamp = 1;
+        public int GetUpdateStamp() => _updateStamp;
         /// <summary>Opened through OpenDoc6, not only loaded as a component of an open assembly.</summary>
         internal bool OpenedByUser { get; set; }
 

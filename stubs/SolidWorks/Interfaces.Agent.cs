@@ -216,7 +216,7 @@ namespace SolidWorks.Interop.sldworks
         dynamic GetEquationMgr();
         dynamic GetNext();
         dynamic GetStandardViewRotation(object p0);
-        dynamic GetUpdateStamp();
+        int GetUpdateStamp();
         int GetUserPreferenceIntegerValue(object p0);
         dynamic HideFeatureDimensions();
         bool InsertAxis();

@@ -122,7 +122,6 @@ namespace SolidWorks.StandIn
         dynamic SolidWorks.Interop.sldworks.IModelDoc2.GetEquationMgr() { return default(dynamic); }
         dynamic SolidWorks.Interop.sldworks.IModelDoc2.GetNext() { return default(dynamic); }
         dynamic SolidWorks.Interop.sldworks.IModelDoc2.GetStandardViewRotation(object p0) { return default(dynamic); }
-        dynamic SolidWorks.Interop.sldworks.IModelDoc2.GetUpdateStamp() { return default(dynamic); }
         int SolidWorks.Interop.sldworks.IModelDoc2.GetUserPreferenceIntegerValue(object p0) { return default(int); }
         dynamic SolidWorks.Interop.sldworks.IModelDoc2.HideFeatureDimensions() { return default(dynamic); }
         bool SolidWorks.Interop.sldworks.IModelDoc2.InsertAxis() { return default(bool); }

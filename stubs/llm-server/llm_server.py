@@ -2,8 +2,10 @@
 """Stand-in LLM server: a plain replacement for an OpenAI-compatible service and for Ollama, so
 the add-in's providers can be run and tested on this machine. It is not a language model: every
 answer is made from the request. A chat reply repeats the last user message; an answer to a JSON
-schema fills the schema's required fields; an answer to a tools request calls the tool whose name
-the last user message names, with the numbers of that message as its required numeric arguments.
+schema fills the schema's required fields (an enum with the value the message names, an array with its
+minItems items); an answer to a tools request calls the next tool that the latest user message
+naming tools names and that was not called since, with the numbers written after its name as its
+required numeric arguments.
 A model the server does not list is refused with an error, as a real server does.
 
     python3 stubs/llm-server/llm_server.py PORT [MODEL ...]
@@ -36,12 +38,13 @@ def fill(schema, text, nums):
     if isinstance(kind, list):
         kind = next((k for k in kind if k != "null"), "string")
     if "enum" in schema and schema["enum"]:
-        return schema["enum"][0]
+        named = [v for v in schema["enum"] if isinstance(v, str) and re.search(r"\b" + re.escape(v) + r"\b", text)]
+        return max(named, key=len) if named else schema["enum"][0]
     if kind == "object" or "properties" in schema:
         props = schema.get("properties") or {}
         return {name: fill(props.get(name) or {}, text, nums) for name in schema.get("required") or []}
     if kind == "array":
-        return []
+        return [fill(schema.get("items") or {}, text, nums) for _ in range(schema.get("minItems", 0))]
     if kind in ("number", "integer"):
         value = nums.pop(0) if nums else 0
         return int(value) if kind == "integer" else value
@@ -50,15 +53,37 @@ def fill(schema, text, nums):
     return text
 
 
-def named_tool(tools, text):
-    """The tool whose name the text names (the longest match)."""
-    names = [t.get("function", {}).get("name") or t.get("name") for t in tools or []]
-    found = [n for n in names if n and re.search(r"\b" + re.escape(n) + r"\b", text)]
-    return max(found, key=len) if found else None
+def tool_name(tool):
+    return tool.get("function", {}).get("name") or tool.get("name")
 
 
-def tool_for(tools, name):
-    return next(t for t in tools if (t.get("function", {}).get("name") or t.get("name")) == name)
+def next_tool_call(tools, messages):
+    """The first tool, in the order the latest user message naming tools names them, that has not
+    been called since that message; its numeric arguments are the numbers written after its name."""
+    names = [tool_name(t) for t in tools or [] if tool_name(t)]
+    for index in range(len(messages) - 1, -1, -1):
+        message = messages[index]
+        if message.get("role") != "user":
+            continue
+        text = message.get("content") or ""
+        found = sorted((m.start(), m.end(), n) for n in names for m in re.finditer(r"\b" + re.escape(n) + r"\b", text))
+        found = [f for f in found if not any(o[0] <= f[0] and f[1] <= o[1] and o != f for o in found)]
+        if not found:
+            continue
+        called = set()
+        for later in messages[index + 1:]:
+            called.update(c.get("function", {}).get("name") for c in later.get("tool_calls") or [])
+            if later.get("role") == "tool":
+                called.add(later.get("tool_name"))
+        for position, (start, end, name) in enumerate(found):
+            if name in called:
+                continue
+            stop = found[position + 1][0] if position + 1 < len(found) else len(text)
+            tool = next(t for t in tools if tool_name(t) == name)
+            parameters = tool.get("function", {}).get("parameters") or {}
+            return name, fill(parameters, text, numbers(text[end:stop]))
+        return None
+    return None
 
 
 def pieces(text):
@@ -132,11 +157,10 @@ class Handler(BaseHTTPRequestHandler):
         last = messages[-1] if messages else {}
         if isinstance(schema, dict):
             message["content"] = json.dumps(fill(schema, text, numbers(text)))
-        elif tools and last.get("role") == "user" and named_tool(tools, text):
-            name = named_tool(tools, text)
-            parameters = tool_for(tools, name).get("function", {}).get("parameters") or {}
+        elif tools and next_tool_call(tools, messages):
+            name, arguments = next_tool_call(tools, messages)
             message["content"] = ""
-            message["tool_calls"] = [{"function": {"name": name, "arguments": fill(parameters, text, numbers(text))}}]
+            message["tool_calls"] = [{"function": {"name": name, "arguments": arguments}}]
         if not body.get("stream", True):
             return self.send_json(200, {"model": model, "message": message, "done": True, "done_reason": "stop"})
         frames = [json.dumps({"model": model, "message": {"role": "assistant", "content": p}, "done": False}) + "\n" for p in pieces(message["content"])]

@@ -1,10 +1,142 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using GarsaLor;
+using Newtonsoft.Json.Linq;
+using SolidWorks.Interop.sldworks;
 using Xunit;
 
 namespace AlredexTools.Tests
 {
     public class AgentTests
     {
+        /// <summary>An engine as the task pane builds it: the toolset on the application, the Ollama provider at the stand-in LLM server.</summary>
+        static AIAgentEngine Engine(SldWorks app, List<string> log, bool confirm = false)
+        {
+            var uiSync = new Control();
+            uiSync.CreateControl();
+            var engine = new AIAgentEngine(new SolidWorksAgentToolset(uiSync, () => app), () => AIProviderRegistry.Get("ollama"),
+                () => "standin-chat", () => "", () => LlmServer.Url, () => 12, () => confirm);
+            engine.OnToolInvocation = (t, a) => log.Add("tool: " + t);
+            engine.OnToolResult = (t, r) => log.Add("result: " + t + " " + r);
+            engine.OnError = e => log.Add("error: " + e);
+            return engine;
+        }
+
+        static void Run(AIAgentEngine engine, string text)
+        {
+            engine.AppendUserMessage(text);
+            var task = engine.RunTurnAsync(CancellationToken.None);
+            Ui.PumpUntil(() => task.IsCompleted, 60000);
+            task.Wait();
+        }
+
+        static JObject Execute(SolidWorksAgentToolset toolset, string tool, string args)
+        {
+            var task = toolset.Find(tool).ExecuteAsync(JObject.Parse(args), CancellationToken.None);
+            Ui.PumpUntil(() => task.IsCompleted);
+            return JObject.FromObject(task.Result);
+        }
+
+        static SolidWorksAgentToolset Toolset(SldWorks app)
+        {
+            var uiSync = new Control();
+            uiSync.CreateControl();
+            return new SolidWorksAgentToolset(uiSync, () => app);
+        }
+
+        [Fact]
+        public void AConversationIsAnsweredThroughTheProviderAndLeavesTheModelAlone()
+        {
+            var app = TestEnvironment.OpenApp(out _, "eje.sldprt");
+            var log = new List<string>();
+            var engine = Engine(app, log);
+            Run(engine, "hola, que tal estas hoy");
+            Assert.Equal("hola, que tal estas hoy", engine.History.Last().Content);
+            Assert.DoesNotContain(log, l => l.StartsWith("tool:"));
+            Assert.False(((ModelDoc2)app.ActiveDoc).GetSaveFlag());
+        }
+
+        [Fact]
+        public void ACadTaskIsPlannedRunVerifiedAndReported()
+        {
+            var app = TestEnvironment.OpenApp(out _);
+            var log = new List<string>();
+            var engine = Engine(app, log);
+            Run(engine, "crea una pieza nueva con create_new_part");
+
+            Assert.True(engine.LastRunSucceeded, engine.LastRunSummary);
+            Assert.Equal("create_new_part", engine.CurrentPlan.Steps.Single(s => s.Status == CadPlanStepStatus.Completed && s.PreferredTool != null).PreferredTool);
+            var part = (ModelDoc2)app.ActiveDoc;
+            Assert.Equal((int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocPART, part.GetType());
+            Assert.Contains("tool: create_new_part", log);
+            Assert.Contains(engine.History, m => m.Role == AIRole.Assistant && m.Content.Contains("verificada"));
+        }
+
+        [Fact]
+        public void ARefusedConfirmationStopsTheMutatingTool()
+        {
+            var app = TestEnvironment.OpenApp(out _);
+            var log = new List<string>();
+            var engine = Engine(app, log, confirm: true);
+            var asked = new List<string>();
+            engine.NeedsConfirmation = (tool, args) => { asked.Add(tool); return Task.FromResult(false); };
+            Run(engine, "crea una pieza nueva con create_new_part");
+
+            Assert.Contains("create_new_part", asked);
+            Assert.Null(app.ActiveDoc);
+            Assert.False(engine.LastRunSucceeded);
+        }
+
+        [Fact]
+        public void AnInspectOnlyTaskRefusesAMutatingTool()
+        {
+            var app = TestEnvironment.OpenApp(out _, "eje.sldprt");
+            var toolset = Toolset(app);
+            var plan = CadTaskPlan.CreateFallback("cuantas operaciones tiene la pieza");
+            plan.OperationMode = CadTaskOperationMode.Inspect;
+            var state = CadSessionState.Capture(app, false);
+            var policy = new CadExecutionPolicy();
+            Assert.False(policy.Validate(toolset.Find("create_extrusion"), plan, state).Allowed);
+            Assert.True(policy.Validate(toolset.Find("get_active_doc_info"), plan, state).Allowed);
+        }
+
+        [Fact]
+        public void ToolsReadAndChangeTheModel()
+        {
+            var app = TestEnvironment.OpenApp(out string folder, "eje.sldprt");
+            var toolset = Toolset(app);
+
+            var tree = Execute(toolset, "get_textual_feature_tree", "{}");
+            Assert.Equal(new[] { "Croquis1", "Saliente-Extruir1" }, tree["data"]["features"].Select(f => (string)f["name"]));
+            var mass = Execute(toolset, "get_mass_properties", "{}");
+            Assert.Equal(1.116836, (double)mass["data"]["mass"], 6);
+            Assert.Equal("AISI 304", (string)Execute(toolset, "get_current_materials", "{}")["data"]["material"]);
+
+            string copy = Path.Combine(folder, "eje-copia.sldprt");
+            Assert.True((bool)Execute(toolset, "save_as", "{\"path\":\"" + copy.Replace("\\", "/") + "\"}")["ok"]);
+            Assert.True(File.Exists(copy));
+            Assert.Equal(copy, ((ModelDoc2)app.ActiveDoc).GetPathName());
+        }
+
+        [Fact]
+        public void ThreadSpecificationsResolveFromTheStandardsOrAreRefused()
+        {
+            var toolset = Toolset(TestEnvironment.OpenApp(out _));
+            var coarse = Execute(toolset, "resolve_thread_specification", "{\"designation\":\"M20\"}");
+            Assert.Equal(2.5, (double)coarse["data"]["pitch_mm"], 6);
+            Assert.Equal("M20x2.5", (string)coarse["data"]["normalized_callout"]);
+            var unified = Execute(toolset, "resolve_thread_specification", "{\"designation\":\"1/4-20 UNC\",\"gender\":\"internal\"}");
+            Assert.Equal(0.0254 / 20, (double)unified["data"]["pitch_m"], 9);
+            Assert.Equal("Internal", (string)unified["data"]["gender"]);
+            var unknown = Execute(toolset, "resolve_thread_specification", "{\"designation\":\"Q7 rara\"}");
+            Assert.False((bool)unknown["ok"]);
+            Assert.Contains("Q7 rara", (string)unknown["error"]);
+        }
+
         [Fact]
         public void ApiGatewayRegressionChecksAllPass()
         {
