@@ -10,12 +10,12 @@ namespace GarsaLor
 {
     /// <summary>
     /// The add-in's task pane: the command palette above a tab control with the tools
-    /// ("Herramientas") and the licence state ("Licencia"). Every tool is one PaletteAction and one
+    /// ("Herramientas"), the AI agent ("Agente IA") and the licence state ("Licencia"). Every tool is one PaletteAction and one
     /// button; both refuse to run without a licence.
     /// </summary>
     [ComVisible(true)]
     [ProgId("GarsaLor.SWTaskpaneHost_AlredexTools")]
-    public class SWTaskpaneHost_AlredexTools : UserControl
+    public partial class SWTaskpaneHost_AlredexTools : UserControl
     {
         internal const string LicenseRequiredMessage = "Esta herramienta requiere licencia activa — ve a la pestaña Licencia.";
 
@@ -93,6 +93,7 @@ namespace GarsaLor
             licensePage.Controls.AddRange(new Control[] { _lblLicenseStatus, lblMachine, _txtMachineId, lblFile });
 
             _tabs.TabPages.Add(toolsPage);
+            _tabs.TabPages.Add(BuildAgentPage());
             _tabs.TabPages.Add(licensePage);
 
             _palette = new AlredexCommandPalette { Dock = DockStyle.Top };

@@ -27,7 +27,7 @@ namespace AlredexTools.Tests
             Assert.Same(app, pane.SwApp);
             Assert.NotNull(TestEnvironment.Find<AlredexCommandPalette>(pane));
             var tabs = TestEnvironment.Find<TabControl>(pane);
-            Assert.Equal(new[] { "Herramientas", "Licencia" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text).Take(2));
+            Assert.Equal(new[] { "Herramientas", "Agente IA", "Licencia" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
             Assert.Contains(pane.Tools, t => t.Name == "Copiar Ruta" && t.RequiresLicense && t.Keywords != null);
             addin.DisconnectFromSW();
         }
@@ -48,7 +48,7 @@ namespace AlredexTools.Tests
             Assert.NotNull(toast);
             Assert.Equal(SWTaskpaneHost_AlredexTools.LicenseRequiredMessage, toast.Text);
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is FormCopiarRutaConfirm);
-            var licencePage = TestEnvironment.Find<TabControl>(pane).TabPages[1];
+            var licencePage = TestEnvironment.Find<TabControl>(pane).TabPages.Cast<TabPage>().Single(p => p.Text == "Licencia");
             Assert.Contains(licencePage.Controls.OfType<TextBox>(), t => t.Text == LicenseManager.MachineId);
             form.Dispose();
             addin.DisconnectFromSW();
