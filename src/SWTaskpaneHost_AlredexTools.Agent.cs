@@ -120,6 +120,11 @@ namespace GarsaLor
         {
             IAIProvider provider = SelectedProvider;
             if (provider == null) return;
+            if (!_licensed)
+            {
+                AlredexToast.ShowOnRoot(this, LicenseRequiredMessage, ToastType.Warning, 4000);
+                return;
+            }
             string current = _cmbModel.Text;
             string[] models = await provider.ListModelsAsync(_txtApiKey.Text.Trim(), _txtBaseUrl.Text.Trim(), CancellationToken.None);
             _cmbModel.Items.Clear();
