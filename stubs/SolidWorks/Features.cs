@@ -28,7 +28,8 @@ namespace SolidWorks.StandIn
         public object GetFirstDisplayDimension() => null;
         public object GetNextDisplayDimension(object displayDimension) => null;
         public object GetDefinition() =>
-            string.Equals(Data.Type, "SheetMetal", StringComparison.OrdinalIgnoreCase) ? new SheetMetalFeatureDataImpl(this) : null;
+            string.Equals(Data.Type, "SheetMetal", StringComparison.OrdinalIgnoreCase) ? new SheetMetalFeatureDataImpl(this)
+            : string.Equals(Data.Type, "Extrusion", StringComparison.OrdinalIgnoreCase) ? new ExtrudeFeatureDataImpl(this) : (object)null;
         public object GetSpecificFeature2() => null;
         public bool ModifyDefinition(object data, object topDoc, object component) => false;
         public bool IsSuppressed() => Data.Suppressed;

@@ -123,6 +123,28 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void ASketchedRectangleIsExtrudedIntoThePart()
+        {
+            var app = TestEnvironment.OpenApp(out string folder);
+            var toolset = Toolset(app);
+            Assert.True((bool)Execute(toolset, "create_new_part", "{}")["ok"]);
+            var sketch = Execute(toolset, "sketch_rectangle", "{\"plane\":\"Front\",\"width\":0.04,\"height\":0.02}");
+            Assert.Equal("Sketch1", (string)sketch["data"]["sketch_name"]);
+            var boss = Execute(toolset, "extrude_boss", "{\"depth\":0.01}");
+            Assert.True((bool)boss["ok"], (string)boss["error"]);
+            Assert.Equal(0.01, (double)boss["data"]["actual_depth"], 9);
+
+            string path = Path.Combine(folder, "bloque.sldprt");
+            Assert.True((bool)Execute(toolset, "save_as", "{\"path\":\"" + path.Replace("\\", "/") + "\"}")["ok"]);
+            var saved = JObject.Parse(File.ReadAllText(path));
+            var features = saved["features"].Select(f => (string)f["name"] + ":" + (string)f["type"]).ToArray();
+            Assert.Equal(new[] { "Sketch1:ProfileFeature", "Boss-Extrude1:Extrusion" }, features.Skip(4));
+            Assert.Equal("Sketch1", (string)saved["features"][5]["sketch"]);
+            Assert.Equal(0.04 * 0.02 * 0.01, (double)saved["mass"]["volume"], 12);
+            Assert.Equal(6, saved["bodies"][0]["faces"].Count());
+        }
+
+        [Fact]
         public void ThreadSpecificationsResolveFromTheStandardsOrAreRefused()
         {
             var toolset = Toolset(TestEnvironment.OpenApp(out _));
