@@ -122,6 +122,19 @@ namespace AlredexTools.Tests
             Assert.Equal(copy, ((ModelDoc2)app.ActiveDoc).GetPathName());
         }
 
+        [Theory]
+        [InlineData("eje.sldprt", "get_sketch_features", "{}", "data.sketches[0].name", "Croquis1")]
+        [InlineData("eje.sldprt", "rename_document", "{\"new_name\":\"eje-b\"}", "data.newPath", "eje-b.sldprt")]
+        [InlineData("eje.sldprt", "inspect_part_faces", "{}", "data.faces[0].kind", "cylindrical")]
+        [InlineData("chapa.sldprt", "inspect_sheet_metal", "{}", "data.thickness_mm", "2")]
+        [InlineData("soporte.slddrw", "inspect_drawing", "{}", "data.sheets[1]", "Hoja2")]
+        public void EachToolsetAreaRunsOnTheStandIn(string model, string tool, string args, string path, string expected)
+        {
+            var result = Execute(Toolset(TestEnvironment.OpenApp(out _, model)), tool, args);
+            Assert.True((bool)result["ok"], (string)result["error"]);
+            Assert.EndsWith(expected, (string)result.SelectToken(path));
+        }
+
         [Fact]
         public void ASketchedRectangleIsExtrudedIntoThePart()
         {
