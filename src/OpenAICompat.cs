@@ -101,19 +101,10 @@ namespace GarsaLor
         }
     }
 
-    /// <summary>Anthropic (Claude) through its OpenAI-compatible endpoint.</summary>
-    internal sealed class AnthropicProvider : IAIProvider
+    /// <summary>A service reached at its OpenAI-compatible endpoint: chat at base URL + /chat/completions, models at /models.</summary>
+    internal abstract class OpenAICompatibleServiceProvider : IAIProvider
     {
-        public AIProviderInfo Info { get; } = new AIProviderInfo
-        {
-            Id = "anthropic",
-            DisplayName = "Anthropic (Claude)",
-            DefaultBaseUrl = "https://api.anthropic.com/v1",
-            SignupUrl = "https://console.anthropic.com/settings/keys",
-            RequiresApiKey = true,
-            SuggestedModels = new[] { "claude-sonnet-4-5", "claude-opus-4-1", "claude-haiku-4-5" },
-            DefaultModel = "claude-sonnet-4-5",
-        };
+        public abstract AIProviderInfo Info { get; }
 
         public Task<string> StreamChatAsync(IList<AIChatMessage> messages, string model,
             string apiKey, string baseUrl, Action<string> onDelta, CancellationToken ct)
@@ -129,10 +120,25 @@ namespace GarsaLor
         }
     }
 
-    /// <summary>Google Gemini through its OpenAI-compatible endpoint.</summary>
-    internal sealed class GeminiProvider : IAIProvider
+    /// <summary>Anthropic (Claude) through its OpenAI-compatible endpoint.</summary>
+    internal sealed class AnthropicProvider : OpenAICompatibleServiceProvider
     {
-        public AIProviderInfo Info { get; } = new AIProviderInfo
+        public override AIProviderInfo Info { get; } = new AIProviderInfo
+        {
+            Id = "anthropic",
+            DisplayName = "Anthropic (Claude)",
+            DefaultBaseUrl = "https://api.anthropic.com/v1",
+            SignupUrl = "https://console.anthropic.com/settings/keys",
+            RequiresApiKey = true,
+            SuggestedModels = new[] { "claude-sonnet-4-5", "claude-opus-4-1", "claude-haiku-4-5" },
+            DefaultModel = "claude-sonnet-4-5",
+        };
+    }
+
+    /// <summary>Google Gemini through its OpenAI-compatible endpoint.</summary>
+    internal sealed class GeminiProvider : OpenAICompatibleServiceProvider
+    {
+        public override AIProviderInfo Info { get; } = new AIProviderInfo
         {
             Id = "gemini",
             DisplayName = "Google Gemini",
@@ -142,18 +148,5 @@ namespace GarsaLor
             SuggestedModels = new[] { "gemini-2.5-pro", "gemini-2.5-flash", "gemini-2.5-flash-lite" },
             DefaultModel = "gemini-2.5-flash",
         };
-
-        public Task<string> StreamChatAsync(IList<AIChatMessage> messages, string model,
-            string apiKey, string baseUrl, Action<string> onDelta, CancellationToken ct)
-        {
-            string url = (string.IsNullOrWhiteSpace(baseUrl) ? Info.DefaultBaseUrl : baseUrl).TrimEnd('/') + "/chat/completions";
-            return OpenAICompat.StreamAsync(url, apiKey, model, messages, onDelta, ct);
-        }
-
-        public Task<string[]> ListModelsAsync(string apiKey, string baseUrl, CancellationToken ct)
-        {
-            string url = (string.IsNullOrWhiteSpace(baseUrl) ? Info.DefaultBaseUrl : baseUrl).TrimEnd('/');
-            return OpenAICompat.ListModelsAsync(url + "/models", apiKey, Info.SuggestedModels, ct);
-        }
     }
 }

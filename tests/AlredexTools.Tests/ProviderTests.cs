@@ -27,6 +27,7 @@ namespace AlredexTools.Tests
         [Theory]
         [InlineData("lmstudio", "/v1")]
         [InlineData("custom", "/v1/chat/completions")]
+        [InlineData("gemini", "/v1")]
         [InlineData("ollama", "")]
         public void AStreamedChatGivesTheFragmentsAndTheWholeReply(string providerId, string path)
         {
