@@ -829,12 +829,6 @@ namespace GarsaLor
         }
 
         /// <summary>
-        /// The folder and open-document type options decide the drawings-only mode, so the format
-        /// panels follow them.
-        /// </summary>
-        private void EvaluarBotonPreview() => ActualizarVisibilidadFormatosPlano();
-
-        /// <summary>
         /// Determina si la sesión está en modo "solo planos" a partir de las opciones activas.
         /// Checkbox grande (chkIncluyePlanos) = fuente de verdad del modo plano.
         /// Patrón que evita confusiones cuando radio de "Todo" está marcado.

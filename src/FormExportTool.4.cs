@@ -366,7 +366,7 @@ namespace GarsaLor
                     reserved.Add(dst);
                     // File.Exists itself does not throw; the empty catch only keeps the counter
                     // loop going.
-                    try { if (File.Exists(dst)) _overwriteCandidates++; } catch { }
+                    try { if (File.Exists(string.Equals(Path.GetExtension(dst), ".gltf", StringComparison.OrdinalIgnoreCase) ? ObtenerRutaRealGeneradaGltf(dst) : dst)) _overwriteCandidates++; } catch { }
                     // Paths of 245 characters or more are rejected before the run instead of
                     // failing at save time.
                     if (dst.Length >= 245)

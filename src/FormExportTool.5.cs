@@ -660,7 +660,7 @@ namespace GarsaLor
                 // The policy is checked after the folder is created and before any format branch,
                 // so skip, prompt and read-only rules also apply to the PDF, 3D PDF and BMP routes
                 // that return early below.
-                var policyBlock = ValidarDestinoSegunPolitica(destPath);
+                var policyBlock = ValidarDestinoSegunPolitica(string.Equals(formato, ".gltf", StringComparison.OrdinalIgnoreCase) ? ObtenerRutaRealGeneradaGltf(destPath) : destPath);
                 if (policyBlock != null) return policyBlock;
 
                 bool exists = File.Exists(destPath);

@@ -280,10 +280,10 @@ namespace GarsaLor
             rdnSoloPlanosCarpeta = CreateWinFormsRadio("Solo ensamblajes", 0, 18, 200);
             rdnConPlanosCarpeta  = CreateWinFormsRadio("Solo piezas", 0, 36, 200);
             rdnSoloDibujosCarpeta = CreateWinFormsRadio("Solo planos (.slddrw)", 0, 54, 200);
-            rdnSoloPiezasCarpeta.CheckedChanged += (s,e2) => EvaluarBotonPreview();
-            rdnSoloPlanosCarpeta.CheckedChanged += (s,e2) => EvaluarBotonPreview();
-            rdnConPlanosCarpeta.CheckedChanged  += (s,e2) => EvaluarBotonPreview();
-            rdnSoloDibujosCarpeta.CheckedChanged += (s,e2) => EvaluarBotonPreview();
+            rdnSoloPiezasCarpeta.CheckedChanged += layout.OnCarpetaOpcion1Changed;
+            rdnSoloPlanosCarpeta.CheckedChanged += layout.OnCarpetaOpcion2Changed;
+            rdnConPlanosCarpeta.CheckedChanged  += layout.OnCarpetaOpcion3Changed;
+            rdnSoloDibujosCarpeta.CheckedChanged += layout.OnCarpetaOpcion4Changed;
             panelCarpetaTipo.Controls.AddRange(new Control[]{rdnSoloPiezasCarpeta,rdnSoloPlanosCarpeta,rdnConPlanosCarpeta,rdnSoloDibujosCarpeta});
 
             panelCarpetaOpciones.Controls.AddRange(new Control[]{txtCarpeta, btnBrowseCarpeta, chkSubcarpetas, panelCarpetaTipo});
@@ -334,8 +334,7 @@ namespace GarsaLor
             rdnSoloPiezas.CheckedChanged     += RdnComponentes_CheckedChanged;
             rdnSoloEnsamblajes.CheckedChanged += RdnComponentes_CheckedChanged;
             rdnSoloSuperior.CheckedChanged   += RdnComponentes_CheckedChanged;
-            chkIncluyePlanos.CheckedChanged  += (s,e2) =>
-                _panelSoloPlanos.Visible = chkIncluyePlanos.Checked;
+            chkIncluyePlanos.CheckedChanged  += layout.OnSoloPlanosChanged;
             panelComponentes.Controls.AddRange(new Control[]{
                 rdnTodo, rdnSoloPiezas, rdnSoloEnsamblajes, rdnSoloSuperior,
                 chkIncluyePlanos
@@ -350,10 +349,10 @@ namespace GarsaLor
             rdnSoloEnsamblajesDA = CreateWinFormsRadio("Solo ensamblajes", 0, 18, 200);
             rdnSoloPiezasDA      = CreateWinFormsRadio("Solo piezas", 0, 36, 200);
             rdnSoloPlanosDA      = CreateWinFormsRadio("Solo planos (.slddrw)", 0, 54, 200);
-            rdnTodoDA.CheckedChanged            += (s,e2) => EvaluarBotonPreview();
-            rdnSoloEnsamblajesDA.CheckedChanged += (s,e2) => EvaluarBotonPreview();
-            rdnSoloPiezasDA.CheckedChanged      += (s,e2) => EvaluarBotonPreview();
-            rdnSoloPlanosDA.CheckedChanged      += (s,e2) => EvaluarBotonPreview();
+            rdnTodoDA.CheckedChanged            += layout.OnDocsAbiertosOpcion1Changed;
+            rdnSoloEnsamblajesDA.CheckedChanged += layout.OnDocsAbiertosOpcion2Changed;
+            rdnSoloPiezasDA.CheckedChanged      += layout.OnDocsAbiertosOpcion3Changed;
+            rdnSoloPlanosDA.CheckedChanged      += layout.OnDocsAbiertosOpcion4Changed;
             panelComponentesDA.Controls.AddRange(new Control[]{ rdnTodoDA, rdnSoloEnsamblajesDA, rdnSoloPiezasDA, rdnSoloPlanosDA });
             panelLeft.Controls.Add(panelComponentesDA);
             yCur += 82;

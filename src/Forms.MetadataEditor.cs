@@ -1492,7 +1492,7 @@ namespace GarsaLor
                 var cpm = doc.Extension.get_CustomPropertyManager("");
                 if (cpm == null) return "No se pudo acceder al ICustomPropertyManager";
 
-                WriteIfChanged(cpm, log, row.FileName, row.PartNumberKey, "PartNo", row.PartNumber, row.OrigPartNumber);
+                WriteIfChanged(cpm, log, row.FileName, row.PartNumberKey, "PartNumber", row.PartNumber, row.OrigPartNumber);
                 WriteIfChanged(cpm, log, row.FileName, row.DescriptionKey, "Description", row.Description, row.OrigDescription);
                 WriteIfChanged(cpm, log, row.FileName, row.MaterialKey, "Material", row.Material, row.OrigMaterial);
                 WriteIfChanged(cpm, log, row.FileName, row.RevisionKey, "Revision", row.Revision, row.OrigRevision);

@@ -54,7 +54,23 @@ namespace AlredexTools.Tests
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(output, "SLDASM-Default.PDF")));
             Assert.StartsWith("solid ", File.ReadAllText(Path.Combine(output, "SLDPRT-Default.STL")));
         }
-    
+
+        [Fact]
+        public void TickingOnlyDrawingsListsTheAssemblysDrawingAndEnablesItsFormats()
+        {
+            var app = TestEnvironment.OpenApp(out string folder, "soporte.sldasm");
+            using (var form = Open(app, Path.Combine(folder, "out")))
+            {
+                Ui.Call(form, "CargarDocumento");
+                Assert.Equal(5, Ui.Get<ListView>(form, "lvExport").Items.Count);
+                Ui.Get<CheckBox>(form, "chkIncluyePlanos").Checked = true;
+                var items = Ui.Get<ListView>(form, "lvExport").Items.Cast<ListViewItem>().ToList();
+                Assert.Equal(new[] { "soporte.slddrw" }, items.Select(i => Path.GetFileName(i.SubItems[5].Text)));
+                Assert.True(Ui.Get<CheckBox>(form, "_chkPlanoDwg").Enabled);
+                Assert.False(Ui.Get<CheckBox>(form, "chkSTEP").Enabled);
+            }
+        }
+
         [Fact]
         public void ExportsADrawingToOnePdfPerSheet()
         {

@@ -97,6 +97,22 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void ANewPartNumberIsReadBackAfterSaving()
+        {
+            var app = new SldWorksClass();
+            string folder = TestEnvironment.CopyModels();
+            string rodamiento = Path.Combine(folder, "rodamiento.sldprt");
+            File.WriteAllText(rodamiento, File.ReadAllText(rodamiento).Replace("\"Part Number\"", "\"Notes\""));
+            using (var form = LoadFolder(app, folder))
+            {
+                Replace(form, 0, "", "PN-NUEVO", true);
+                Save(form);
+            }
+            using (var form = LoadFolder(app, folder))
+                Assert.Equal("PN-NUEVO", Ui.Get<System.Collections.Generic.List<MetaRow>>(form, "_rows").Single(r => r.FileName == "rodamiento").PartNumber);
+        }
+
+        [Fact]
         public void LoadsTheComponentsOfTheActiveAssembly()
         {
             var app = TestEnvironment.OpenApp(out _, "soporte.sldasm");
