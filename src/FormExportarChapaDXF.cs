@@ -1765,6 +1765,7 @@ namespace GarsaLor
             {
                 BackColor          = clrCard,
                 ForeColor          = clrTextPrim,
+                Font               = this.dgvPiezas.Font,
                 SelectionBackColor = Color.FromArgb(38, 42, 68),
                 SelectionForeColor = clrTextPrim
             };

@@ -190,12 +190,12 @@ namespace GarsaLor
                 },
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
-                    BackColor = ClrCard2, ForeColor = ClrTextPrim,
+                    BackColor = ClrCard2, ForeColor = ClrTextPrim, Font = FntSmall,
                     SelectionBackColor = System.Drawing.Color.FromArgb(40, 62, 100), SelectionForeColor = ClrTextPrim
                 },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle
                 {
-                    BackColor = System.Drawing.Color.FromArgb(22, 24, 38), ForeColor = ClrTextPrim,
+                    BackColor = System.Drawing.Color.FromArgb(22, 24, 38), ForeColor = ClrTextPrim, Font = FntSmall,
                     SelectionBackColor = System.Drawing.Color.FromArgb(40, 62, 100), SelectionForeColor = ClrTextPrim
                 },
                 RowTemplate = { Height = 22 },
@@ -442,9 +442,9 @@ namespace GarsaLor
             this.Controls.Add(btnSinPlano);
             this.Controls.Add(_dgvComponents);
             this.Controls.Add(pNomGuard);
-            this.Controls.Add(_rbNomDoc);
-            this.Controls.Add(_rbNomConfig);
-            this.Controls.Add(_rbNumPieza);
+            var pNomRadios = new Panel { Location = new System.Drawing.Point(0, _rbNomDoc.Top), Size = new System.Drawing.Size(580, 20), BackColor = System.Drawing.Color.Transparent };
+            foreach (var rb in new[] { _rbNomDoc, _rbNomConfig, _rbNumPieza }) { rb.Top = 0; pNomRadios.Controls.Add(rb); }
+            this.Controls.Add(pNomRadios);
             if (pPlantAsm != null) this.Controls.Add(pPlantAsm);
             if (_chkMismaPlantilla != null) this.Controls.Add(_chkMismaPlantilla);
             if (lblTplAsm != null) this.Controls.Add(lblTplAsm);

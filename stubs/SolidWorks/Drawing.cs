@@ -81,8 +81,7 @@ namespace SolidWorks.StandIn
                 Configuration = model?.File.ActiveConfiguration ?? "",
                 Orientation = viewName,
                 X = locX,
-                Y = locY,
-                Scale = sheet.Scale.ToArray()
+                Y = locY
             });
             Dirty = true;
             return new ViewImpl(this, sheet, sheet.Views.Count - 1);

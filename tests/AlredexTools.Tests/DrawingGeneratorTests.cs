@@ -5,6 +5,7 @@ using GarsaLor;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using Xunit;
+using View = SolidWorks.Interop.sldworks.View;
 
 namespace AlredexTools.Tests
 {
@@ -92,6 +93,31 @@ namespace AlredexTools.Tests
             var chapaSheet = Drawing(Path.Combine(output, "chapa.SLDDRW"))["sheets"][0];
             Assert.All(chapaSheet["views"], v => Assert.EndsWith("chapa.sldprt", (string)v["model"]));
             Assert.Equal(4, chapaSheet["views"].Count());
+            // The automatic scale is set on the sheet after the views are inserted; the views follow it.
+            int e = 0, w = 0;
+            var drawing = (DrawingDoc)new SldWorksClass().OpenDoc6(Path.Combine(output, "chapa.SLDDRW"), 3, 0, "", ref e, ref w);
+            var sheetView = (View)drawing.GetFirstView();
+            Assert.Equal(0.5, sheetView.ScaleDecimal, 6);
+            for (var view = (View)sheetView.GetNextView(); view != null; view = (View)view.GetNextView())
+                Assert.Equal(0.5, view.ScaleDecimal, 6);
+        }
+
+        [Fact]
+        public void ScopeAndNamingAreChosenApart()
+        {
+            var app = TestEnvironment.OpenApp(out string folder, "soporte.sldasm");
+            string output = Path.Combine(folder, "planos");
+            using (var form = Open(app, output, "1:1"))
+            {
+                Ui.Get<RadioButton>(form, "_rbSoloPiezas").Checked = true;
+                Ui.Get<RadioButton>(form, "_rbNomDoc").Checked = true;
+                Assert.True(Ui.Get<RadioButton>(form, "_rbSoloPiezas").Checked);
+                var names = Ui.Get<DataGridView>(form, "_dgvComponents").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["nombre"].Value).ToList();
+                Assert.Equal(new[] { "chapa.sldprt", "eje.sldprt", "rodamiento.sldprt" }, names.OrderBy(n => n));
+                Check(form, "chapa.sldprt");
+                Ui.Click(form, "BtnGenerate_Click");
+            }
+            Assert.True(File.Exists(Path.Combine(output, "chapa.SLDDRW")));
         }
     }
 }
