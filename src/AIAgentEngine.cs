@@ -2275,7 +2275,7 @@ namespace GarsaLor
                 bool ok = await NeedsConfirmation(tool.Name, argsJson).ConfigureAwait(false);
                 if (!ok)
                 {
-                    var cancelled = new { ok = false, error = "Cancelada por el usuario." };
+                    var cancelled = new { ok = false, error = "Cancelada por el usuario.", can_retry = false };
                     OnToolResult?.Invoke(tool.Name, Newtonsoft.Json.JsonConvert.SerializeObject(cancelled));
                     InjectToolResult(tool.Name, cancelled);
                     return cancelled;

@@ -27,6 +27,7 @@ namespace GarsaLor
         private IAIProvider[] _providers;
         private CancellationTokenSource _agentCts;
         private readonly System.Text.StringBuilder _streamed = new System.Text.StringBuilder();
+        private int _streamedReply;
 
         private static AIAgentSettings AgentSettings => AlredexSettings.Current.AIAgent;
         private IAIProvider SelectedProvider => _cmbProvider.SelectedIndex < 0 ? null : _providers[_cmbProvider.SelectedIndex];
@@ -137,12 +138,14 @@ namespace GarsaLor
             var engine = new AIAgentEngine(new SolidWorksAgentToolset(this, () => SwApp), () => SelectedProvider,
                 () => _cmbModel.Text.Trim(), () => _txtApiKey.Text.Trim(), () => _txtBaseUrl.Text.Trim(),
                 () => AgentSettings.MaxTurns, () => AgentSettings.RequireConfirmationOnMutating, () => AgentSettings.ExtraSystemPrompt);
-            engine.OnAssistantDelta = d => OnUi(() =>
+            // A reply streams while the history holds the messages before it, so a new count starts a new reply.
+            engine.OnAssistantDelta = d => { int reply = engine.History.Count; OnUi(() =>
             {
-                if (_streamed.Length == 0) AppendAgentLine("Agente: ");
+                if (_streamed.Length == 0 || reply != _streamedReply) { _streamed.Clear(); AppendAgentLine("Agente: "); }
+                _streamedReply = reply;
                 _streamed.Append(d);
                 _txtConversation.AppendText(d);
-            });
+            }); };
             engine.OnAssistantMessage = m => OnUi(() =>
             {
                 // A streamed answer is already on screen; a message that was not streamed is shown whole.
@@ -152,7 +155,7 @@ namespace GarsaLor
             engine.OnToolInvocation = (tool, args) => OnUi(() => AppendAgentLine("→ " + tool + " " + args));
             engine.OnToolResult = (tool, result) => OnUi(() => AppendAgentLine("← " + tool + " " + result));
             engine.OnError = e => OnUi(() => AppendAgentLine("✖ " + e));
-            engine.OnPlanUpdated = plan => OnUi(() => AppendAgentLine("Plan: " + string.Join(" · ", plan.Steps.Select(s => (s.Status == CadPlanStepStatus.Completed ? "✔ " : "") + (s.PreferredTool ?? s.Capability)))));
+            engine.OnPlanUpdated = plan => OnUi(() => { if (plan.Steps.Count > 0) AppendAgentLine("Plan: " + string.Join(" · ", plan.Steps.Select(s => (s.Status == CadPlanStepStatus.Completed ? "✔ " : "") + (s.PreferredTool ?? s.Capability)))); });
             engine.OnProgressUpdated = (text, done, total) => OnUi(() => _lblAgentProgress.Text = text + " (" + done + "/" + total + ")");
             engine.OnRunningStateChanged = running => OnUi(() => { _btnSend.Enabled = !running; _btnStop.Enabled = running; });
             engine.NeedsConfirmation = (tool, args) =>

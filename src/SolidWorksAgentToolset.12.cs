@@ -1613,7 +1613,7 @@ namespace GarsaLor
                     _lastSketchName = null;
                     return Ok(new { feature = boss.Name, depth = actualDepth, requested_depth = depth,
                         actual_depth = actualDepth, midplane = midplane, end_condition = midplane ? "midplane" : "blind",
-                        end_condition_value = actualAnalysis, verified = true, visible_after_rebuild = true });
+                        end_condition_value = actualAnalysis, verified = true, definition_verified = true, end_condition_verified = true, visible_after_rebuild = true });
                 })
             });
 

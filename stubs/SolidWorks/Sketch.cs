@@ -104,11 +104,12 @@ namespace SolidWorks.StandIn
             return feature;
         }
 
-        /// <summary>The sketch's segments as a closed axis-aligned rectangle.</summary>
+        /// <summary>The sketch's segments as a closed axis-aligned rectangle; a sketch without recorded segments is none.</summary>
         private static bool TryRectangle(FeatureImpl sketch, out double width, out double height)
         {
-            var points = ((JArray)sketch.Data.Parameters["segments"]).Select(s => s.ToObject<double[]>()).ToList();
             width = height = 0;
+            if (sketch.Data.Parameters == null || !sketch.Data.Parameters.TryGetValue("segments", out JToken segments)) return false;
+            var points = ((JArray)segments).Select(s => s.ToObject<double[]>()).ToList();
             if (points.Count != 4) return false;
             var xs = points.SelectMany(p => new[] { p[0], p[2] }).ToList();
             var ys = points.SelectMany(p => new[] { p[1], p[3] }).ToList();

@@ -3,9 +3,10 @@
 the add-in's providers can be run and tested on this machine. It is not a language model: every
 answer is made from the request. A chat reply repeats the last user message; an answer to a JSON
 schema fills the schema's required fields (an enum with the value the message names, an array with its
-minItems items); an answer to a tools request calls the next tool that the latest user message
-naming tools names and that was not called since, with the numbers written after its name as its
-required numeric arguments.
+minItems items), and a plan's steps are the tools the message names, in order; an answer to a tools
+request calls the next tool that the latest user message naming tools names and that was not called
+since. A tool's numeric arguments are the numbers written after its name, filled into its parameters
+(from the request's tools, or from the catalogue the system prompt lists as "- name: ... {hint}").
 A model the server does not list is refused with an error, as a real server does.
 
     python3 stubs/llm-server/llm_server.py PORT [MODEL ...]
@@ -57,17 +58,43 @@ def tool_name(tool):
     return tool.get("function", {}).get("name") or tool.get("name")
 
 
+def named_tools(names, text):
+    """The tool names written in the text, in order, each with the numbers written after it."""
+    found = sorted((m.start(), m.end(), n) for n in names for m in re.finditer(r"\b" + re.escape(n) + r"\b", text))
+    found = [f for f in found if not any(o[0] <= f[0] and f[1] <= o[1] and o != f for o in found)]
+    return [(name, numbers(text[end:found[i + 1][0] if i + 1 < len(found) else len(text)])) for i, (_, end, name) in enumerate(found)]
+
+
+def catalogue_parameters(messages):
+    """Each listed tool's numeric parameters as a schema, read from the system prompt's catalogue lines."""
+    system = "\n".join(m.get("content") or "" for m in messages if m.get("role") == "system")
+    found = {}
+    for name, hint in re.findall(r"^- (\S+?)(?: \[[^\]]*\])?: .*?(\{[^{}]*\})?\s*$", system, re.M):
+        keys = re.findall(r"\"(\w+)\"\s*:\s*(?:<[^>]*>|-?\d)", hint)
+        found[name] = {"type": "object", "properties": {k: {"type": "number"} for k in keys}, "required": keys}
+    return found
+
+
+def plan_steps(items, text, parameters):
+    """One step for each catalogue tool the text names, in order, its arguments filled from the numbers after it."""
+    steps = []
+    for index, (name, nums) in enumerate(named_tools(parameters, text)):
+        step = fill(items, text, [])
+        step.update(id="step_%d" % (index + 1), preferred_tool=name, arguments=fill(parameters[name], text, nums))
+        steps.append(step)
+    return steps
+
+
 def next_tool_call(tools, messages):
     """The first tool, in the order the latest user message naming tools names them, that has not
-    been called since that message; its numeric arguments are the numbers written after its name."""
+    been called since that message, with its numeric arguments."""
     names = [tool_name(t) for t in tools or [] if tool_name(t)]
     for index in range(len(messages) - 1, -1, -1):
         message = messages[index]
         if message.get("role") != "user":
             continue
         text = message.get("content") or ""
-        found = sorted((m.start(), m.end(), n) for n in names for m in re.finditer(r"\b" + re.escape(n) + r"\b", text))
-        found = [f for f in found if not any(o[0] <= f[0] and f[1] <= o[1] and o != f for o in found)]
+        found = named_tools(names, text)
         if not found:
             continue
         called = set()
@@ -75,13 +102,11 @@ def next_tool_call(tools, messages):
             called.update(c.get("function", {}).get("name") for c in later.get("tool_calls") or [])
             if later.get("role") == "tool":
                 called.add(later.get("tool_name"))
-        for position, (start, end, name) in enumerate(found):
+        for name, nums in found:
             if name in called:
                 continue
-            stop = found[position + 1][0] if position + 1 < len(found) else len(text)
             tool = next(t for t in tools if tool_name(t) == name)
-            parameters = tool.get("function", {}).get("parameters") or {}
-            return name, fill(parameters, text, numbers(text[end:stop]))
+            return name, fill(tool.get("function", {}).get("parameters") or {}, text, nums)
         return None
     return None
 
@@ -156,7 +181,14 @@ class Handler(BaseHTTPRequestHandler):
         tools = body.get("tools")
         last = messages[-1] if messages else {}
         if isinstance(schema, dict):
-            message["content"] = json.dumps(fill(schema, text, numbers(text)))
+            answer = fill(schema, text, numbers(text))
+            items = ((schema.get("properties") or {}).get("steps") or {}).get("items") or {}
+            listed = {tool_name(t): t.get("function", {}).get("parameters") or {} for t in tools or []} or catalogue_parameters(messages)
+            catalogue = ((items.get("properties") or {}).get("preferred_tool") or {}).get("enum") or []
+            steps = plan_steps(items, text, {name: listed.get(name) or {} for name in catalogue})
+            if steps:
+                answer["steps"] = steps
+            message["content"] = json.dumps(answer)
         elif tools and next_tool_call(tools, messages):
             name, arguments = next_tool_call(tools, messages)
             message["content"] = ""

@@ -86,9 +86,10 @@ namespace AlredexTools.Tests
             engine.NeedsConfirmation = (tool, args) => { asked.Add(tool); return Task.FromResult(false); };
             Run(engine, "crea una pieza nueva con create_new_part");
 
-            Assert.Contains("create_new_part", asked);
+            Assert.Equal(new[] { "create_new_part" }, asked);
             Assert.Null(app.ActiveDoc);
             Assert.False(engine.LastRunSucceeded);
+            Assert.Contains("Cancelada por el usuario.", engine.LastRunSummary);
         }
 
         [Fact]
@@ -136,25 +137,21 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
-        public void ASketchedRectangleIsExtrudedIntoThePart()
+        public void ANamedBuildRunsThroughTheEngineIntoANewPart()
         {
-            var app = TestEnvironment.OpenApp(out string folder);
-            var toolset = Toolset(app);
-            Assert.True((bool)Execute(toolset, "create_new_part", "{}")["ok"]);
-            var sketch = Execute(toolset, "sketch_rectangle", "{\"plane\":\"Front\",\"width\":0.04,\"height\":0.02}");
-            Assert.Equal("Sketch1", (string)sketch["data"]["sketch_name"]);
-            var boss = Execute(toolset, "extrude_boss", "{\"depth\":0.01}");
-            Assert.True((bool)boss["ok"], (string)boss["error"]);
-            Assert.Equal(0.01, (double)boss["data"]["actual_depth"], 9);
+            var app = TestEnvironment.OpenApp(out _);
+            var log = new List<string>();
+            var engine = Engine(app, log);
+            Run(engine, "crea una pieza nueva con create_new_part, luego sketch_rectangle 0.1 0.05 y extrude_boss 0.02");
 
-            string path = Path.Combine(folder, "bloque.sldprt");
-            Assert.True((bool)Execute(toolset, "save_as", "{\"path\":\"" + path.Replace("\\", "/") + "\"}")["ok"]);
-            var saved = JObject.Parse(File.ReadAllText(path));
-            var features = saved["features"].Select(f => (string)f["name"] + ":" + (string)f["type"]).ToArray();
-            Assert.Equal(new[] { "Sketch1:ProfileFeature", "Boss-Extrude1:Extrusion" }, features.Skip(4));
-            Assert.Equal("Sketch1", (string)saved["features"][5]["sketch"]);
-            Assert.Equal(0.04 * 0.02 * 0.01, (double)saved["mass"]["volume"], 12);
-            Assert.Equal(6, saved["bodies"][0]["faces"].Count());
+            Assert.True(engine.LastRunSucceeded, engine.LastRunSummary);
+            Assert.Contains("verificada", engine.LastRunSummary);
+            Assert.Equal(new[] { "create_new_part", "sketch_rectangle", "extrude_boss" }, engine.CurrentPlan.Steps.Select(s => s.PreferredTool));
+            var toolset = Toolset(app);
+            var tree = Execute(toolset, "get_textual_feature_tree", "{}");
+            Assert.Equal(new[] { "Sketch1", "Boss-Extrude1" }, tree["data"]["features"].Select(f => (string)f["name"]).Skip(4));
+            Assert.Equal(1, CadSessionState.Capture(app, false).BodyCount);
+            Assert.Equal(0.1 * 0.05 * 0.02 * 1000, (double)Execute(toolset, "get_mass_properties", "{}")["data"]["mass"], 9);
         }
 
         [Fact]
