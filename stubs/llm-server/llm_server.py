@@ -58,6 +58,10 @@ def tool_name(tool):
     return tool.get("function", {}).get("name") or tool.get("name")
 
 
+def tool_parameters(tool):
+    return tool.get("function", {}).get("parameters") or {}
+
+
 def named_tools(names, text):
     """The tool names written in the text, in order, each with the numbers written after it."""
     found = sorted((m.start(), m.end(), n) for n in names for m in re.finditer(r"\b" + re.escape(n) + r"\b", text))
@@ -106,7 +110,7 @@ def next_tool_call(tools, messages):
             if name in called:
                 continue
             tool = next(t for t in tools if tool_name(t) == name)
-            return name, fill(tool.get("function", {}).get("parameters") or {}, text, nums)
+            return name, fill(tool_parameters(tool), text, nums)
         return None
     return None
 
@@ -179,18 +183,17 @@ class Handler(BaseHTTPRequestHandler):
         message = {"role": "assistant", "content": text}
         schema = body.get("format")
         tools = body.get("tools")
-        last = messages[-1] if messages else {}
         if isinstance(schema, dict):
             answer = fill(schema, text, numbers(text))
             items = ((schema.get("properties") or {}).get("steps") or {}).get("items") or {}
-            listed = {tool_name(t): t.get("function", {}).get("parameters") or {} for t in tools or []} or catalogue_parameters(messages)
+            listed = {tool_name(t): tool_parameters(t) for t in tools or []} or catalogue_parameters(messages)
             catalogue = ((items.get("properties") or {}).get("preferred_tool") or {}).get("enum") or []
             steps = plan_steps(items, text, {name: listed.get(name) or {} for name in catalogue})
             if steps:
                 answer["steps"] = steps
             message["content"] = json.dumps(answer)
-        elif tools and next_tool_call(tools, messages):
-            name, arguments = next_tool_call(tools, messages)
+        elif tools and (call := next_tool_call(tools, messages)):
+            name, arguments = call
             message["content"] = ""
             message["tool_calls"] = [{"function": {"name": name, "arguments": arguments}}]
         if not body.get("stream", True):
