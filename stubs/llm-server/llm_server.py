@@ -1,12 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in LLM server: a plain replacement for an OpenAI-compatible service and for Ollama, so
 the add-in's providers can be run and tested on this machine. It is not a language model: every
-answer is made from the request. A chat reply repeats the last user message; an answer to a JSON
-schema fills the schema's required fields (an enum with the value the message names, an array with its
-minItems items), and a plan's steps are the tools the message names, in order; an answer to a tools
-request calls the next tool that the latest user message naming tools names and that was not called
-since. A tool's numeric arguments are the numbers written after its name, filled into its parameters
-(from the request's tools, or from the catalogue the system prompt lists as "- name: ... {hint}").
+answer is made from the request. A chat reply repeats the last user message; an answer to a JSON schema
+(Ollama's format, or the plan schema a system message gives as "Esquema JSON del plan: {...}") reads the
+message without the JSON it quotes and fills the schema's required fields (an enum with the value the message
+names, an array with its minItems items, text with the message's first line), and a plan's steps are the
+tools the message names, in order; otherwise the next tool that the latest user message naming tools names
+and that was not called since is called: natively in an Ollama tools request, as a text decision
+```json {"tool": ..., "args": {...}}``` on the OpenAI-compatible path (tools read from the system prompt, a
+tool result sent as "[tool:name]" marking its tool called). A tool's numeric arguments are the numbers
+written after its name, filled into its parameters (from the request's tools, or from the system prompt's
+catalogue "- name: ... {hint}" or manifest "· name" / "args: {hint}").
 A model the server does not list is refused with an error, as a real server does.
 
     python3 stubs/llm-server/llm_server.py PORT [MODEL ...]
@@ -27,6 +31,21 @@ def last_user_text(messages):
         if message.get("role") == "user":
             return message.get("content") or ""
     return ""
+
+
+def prose(text):
+    """The text without the JSON objects and arrays it quotes."""
+    kept, index, decoder = [], 0, json.JSONDecoder()
+    while index < len(text):
+        if text[index] in "{[":
+            try:
+                index = decoder.raw_decode(text, index)[1]
+                continue
+            except ValueError:
+                pass
+        kept.append(text[index])
+        index += 1
+    return "".join(kept)
 
 
 def numbers(text):
@@ -51,7 +70,7 @@ def fill(schema, text, nums):
         return int(value) if kind == "integer" else value
     if kind == "boolean":
         return False
-    return text
+    return text.strip().split("\n")[0]
 
 
 def tool_name(tool):
@@ -69,11 +88,18 @@ def named_tools(names, text):
     return [(name, numbers(text[end:found[i + 1][0] if i + 1 < len(found) else len(text)])) for i, (_, end, name) in enumerate(found)]
 
 
+def system_text(messages):
+    return "\n".join(m.get("content") or "" for m in messages if m.get("role") == "system")
+
+
 def catalogue_parameters(messages):
-    """Each listed tool's numeric parameters as a schema, read from the system prompt's catalogue lines."""
-    system = "\n".join(m.get("content") or "" for m in messages if m.get("role") == "system")
+    """Each listed tool's numeric parameters as a schema, read from the system prompt's catalogue
+    lines ("- name: ... {hint}") or its tool manifest ("· name" with an "args: {hint}" line)."""
+    system = system_text(messages)
     found = {}
-    for name, hint in re.findall(r"^- (\S+?)(?: \[[^\]]*\])?: .*?(\{[^{}]*\})?\s*$", system, re.M):
+    listed = re.findall(r"^- (\S+?)(?: \[[^\]]*\])?: .*?(\{[^{}]*\})?\s*$", system, re.M)
+    listed += re.findall(r"^· (\S+).*\n +.*\n(?: +args: (\{[^{}]*\}))?", system, re.M)
+    for name, hint in listed:
         keys = re.findall(r"\"(\w+)\"\s*:\s*(?:<[^>]*>|-?\d)", hint)
         found[name] = {"type": "object", "properties": {k: {"type": "number"} for k in keys}, "required": keys}
     return found
@@ -89,30 +115,42 @@ def plan_steps(items, text, parameters):
     return steps
 
 
-def next_tool_call(tools, messages):
+def next_tool_call(parameters, messages):
     """The first tool, in the order the latest user message naming tools names them, that has not
-    been called since that message, with its numeric arguments."""
-    names = [tool_name(t) for t in tools or [] if tool_name(t)]
+    been called since that message, with its numeric arguments. A tool result sent as a user
+    message ("[tool:name]" first) is no request; it and a native tool message mark the tool called."""
     for index in range(len(messages) - 1, -1, -1):
         message = messages[index]
-        if message.get("role") != "user":
-            continue
         text = message.get("content") or ""
-        found = named_tools(names, text)
+        if message.get("role") != "user" or text.startswith("[tool:"):
+            continue
+        found = named_tools(parameters, text)
         if not found:
             continue
         called = set()
         for later in messages[index + 1:]:
             called.update(c.get("function", {}).get("name") for c in later.get("tool_calls") or [])
+            called.update(re.findall(r"^\[tool:(\S+)\]", later.get("content") or "") if later.get("role") == "user" else [])
             if later.get("role") == "tool":
                 called.add(later.get("tool_name"))
         for name, nums in found:
-            if name in called:
-                continue
-            tool = next(t for t in tools if tool_name(t) == name)
-            return name, fill(tool_parameters(tool), text, nums)
+            if name not in called:
+                return name, fill(parameters[name], text, nums)
         return None
     return None
+
+
+def plan_answer(schema, tools, messages, text):
+    """The schema filled from the text without the JSON it quotes, its steps the tools that text names."""
+    text = prose(text)
+    answer = fill(schema, text, numbers(text))
+    items = ((schema.get("properties") or {}).get("steps") or {}).get("items") or {}
+    listed = {tool_name(t): tool_parameters(t) for t in tools or []} or catalogue_parameters(messages)
+    catalogue = ((items.get("properties") or {}).get("preferred_tool") or {}).get("enum") or []
+    steps = plan_steps(items, text, {name: listed.get(name) or {} for name in catalogue})
+    if steps:
+        answer["steps"] = steps
+    return json.dumps(answer)
 
 
 def pieces(text):
@@ -168,10 +206,15 @@ class Handler(BaseHTTPRequestHandler):
         messages = body.get("messages") or []
         text = last_user_text(messages)
         if openai:
-            return self.openai_chat(body, model, text)
+            return self.openai_chat(body, model, messages, text)
         self.ollama_chat(body, model, messages, text)
 
-    def openai_chat(self, body, model, text):
+    def openai_chat(self, body, model, messages, text):
+        schema = re.search(r"Esquema JSON del plan: ", system_text(messages))
+        if schema:
+            text = plan_answer(json.JSONDecoder().raw_decode(system_text(messages), schema.end())[0], None, messages, text)
+        elif call := next_tool_call(catalogue_parameters(messages), messages):
+            text = "```json\n" + json.dumps({"tool": call[0], "args": call[1]}) + "\n```"
         if not body.get("stream"):
             return self.send_json(200, {"object": "chat.completion", "model": model,
                                         "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}]})
@@ -184,15 +227,8 @@ class Handler(BaseHTTPRequestHandler):
         schema = body.get("format")
         tools = body.get("tools")
         if isinstance(schema, dict):
-            answer = fill(schema, text, numbers(text))
-            items = ((schema.get("properties") or {}).get("steps") or {}).get("items") or {}
-            listed = {tool_name(t): tool_parameters(t) for t in tools or []} or catalogue_parameters(messages)
-            catalogue = ((items.get("properties") or {}).get("preferred_tool") or {}).get("enum") or []
-            steps = plan_steps(items, text, {name: listed.get(name) or {} for name in catalogue})
-            if steps:
-                answer["steps"] = steps
-            message["content"] = json.dumps(answer)
-        elif tools and (call := next_tool_call(tools, messages)):
+            message["content"] = plan_answer(schema, tools, messages, text)
+        elif tools and (call := next_tool_call({tool_name(t): tool_parameters(t) for t in tools if tool_name(t)}, messages)):
             name, arguments = call
             message["content"] = ""
             message["tool_calls"] = [{"function": {"name": name, "arguments": arguments}}]

@@ -13,12 +13,12 @@ namespace AlredexTools.Tests
 {
     public class AgentTests
     {
-        /// <summary>An engine as the task pane builds it: the toolset on the application, the Ollama provider at the stand-in LLM server.</summary>
-        static AIAgentEngine Engine(SldWorks app, List<string> log, bool confirm = false)
+        /// <summary>An engine as the task pane builds it: the toolset on the application, the provider (Ollama unless named) at the stand-in LLM server.</summary>
+        static AIAgentEngine Engine(SldWorks app, List<string> log, bool confirm = false, string provider = "ollama")
         {
             var uiSync = new Control();
             uiSync.CreateControl();
-            var engine = new AIAgentEngine(new SolidWorksAgentToolset(uiSync, () => app), () => AIProviderRegistry.Get("ollama"),
+            var engine = new AIAgentEngine(new SolidWorksAgentToolset(uiSync, () => app), () => AIProviderRegistry.Get(provider),
                 () => "standin-chat", () => "", () => LlmServer.Url, () => 12, () => confirm);
             engine.OnToolInvocation = (t, a) => log.Add("tool: " + t);
             engine.OnToolResult = (t, r) => log.Add("result: " + t + " " + r);
@@ -136,12 +136,14 @@ namespace AlredexTools.Tests
             Assert.EndsWith(expected, (string)result.SelectToken(path));
         }
 
-        [Fact]
-        public void ANamedBuildRunsThroughTheEngineIntoANewPart()
+        [Theory]
+        [InlineData("ollama")]
+        [InlineData("custom")]
+        public void ANamedBuildRunsThroughTheEngineIntoANewPart(string provider)
         {
             var app = TestEnvironment.OpenApp(out _);
             var log = new List<string>();
-            var engine = Engine(app, log);
+            var engine = Engine(app, log, provider: provider);
             Run(engine, "crea una pieza nueva con create_new_part, luego sketch_rectangle 0.1 0.05 y extrude_boss 0.02");
 
             Assert.True(engine.LastRunSucceeded, engine.LastRunSummary);
@@ -152,6 +154,24 @@ namespace AlredexTools.Tests
             Assert.Equal(new[] { "Sketch1", "Boss-Extrude1" }, tree["data"]["features"].Select(f => (string)f["name"]).Skip(4));
             Assert.Equal(1, CadSessionState.Capture(app, false).BodyCount);
             Assert.Equal(0.1 * 0.05 * 0.02 * 1000, (double)Execute(toolset, "get_mass_properties", "{}")["data"]["mass"], 9);
+        }
+
+        [Fact]
+        public void AFailedStepIsRepairedOnceAndTheTaskEndsWithTheToolsError()
+        {
+            var app = TestEnvironment.OpenApp(out _);
+            var log = new List<string>();
+            var engine = Engine(app, log);
+            Run(engine, "crea una pieza nueva con create_new_part, luego sketch_rectangle 0.1 0.05 y extrude_boss 0.02");
+            var progress = new List<string>();
+            engine.OnProgressUpdated = (stage, done, total) => progress.Add(stage);
+            Run(engine, "crea una pieza nueva con create_new_part, luego sketch_rectangle 0.1 0.05 y extrude_boss 0.02");
+
+            Assert.Single(progress, "Plan reajustado");
+            Assert.Equal(new[] { "create_new_part", "save_as" }, engine.CurrentPlan.Steps.Select(s => s.PreferredTool));
+            Assert.False(engine.LastRunSucceeded);
+            Assert.StartsWith("El documento 'Pieza1' tiene cambios sin guardar", engine.LastRunSummary);
+            Assert.Equal("Pieza1", ((ModelDoc2)app.ActiveDoc).GetTitle());
         }
 
         [Fact]
