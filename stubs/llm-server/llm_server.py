@@ -110,7 +110,7 @@ def plan_steps(items, text, parameters):
     steps = []
     for index, (name, nums) in enumerate(named_tools(parameters, text)):
         step = fill(items, text, [])
-        step.update(id="step_%d" % (index + 1), preferred_tool=name, arguments=fill(parameters[name], text, nums))
+        step.update(id="step_%d" % (index + 1), preferred_tool=name, arguments=fill(parameters[name] or {"type": "object"}, text, nums))
         steps.append(step)
     return steps
 
