@@ -140,12 +140,12 @@ def next_tool_call(parameters, messages):
     return None
 
 
-def plan_answer(schema, tools, messages, text):
-    """The schema filled from the text without the JSON it quotes, its steps the tools that text names."""
+def plan_answer(schema, listed, text):
+    """The schema filled from the text without the JSON it quotes, its steps the tools that text names
+    (parameters from listed: each tool's name and parameter schema)."""
     text = prose(text)
     answer = fill(schema, text, numbers(text))
     items = ((schema.get("properties") or {}).get("steps") or {}).get("items") or {}
-    listed = {tool_name(t): tool_parameters(t) for t in tools or []} or catalogue_parameters(messages)
     catalogue = ((items.get("properties") or {}).get("preferred_tool") or {}).get("enum") or []
     steps = plan_steps(items, text, {name: listed.get(name) or {} for name in catalogue})
     if steps:
@@ -210,9 +210,10 @@ class Handler(BaseHTTPRequestHandler):
         self.ollama_chat(body, model, messages, text)
 
     def openai_chat(self, body, model, messages, text):
-        schema = re.search(r"Esquema JSON del plan: ", system_text(messages))
+        system = system_text(messages)
+        schema = re.search(r"Esquema JSON del plan: ", system)
         if schema:
-            text = plan_answer(json.JSONDecoder().raw_decode(system_text(messages), schema.end())[0], None, messages, text)
+            text = plan_answer(json.JSONDecoder().raw_decode(system, schema.end())[0], catalogue_parameters(messages), text)
         elif call := next_tool_call(catalogue_parameters(messages), messages):
             text = "```json\n" + json.dumps({"tool": call[0], "args": call[1]}) + "\n```"
         if not body.get("stream"):
@@ -225,10 +226,10 @@ class Handler(BaseHTTPRequestHandler):
     def ollama_chat(self, body, model, messages, text):
         message = {"role": "assistant", "content": text}
         schema = body.get("format")
-        tools = body.get("tools")
+        tools = {tool_name(t): tool_parameters(t) for t in body.get("tools") or [] if tool_name(t)}
         if isinstance(schema, dict):
-            message["content"] = plan_answer(schema, tools, messages, text)
-        elif tools and (call := next_tool_call({tool_name(t): tool_parameters(t) for t in tools if tool_name(t)}, messages)):
+            message["content"] = plan_answer(schema, tools or catalogue_parameters(messages), text)
+        elif tools and (call := next_tool_call(tools, messages)):
             name, arguments = call
             message["content"] = ""
             message["tool_calls"] = [{"function": {"name": name, "arguments": arguments}}]
