@@ -1169,8 +1169,8 @@ namespace GarsaLor
                             continue;
                         }
                         // A reply with no tool call ends the turn quietly unless the task text is
-                        // a mutation request. The reply is already in history.
-                        if (!LooksLikeCadAction(taskText))
+                        // a mutation request or a task transaction is open. The reply is already in history.
+                        if (!LooksLikeCadAction(taskText) && taskCheckpoint == null)
                         {
                             if (IsTrivialAssistantResponse(assistantFull))
                             {
