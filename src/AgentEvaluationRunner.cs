@@ -558,7 +558,7 @@ namespace GarsaLor
                 Id = "select_seed",
                 Description = "Seleccionar la feature de corte semilla.",
                 PreferredTool = "select_last_feature",
-                Arguments = Newtonsoft.Json.Linq.JObject.Parse("{\"skip\":0,\"append\":false,\"mark\":0}"),
+                Arguments = Newtonsoft.Json.Linq.JObject.Parse("{\"skip\":1,\"append\":false,\"mark\":0}"),
                 DependsOn = new List<string> { "seed_cut", "axis" }
             });
             steps.Add(new CadPlanStep
