@@ -139,8 +139,11 @@ namespace GarsaLor
 
         private void PositionOverlay()
         {
-            // Only the Parent set in OnParentChanged is used. If no parent was ever assigned,
-            // positioning is skipped and the overlay keeps its old bounds.
+            // The overlay is moved to the current top-level ancestor when an ancestor was parented
+            // later. If no parent was ever assigned, positioning is skipped and the overlay keeps
+            // its old bounds.
+            var top = GetRoot();
+            if (top != this && _overlay.Parent != top) top.Controls.Add(_overlay);
             var root = _overlay.Parent; // al ser hijo del root, Parent = root
             if (root == null) return;
 
@@ -366,9 +369,9 @@ namespace GarsaLor
             switch (e.KeyCode)
             {
                 case Keys.Down:
-                    // Stops at the last match. With an empty list the result is Min(x, -1) = -1,
+                    // Stops at the last drawn row. With an empty list the result is Min(x, -1) = -1,
                     // so no row is selected.
-                    _keyboardIdx = Math.Min(_keyboardIdx + 1, _filtered.Count - 1);
+                    _keyboardIdx = Math.Min(_keyboardIdx + 1, Math.Min(_filtered.Count, MAX_VISIBLE) - 1);
                     _overlay.Invalidate();
                     e.Handled = true;
                     break;
