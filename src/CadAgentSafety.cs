@@ -36,10 +36,9 @@ namespace GarsaLor
             // When a tool carries no metadata, a fallback is built from the tool itself, so a tool
             // without metadata is still classified.
             CadToolMetadata metadataForCategory = tool.Metadata ?? CadToolMetadata.FromTool(tool);
-            // This check is case-sensitive while the flag below is case-insensitive, so a category
-            // such as "API" skips this rejection but is still treated as the generic API tool
-            // further down.
-            if (metadataForCategory.Category == "api" && !rawApiAllowed)
+            // This check ignores case like the flag below, so a category such as "API" is
+            // rejected here too when raw API access is not allowed.
+            if (string.Equals(metadataForCategory.Category, "api", StringComparison.OrdinalIgnoreCase) && !rawApiAllowed)
                 return Reject("El acceso generico a la API de SolidWorks no esta autorizado para esta tarea.");
             bool genericApiTool = string.Equals(metadataForCategory.Category, "api", StringComparison.OrdinalIgnoreCase);
 
