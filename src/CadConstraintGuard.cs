@@ -157,13 +157,27 @@ namespace GarsaLor
             {
                 // The last matching entry in the list wins, so a name holding several qualifiers
                 // is judged only by the later one.
-                if (left.Contains(qualifier)) leftQualifier = qualifier;
-                if (right.Contains(qualifier)) rightQualifier = qualifier;
+                if (left.Contains(qualifier)) leftQualifier = CanonicalQualifier(qualifier);
+                if (right.Contains(qualifier)) rightQualifier = CanonicalQualifier(qualifier);
             }
             // A name with a qualifier never matches one without, so "outerdiameter" does not match
             // plain "diameter".
             if ((leftQualifier == null) != (rightQualifier == null)) return true;
             return leftQualifier != null && !string.Equals(leftQualifier, rightQualifier, StringComparison.Ordinal);
+        }
+
+        private static string CanonicalQualifier(string qualifier)
+        {
+            switch (qualifier)
+            {
+                case "exterior": return "outer";
+                case "interior": return "inner";
+                case "cabeza": return "head";
+                case "agujero": return "hole";
+                case "rosca": return "thread";
+                case "ranura": return "slot";
+                default: return qualifier;
+            }
         }
 
         private static bool IsGenericDimensionMatch(string left, string right)
