@@ -664,13 +664,13 @@ namespace GarsaLor
             if (!isGear || !isSpur || !toothMatch.Success || !int.TryParse(toothMatch.Groups["count"].Success ? toothMatch.Groups["count"].Value : toothMatch.Groups["z"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out toothCount) || toothCount < 3) return false;
             // The module is taken as a length; a bare number falls back to millimetres, so "modulo
             // 2" becomes 0.002 m.
-            var moduleMatch = Regex.Match(text, @"\b(?:modulo|module)\s*(?:=|de)?\s*(?<measurement>\d+(?:[\.,]\d+)?\s*(?:mm|cm|m|in|inch|inches|pulgadas?|"")?)", RegexOptions.CultureInvariant);
+            var moduleMatch = Regex.Match(text, @"\b(?:modulo|module)\s*(?:=|de)?\s*(?<measurement>\d+(?:[\.,]\d+)?\s*(?:(?:mm|cm|m|in|inch|inches|pulgadas?)\b|"")?)", RegexOptions.CultureInvariant);
             double modulus;
             if (!moduleMatch.Success || !CadDimension.TryParseLength(moduleMatch.Groups["measurement"].Value, CadLengthUnit.Millimeter, out modulus) || modulus <= 0) return false;
             specification = new SpurGearSpecification { ToothCount = toothCount, ModuleMeters = modulus };
             // Face width is optional; "espesor"/"thickness" count as width, and when nothing is
             // found, axial width is not checked.
-            var widthMatch = Regex.Match(text, @"\b(?:ancho|width|espesor|thickness)\s*(?:=|de)?\s*(?<measurement>\d+(?:[\.,]\d+)?\s*(?:mm|cm|m|in|inch|inches|pulgadas?|"")?)", RegexOptions.CultureInvariant);
+            var widthMatch = Regex.Match(text, @"\b(?:ancho|width|espesor|thickness)\s*(?:=|de)?\s*(?<measurement>\d+(?:[\.,]\d+)?\s*(?:(?:mm|cm|m|in|inch|inches|pulgadas?)\b|"")?)", RegexOptions.CultureInvariant);
             double width;
             if (widthMatch.Success && CadDimension.TryParseLength(widthMatch.Groups["measurement"].Value, CadLengthUnit.Millimeter, out width) && width > 0)
                 specification.FaceWidthMeters = width;
@@ -731,7 +731,7 @@ namespace GarsaLor
             var halfThickness = Math.PI / (2.0 * gear.ToothCount);
             // Turns the flank so that it crosses the pitch circle at +halfThickness; mirroring in
             // y then gives a tooth centred on the +x axis.
-            var rotation = halfThickness - pitchInvolute;
+            var rotation = halfThickness + pitchInvolute;
             // When the root circle lies outside the base circle, the flank starts at the root
             // radius. Otherwise it starts on the base circle (t=0), and a radial segment is added
             // below it further down.
@@ -751,7 +751,7 @@ namespace GarsaLor
                 // length. Index 0 sits on the start radius and the last index on the tip radius.
                 var t = baseParameter + (addendumParameter - baseParameter) * (index / (double)segments);
                 var x = baseRadius * (Math.Cos(t) + t * Math.Sin(t));
-                var y = baseRadius * (Math.Sin(t) - t * Math.Cos(t));
+                var y = -baseRadius * (Math.Sin(t) - t * Math.Cos(t));
                 right.Add(Rotate(x, y, rotation));
             }
             var profile = new List<double[]>();
