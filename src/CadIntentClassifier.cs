@@ -326,7 +326,7 @@ namespace GarsaLor
                 return AgentRequestIntent.CadQuery;
             // Context-scoped action words are stronger than ordinary nouns for
             // commands, but they must not swallow Spanish imperatives.
-            if (ContextualMutationRequest.IsMatch(normalized) && (cad || commandShaped))
+            if (!question && ContextualMutationRequest.IsMatch(normalized) && (cad || commandShaped))
                 return AgentRequestIntent.CadMutation;
             // An imperative at a clause start authorizes mutation only after every question and
             // negation guard above has passed.
