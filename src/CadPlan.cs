@@ -102,7 +102,7 @@ namespace GarsaLor
             // false. With no required steps the result is true.
             foreach (CadPlanStep step in Steps.Where(s => s.Required))
             {
-                if (step.Status == CadPlanStepStatus.Completed) continue;
+                if (step.Status == CadPlanStepStatus.Completed || step.Status == CadPlanStepStatus.Skipped) continue;
                 if (string.Equals(step.Capability, "verify", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(step.Capability, "finish", StringComparison.OrdinalIgnoreCase))
                 {
@@ -264,12 +264,20 @@ namespace GarsaLor
             var completed = Steps.Where(step => step.Status == CadPlanStepStatus.Completed).ToList();
             var pending = (replacementSteps ?? Enumerable.Empty<CadPlanStep>()).Where(step => step != null).Where(step => !string.Equals(step.Capability, "inspect", StringComparison.OrdinalIgnoreCase) || !completed.Any(value => string.Equals(value.Capability, "inspect", StringComparison.OrdinalIgnoreCase))).ToList();
             Steps = completed.Concat(pending).ToList();
-            // Blank or duplicated Ids are renamed to their position. Renaming happens inside the
-            // loop, so only the earlier copies of a duplicate change. For example, with Id "a" at
-            // indices 1 and 2, index 1 becomes step_2, and index 2 then counts one "a" and keeps
-            // it. DependsOn entries are not rewritten.
+            // Blank or duplicated Ids are renamed to their position, or to the next step number
+            // that no step uses yet. Renaming happens inside the loop, so only the earlier copies
+            // of a duplicate change. For example, with Id "a" at indices 1 and 2, index 1 becomes
+            // step_2, and index 2 then counts one "a" and keeps it. DependsOn entries are not
+            // rewritten.
             for (int index = 0; index < Steps.Count; index++)
-                if (string.IsNullOrWhiteSpace(Steps[index].Id) || Steps.Count(step => string.Equals(step.Id, Steps[index].Id, StringComparison.OrdinalIgnoreCase)) > 1) Steps[index].Id = "step_" + (index + 1);
+                if (string.IsNullOrWhiteSpace(Steps[index].Id) || Steps.Count(step => string.Equals(step.Id, Steps[index].Id, StringComparison.OrdinalIgnoreCase)) > 1) Steps[index].Id = NextFreeStepId(index);
+        }
+
+        private string NextFreeStepId(int index)
+        {
+            int number = index + 1;
+            while (Steps.Any(step => string.Equals(step.Id, "step_" + number, StringComparison.OrdinalIgnoreCase))) number++;
+            return "step_" + number;
         }
 
         private bool DependenciesAreCompleted(CadPlanStep step)
