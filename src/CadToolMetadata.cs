@@ -329,6 +329,7 @@ namespace GarsaLor
             {
                 metadata.Category = "file"; metadata.Capability = "file";
                 metadata.Effect = CadMutationEffect.File; metadata.RollbackOnFailure = false;
+                metadata.SafeForAutomaticRetry = false;
             }
             else if (lowered.Contains("assembly") || lowered.Contains("component") ||
                      lowered.Contains("mate") || lowered.Contains("interference"))
