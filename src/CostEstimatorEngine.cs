@@ -157,7 +157,8 @@ namespace GarsaLor
                     if (!infoCacheByInstanceKey.TryGetValue(infoKey, out var info))
                     {
                         var loadedDoc = SafeComponentModel(occurrence.Component);
-                        bool isAssemblyDoc = loadedDoc is IAssemblyDoc;
+                        bool isAssemblyDoc = loadedDoc is IAssemblyDoc ||
+                            (loadedDoc == null && (occurrence.FilePath ?? "").EndsWith(".sldasm", StringComparison.OrdinalIgnoreCase));
 
                         info = AnalyzeComponentDocument(
                             path: occurrence.FilePath,
@@ -1386,7 +1387,7 @@ namespace GarsaLor
                 {
                     try
                     {
-                        flatFeature.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, 2, null);
+                        flatFeature.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, (int)swInConfigurationOpts_e.swThisConfiguration, null);
                     }
                     catch
                     {
@@ -1744,7 +1745,6 @@ namespace GarsaLor
 
                 var namesA = names as object[];
                 var valsA = vals as object[];
-                var resValsA = resVals as object[];
 
                 if (namesA == null)
                     return dict;
@@ -1757,12 +1757,9 @@ namespace GarsaLor
 
                     string value = null;
 
-                    // The resolved value is preferred, so expressions and links show their
-                    // evaluated text. The raw value is used only when the resolved one is empty.
-                    if (resValsA != null && i < resValsA.Length)
-                        value = resValsA[i]?.ToString();
-
-                    if (string.IsNullOrWhiteSpace(value) && valsA != null && i < valsA.Length)
+                    // The values array already holds the evaluated text of expressions and links.
+                    // The fourth array holds resolve-status codes, not property text.
+                    if (valsA != null && i < valsA.Length)
                         value = valsA[i]?.ToString();
 
                     if (!string.IsNullOrWhiteSpace(value))
