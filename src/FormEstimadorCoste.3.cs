@@ -374,7 +374,7 @@ namespace GarsaLor
             // matches the key "costokg" because the comparison ignores case.
             List<string> headers = rows[headerIdx].Select(NormalizeImportedRateHeader).ToList();
             int materialIdx = FindImportedHeaderIndex(headers, "material");
-            int kgIdx = FindImportedHeaderIndex(headers, "kg", "costokg", "costoperkg", "costperkg");
+            int kgIdx = FindImportedHeaderIndex(headers, "kg", "costokg", "costoperkg", "costoporkg", "costperkg");
             // The "²" character is normalized to "2", so "m²" only matches the same header that
             // "m2" already matches.
             int m2Idx = FindImportedHeaderIndex(headers, "m2", "m²", "costom2", "costoporm2", "costpersquaremeter");
