@@ -428,15 +428,15 @@ namespace GarsaLor
             if (config == null || model == null) return string.Empty;
             try
             {
-                // The cases follow the BOMPartNoSource values: 1 document name, 2 configuration
-                // name, 4 parent configuration name, 8 user-specified name. Any other value gives
+                // The cases follow the BOMPartNoSource values: 1 configuration name, 2 document
+                // name, 3 parent configuration name, 4 user-specified name. Any other value gives
                 // an empty result.
                 switch (config.BOMPartNoSource)
                 {
-                    case 1: return Path.GetFileNameWithoutExtension(model.GetPathName());
-                    case 2: return config.Name;
-                    case 4: { var p = config.GetParent(); return (p as Configuration)?.Name ?? string.Empty; }
-                    case 8: return config.AlternateName ?? string.Empty;
+                    case 1: return config.Name;
+                    case 2: return Path.GetFileNameWithoutExtension(model.GetPathName());
+                    case 3: { var p = config.GetParent(); return (p as Configuration)?.Name ?? string.Empty; }
+                    case 4: return config.AlternateName ?? string.Empty;
                     default: return string.Empty;
                 }
             }

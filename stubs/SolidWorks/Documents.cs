@@ -373,7 +373,8 @@ namespace SolidWorks.StandIn
         public string Name { get => _data.Name; set => _data.Name = value; }
         public string Description { get => _data.Description; set => _data.Description = value; }
         public string AlternateName { get; set; } = "";
-        public int BOMPartNoSource { get; set; } = 1;
+        /// <summary>2, the document name, as SolidWorks sets it for a new configuration.</summary>
+        public int BOMPartNoSource { get; set; } = 2;
         public object GetParent() => null;
 
         public Component2 GetRootComponent3(bool resolve) =>
