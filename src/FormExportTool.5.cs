@@ -296,13 +296,14 @@ namespace GarsaLor
             // When the result is not NoError, the file wait below and the SaveAs 3D fallback both
             // run. The fallback therefore runs only for a non-zero code, and the NoError wording
             // in the messages below is never chosen.
+            DateTime previousWriteUtc = File.Exists(destPath) ? File.GetLastWriteTimeUtc(destPath) : DateTime.MinValue;
             int result = ext.PublishTo3DPDF(mbdData);
             if (result == (int)swPublishTo3DPDFError_e.swPublishTo3DPDFError_NoError)
                 return ExportSaveOutcome.Ok(0);
 
             // Algunos equipos devuelven codigo no exitoso aunque el PDF termina escrito.
             // Validamos materializacion real del archivo antes de considerar fallo.
-            if (EsperarArchivoGenerado(destPath, 2500))
+            if (EsperarArchivoGenerado(destPath, 2500) && EsperarArchivoActualizado(destPath, previousWriteUtc, 2500))
                 return ExportSaveOutcome.Ok(0);
 
             // Fallback de compatibilidad: si MBD no publica, intentamos 3D PDF via SaveAs 3D.
@@ -321,6 +322,17 @@ namespace GarsaLor
             // The publish error code goes into the error field, so the report shows MBD codes here
             // and SaveAs codes elsewhere.
             return ExportSaveOutcome.Fail(rawError + " | Fallback SaveAs 3D: " + fallback.Message, result, 0);
+        }
+
+        private bool EsperarArchivoActualizado(string path, DateTime previousWriteUtc, int timeoutMs)
+        {
+            var sw = Stopwatch.StartNew();
+            while (true)
+            {
+                try { if (File.GetLastWriteTimeUtc(path) != previousWriteUtc) return true; } catch { }
+                if (sw.ElapsedMilliseconds >= timeoutMs) return false;
+                System.Threading.Thread.Sleep(120);
+            }
         }
 
         private ExportSaveOutcome Exportar3DPdfLegacy(ModelDocExtension ext, string destPath)
