@@ -442,9 +442,10 @@ namespace GarsaLor
                         });
                     }
 
-                    // Each model is closed once processed, keeping open documents bounded in large
-                    // batches. The active document is excluded.
-                    if (!string.Equals(modelPath, _docPath, StringComparison.OrdinalIgnoreCase))
+                    // Each auto-opened model is closed once processed, keeping open documents
+                    // bounded in large batches. The active document is excluded.
+                    if (!string.Equals(modelPath, _docPath, StringComparison.OrdinalIgnoreCase)
+                        && _autoOpenedModelPaths.Contains(modelPath))
                     {
                         if (TryCloseModelDocument(modelPath, null))
                             _autoOpenedModelPaths.Remove(modelPath);
@@ -550,7 +551,7 @@ namespace GarsaLor
             }
             finally
             {
-                // Cierra los modelos seleccionados, salvo el documento activo.
+                // Cierra los modelos seleccionados auto-abiertos, salvo el documento activo.
                 foreach (int rowIdx in selectedRows)
                 {
                     if (rowIdx < 0 || rowIdx >= _components.Count) continue;
@@ -558,6 +559,8 @@ namespace GarsaLor
                     if (string.IsNullOrWhiteSpace(modelPathForCleanup))
                         continue;
                     if (string.Equals(modelPathForCleanup, _docPath, StringComparison.OrdinalIgnoreCase))
+                        continue;
+                    if (!_autoOpenedModelPaths.Contains(modelPathForCleanup))
                         continue;
 
                     if (TryCloseModelDocument(modelPathForCleanup, null))
