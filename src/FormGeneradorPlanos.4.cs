@@ -143,7 +143,7 @@ namespace GarsaLor
                 try
                 {
                     Annotation ann = dup.GetAnnotation() as Annotation;
-                    if (ann != null) ann.Visible = 3;
+                    if (ann != null) ann.Visible = (int)swAnnotationVisibilityState_e.swAnnotationHidden;
                 }
                 catch { }
             }
@@ -555,7 +555,7 @@ namespace GarsaLor
 
         /// <summary>
         /// Blank text counts as success with 1:1. "a:b" needs both parts positive. A plain number v
-        /// gives v:1. Parsing uses the invariant culture, so "2,5" is not read as 2.5. It returns
+        /// gives v:1. A decimal comma is read as a decimal point, so "2,5" is read as 2.5. It returns
         /// false otherwise, with num and den left at 1.
         /// </summary>
         private static bool ParseScale(string text, out double num, out double den)
@@ -564,7 +564,7 @@ namespace GarsaLor
             den = 1;
 
             if (string.IsNullOrWhiteSpace(text)) return true;
-            text = text.Trim();
+            text = text.Trim().Replace(',', '.');
 
             var ratioParts = text.Split(':');
             if (ratioParts.Length == 2)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.StandIn
 {
@@ -226,11 +227,10 @@ namespace SolidWorks.StandIn
         public string FullName => Item.Name;
         public double SystemValue { get => Item.Value; set => Item.Value = value; }
 
-        /// <summary>0 shown, 3 hidden, as the drawing generator sets it for duplicates.</summary>
         public int Visible
         {
-            get => Item.Hidden ? 3 : 0;
-            set => Item.Hidden = value == 3;
+            get => (int)(Item.Hidden ? swAnnotationVisibilityState_e.swAnnotationHidden : swAnnotationVisibilityState_e.swAnnotationVisible);
+            set => Item.Hidden = value == (int)swAnnotationVisibilityState_e.swAnnotationHidden;
         }
     }
 

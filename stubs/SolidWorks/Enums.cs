@@ -56,4 +56,5 @@ namespace SolidWorks.Interop.swconst
     public enum swTangencyType_e { swTangencyNone = 0 }
     public enum swThinWallType_e { swThinWallOneDirection = 0 }
     public enum SheetMetalLimitTypeConstants { swSmLimitTypeNone = 0 }
+    public enum swAnnotationVisibilityState_e { swAnnotationVisible = 0, swAnnotationHidden = 1 }
 }
