@@ -965,7 +965,8 @@ namespace GarsaLor
                 string compCfg = occurrence.Config;
                 bool isVirtual = occurrence.IsVirtual;
                 ModelDoc2 loadedDoc = SafeComponentModel(comp);
-                bool isAsm = loadedDoc is IAssemblyDoc;
+                bool isAsm = loadedDoc is IAssemblyDoc ||
+                             string.Equals(Path.GetExtension(compPath ?? ""), ".SLDASM", StringComparison.OrdinalIgnoreCase);
                 // The key is stored on the occurrence so that regrouping after a filter toggle
                 // matches the grouping used here.
                 string infoKey = BuildInfoKey(compPath, compCfg, isVirtual, comp);
