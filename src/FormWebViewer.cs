@@ -340,8 +340,12 @@ namespace GarsaLor
                 dlg.AddExtension = true;
                 // Seeds the dialog from the current text, so a user-edited path is kept as the
                 // starting point.
-                dlg.FileName = Path.GetFileName(_txtDest.Text);
-                dlg.InitialDirectory = Path.GetDirectoryName(_txtDest.Text);
+                try
+                {
+                    dlg.FileName = Path.GetFileName(_txtDest.Text);
+                    dlg.InitialDirectory = Path.GetDirectoryName(_txtDest.Text);
+                }
+                catch (ArgumentException) { }
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                     _txtDest.Text = dlg.FileName;
             }
