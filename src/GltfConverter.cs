@@ -845,11 +845,10 @@ namespace GarsaLor
             if (string.IsNullOrEmpty(json))
                 return "{}";
 
-            // Only a closing script sequence is escaped, because the JSON is inlined in a script
-            // element and a literal "</script" inside a property value would end that element
-            // early. Only these two casings are matched. The "<\/" form still parses as the same
-            // JSON string.
-            return json.Replace("</script", "<\\/script").Replace("</SCRIPT", "<\\/SCRIPT");
+            // Every "</" sequence is escaped, because the JSON is inlined in a script element and
+            // a closing script tag in any letter case inside a property value would end that
+            // element early. The "<\/" form still parses as the same JSON string.
+            return json.Replace("</", "<\\/");
         }
 
         private sealed class ComponentTreeNode
