@@ -623,7 +623,7 @@ namespace GarsaLor
                 toolName = node.Value<string>("tool")
                            ?? node.Value<string>("action")
                            ?? node.Value<string>("name")
-                           ?? node.Value<string>("function")
+                           ?? (node["function"] as JValue)?.Value<string>()
                            ?? node.Value<string>("tool_call");
                 if (string.IsNullOrWhiteSpace(toolName)) continue;
 
@@ -752,7 +752,7 @@ namespace GarsaLor
 
                 // Unlike TryGetStructuredToolName, this does not look at "action" or "tool_call",
                 // so such lines stay text.
-                string toolName = node.Value<string>("tool") ?? node.Value<string>("name") ?? node.Value<string>("function");
+                string toolName = node.Value<string>("tool") ?? node.Value<string>("name") ?? (node["function"] as JValue)?.Value<string>();
                 if (string.IsNullOrWhiteSpace(toolName)) continue;
                 // Non-object args, and "parameters", are not carried over. The call is replayed
                 // with an empty argument object.
