@@ -727,9 +727,9 @@ namespace GarsaLor
                             // head_diameter is the hex size across the flats. The polygon needs
                             // the corner radius, AF / √3. For a 13 mm hex that is about 7.51 mm.
                             double externalRadius = headDiameter / Math.Sqrt(3.0);
-                            // The final true argument makes the polygon inscribed in that radius,
+                            // The final false argument puts the polygon corners on that radius,
                             // so the flats land at the requested width.
-                            sketchMgr.CreatePolygon(0, 0, 0, externalRadius, 0, 0, 6, true);
+                            sketchMgr.CreatePolygon(0, 0, 0, externalRadius, 0, 0, 6, false);
                         }
                         else
                         {
@@ -1754,10 +1754,12 @@ namespace GarsaLor
                     if (saveBefore && !string.IsNullOrWhiteSpace(doc.GetPathName()))
                     {
                         int errors = 0, warnings = 0;
-                        doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings);
+                        bool saved = doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings);
+                        if (!saved || errors != 0)
+                            return Error("No se pudo guardar el documento antes de cerrarlo; no se cerro. errors=" + errors);
                     }
-                    // Closing is done by title. This happens after the optional save, whatever the
-                    // save result was.
+                    // Closing is done by title. This happens after the optional save, and only if
+                    // that save succeeded.
                     swApp.CloseDoc(title);
                     return Ok(new { closed = title });
                 })

@@ -90,7 +90,12 @@ namespace SolidWorks.StandIn
         {
             errors = 0;
             warnings = 0;
-            File.Save(Path);
+            try { File.Save(Path); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                errors = 1;
+                return false;
+            }
             Dirty = false;
             return true;
         }
