@@ -170,8 +170,8 @@ namespace GarsaLor
                     var startAngle = D(args, "start_angle", 0);
                     // The outward-taper flag is only passed when a non-zero taper angle was
                     // requested. With no taper it has no effect, so taper_outward alone is
-                    // ignored.
-                    doc.InsertHelix(true, rightHanded, useTaper && taperOutward, reverseAxis,
+                    // ignored. The helix is built reversed unless reverse_axis asks otherwise.
+                    doc.InsertHelix(!reverseAxis, rightHanded, useTaper, useTaper && taperOutward,
                         2,
                         height, pitch, 0, taper, startAngle);
                     var helix = LastFeature(doc);
