@@ -179,13 +179,15 @@ namespace GarsaLor
 
                     PlanarFaceMeasurement candidate = planarFaces[faceIndex];
 
-                    // A wall face's normal must be perpendicular to both the edge and the support
-                    // normal. This rejects base faces, end caps and faces that sit along the edge.
+                    // A wall face's normal must be perpendicular to the edge and tilted from the
+                    // support normal by the bend angle. This rejects base faces, end caps and faces
+                    // that sit along the edge.
                     double alongDot = Math.Abs(Dot(candidate.Normal, edgeDirection));
                     if (alongDot > 0.001)
                         continue;
                     double supportNormalDot = Math.Abs(Dot(candidate.Normal, unitSupportNormal));
-                    if (supportNormalDot > 0.001)
+                    double expectedSupportNormalDot = Math.Abs(Math.Cos(angleDegrees * Math.PI / 180.0));
+                    if (Math.Abs(supportNormalDot - expectedSupportNormalDot) > 0.001)
                         continue;
                     localOrientationCount++;
 
