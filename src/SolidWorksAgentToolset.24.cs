@@ -177,11 +177,12 @@ namespace GarsaLor
                 return Ok(new { outputPath = outputPath, skipped = true });
 
             // Sheet-metal export bits: 1 geometry, 2 hidden edges, 4 bend lines, 8 sketches,
-            // 32 library features, 64 forming tools, 2048 bounding box.
+            // 16 merge coplanar faces, 32 library features, 64 forming tools, 2048 bounding box.
             int options = 1;
             if (BoolArg(args, "includeHiddenEdges", false)) options |= 2;
             if (BoolArg(args, "exportBendLines", true)) options |= 4;
             if (BoolArg(args, "includeSketches", false)) options |= 8;
+            if (BoolArg(args, "mergeCoplanarFaces", true)) options |= 16;
             if (BoolArg(args, "exportLibraryFeatures", false)) options |= 32;
             if (BoolArg(args, "exportFormingTools", false)) options |= 64;
             if (BoolArg(args, "exportBoundingBox", false)) options |= 2048;
@@ -245,7 +246,7 @@ namespace GarsaLor
                     try
                     {
                         // The geometry bit (1) is always set. The other bits come from the
-                        // caller's flags. Example: the defaults give 1 | 4 = 5.
+                        // caller's flags. Example: the defaults give 1 | 4 | 16 = 21.
                         ok = part.ExportToDWG2(outputPath, path, (int)swExportToDWG_e.swExportToDWG_ExportSheetMetal,
                                                true, null, false, false, options, null);
                     }
