@@ -195,12 +195,12 @@ namespace GarsaLor
                         if (Math.Abs(distance) < 1e-12)
                             return Error("distance debe ser distinto de cero.");
                     }
-                    // The sign of the distance goes into the reverse flag, and only magnitudes are
+                    // The sign of the distance (of the angle in rotate mode) goes into the reverse flag, and only magnitudes are
                     // passed. For example, distance -0.002 with reverse=false gives reverse=true
                     // and 0.002. In rotate mode the distance is still passed and the angle is
                     // always given as a positive value.
                     Feature feature = model.FeatureManager?.InsertMoveFace3(option,
-                        BoolArg(args, "reverse", false) ^ distance < 0, Math.Abs(rotationAngle),
+                        BoolArg(args, "reverse", false) ^ (option == 2 ? rotationAngle < 0 : distance < 0), Math.Abs(rotationAngle),
                         Math.Abs(distance), trans, rotation, 0, 0);
                     return FinalizeReturnedFeature(model, feature, "SolidWorks no pudo mover las caras seleccionadas.",
                         new { mode, distance, angle_degrees = rotationAngle * 180.0 / Math.PI });
@@ -442,7 +442,8 @@ namespace GarsaLor
             {
                 if (index >= result.Length) break;
                 double value;
-                if (double.TryParse(child.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                string text = child.Type == JTokenType.String ? child.ToString() : child.ToString(Newtonsoft.Json.Formatting.None);
+                if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     result[index] = value;
                 index++;
             }
