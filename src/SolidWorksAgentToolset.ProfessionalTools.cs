@@ -386,9 +386,9 @@ namespace GarsaLor
                     foreach (Component2 component in selected)
                     {
                         int result = component.SetSuppression2(option);
-                        // A negative return from SetSuppression2 counts as a failure for that
-                        // component.
-                        if (result < 0) failures.Add(component.Name2);
+                        // Any return from SetSuppression2 other than ChangeOk counts as a failure
+                        // for that component.
+                        if (result != (int)swSuppressionError_e.swSuppressionChangeOk) failures.Add(component.Name2);
                     }
                     if (failures.Count > 0) return Error("No se pudo cambiar la supresion de: " + string.Join(", ", failures));
                     // The rebuild result is not checked here, so a failed rebuild still reports
@@ -414,8 +414,12 @@ namespace GarsaLor
                     // component is required.
                     if (GetSelectedComponents(model).Count == 0) return Error("Selecciona el componente que se va a sustituir.");
                     // Because of short-circuit evaluation, the rebuild runs only when the
-                    // replacement succeeded. update_mates is passed as 1 or 0.
-                    if (!assembly.ReplaceComponents2(path, S(args, "configuration"), BoolArg(args, "replace_all_instances", false), BoolArg(args, "update_mates", true) ? 1 : 0, false) || !model.EditRebuild3())
+                    // replacement succeeded. update_mates controls mate reattachment.
+                    string replacementConfiguration = S(args, "configuration");
+                    int configChoice = string.IsNullOrWhiteSpace(replacementConfiguration)
+                        ? (int)swReplaceComponentsConfiguration_e.swReplaceComponentsConfiguration_MatchName
+                        : (int)swReplaceComponentsConfiguration_e.swReplaceComponentsConfiguration_ManuallySelect;
+                    if (!assembly.ReplaceComponents2(path, replacementConfiguration, BoolArg(args, "replace_all_instances", false), configChoice, BoolArg(args, "update_mates", true)) || !model.EditRebuild3())
                         return Error("SolidWorks no pudo sustituir el componente.");
                     return Ok(new { replacement = path, replaced = true });
                 }));

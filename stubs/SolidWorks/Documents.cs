@@ -474,10 +474,10 @@ namespace SolidWorks.StandIn
 
         public int SetSuppression2(int state)
         {
-            if (_data == null) return 0;
+            if (_data == null) return (int)swSuppressionError_e.swSuppressionBadComponent;
             _data.Suppressed = state == (int)swComponentSuppressionState_e.swComponentSuppressed;
             _owner.Dirty = true;
-            return 1;
+            return (int)swSuppressionError_e.swSuppressionChangeOk;
         }
 
         public bool IsVirtual => _data?.Virtual ?? false;

@@ -56,5 +56,7 @@ namespace SolidWorks.Interop.swconst
     public enum swTangencyType_e { swTangencyNone = 0 }
     public enum swThinWallType_e { swThinWallOneDirection = 0 }
     public enum SheetMetalLimitTypeConstants { swSmLimitTypeNone = 0 }
+    public enum swSuppressionError_e { swSuppressionBadComponent = 0, swSuppressionBadState = 1, swSuppressionChangeOk = 2 }
+    public enum swReplaceComponentsConfiguration_e { swReplaceComponentsConfiguration_MatchName = 0, swReplaceComponentsConfiguration_ManuallySelect = 1 }
     public enum swAnnotationVisibilityState_e { swAnnotationVisible = 0, swAnnotationHidden = 1 }
 }
