@@ -1151,18 +1151,16 @@ namespace GarsaLor
                 cpm.GetAll3(ref namesObj, ref typesObj, ref valsObj, ref resolvedObj, ref linkToObj);
                 var names    = namesObj    as object[];
                 var vals     = valsObj     as object[];
-                var resolved = resolvedObj as object[];
                 if (names == null) return result;
                 for (int i = 0; i < names.Length; i++)
                 {
                     string n = names[i]?.ToString();
                     if (string.IsNullOrWhiteSpace(n)) continue;
                     string v = null;
-                    // The resolved value is preferred over the raw value, so equation-linked
-                    // properties show their evaluated text. A property whose value is empty in
-                    // both is left out.
-                    if (resolved != null && i < resolved.Length) v = resolved[i]?.ToString();
-                    if (string.IsNullOrWhiteSpace(v) && vals != null && i < vals.Length) v = vals[i]?.ToString();
+                    // The values array already holds the evaluated text, so equation-linked
+                    // properties show it; the fourth array holds resolve-status codes. A property
+                    // whose value is empty is left out.
+                    if (vals != null && i < vals.Length) v = vals[i]?.ToString();
                     if (!string.IsNullOrWhiteSpace(v)) result[n] = v;
                 }
             }

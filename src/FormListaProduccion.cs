@@ -2068,7 +2068,6 @@ namespace GarsaLor
 
                 var nameArr = names as object[];
                 var resolvedArr = resolvedValues as object[];
-                var valuesArr = values as object[];
                 if (nameArr == null) return result;
 
                 for (int i = 0; i < nameArr.Length; i++)
@@ -2076,8 +2075,8 @@ namespace GarsaLor
                     string key = nameArr[i]?.ToString();
                     if (string.IsNullOrWhiteSpace(key)) continue;
                     string val = null;
-                    if (valuesArr != null && i < valuesArr.Length) val = valuesArr[i]?.ToString();
-                    if (string.IsNullOrWhiteSpace(val) && resolvedArr != null && i < resolvedArr.Length)
+                    // The fourth array holds resolve-status codes, not property text.
+                    if (resolvedArr != null && i < resolvedArr.Length)
                         val = resolvedArr[i]?.ToString();
 
                     if (!string.IsNullOrWhiteSpace(val))

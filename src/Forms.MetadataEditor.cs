@@ -974,7 +974,7 @@ namespace GarsaLor
 
         /// <summary>
         /// Devuelve todos los nombres+valores del CustomPropertyManager en un diccionario.
-        /// Usa GetAll3 y prefiere el valor resuelto sobre el valor de texto.
+        /// Usa GetAll3, cuyos valores ya vienen evaluados.
         /// </summary>
         private static Dictionary<string, string> ReadAllProperties(ICustomPropertyManager cpm)
         {
@@ -990,7 +990,6 @@ namespace GarsaLor
 
                 var names = namesRaw as object[];
                 var vals = valsRaw as object[];
-                var resolved = resolvedRaw as object[];
 
                 if (names == null) return result;
 
@@ -1000,12 +999,9 @@ namespace GarsaLor
                     if (string.IsNullOrWhiteSpace(name)) continue;
 
                     string val = null;
-                    // The resolved value, with links and expressions evaluated, is preferred. The
-                    // raw text is used only when the resolved value is blank or missing at that
-                    // index.
-                    if (resolved != null && i < resolved.Length)
-                        val = resolved[i]?.ToString();
-                    if (string.IsNullOrWhiteSpace(val) && vals != null && i < vals.Length)
+                    // The values array holds the text with links and expressions evaluated. The
+                    // fourth array holds resolve-status codes, not property text.
+                    if (vals != null && i < vals.Length)
                         val = vals[i]?.ToString();
 
                     // Properties with blank values are left out, so a blank property never blocks

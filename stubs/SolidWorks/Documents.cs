@@ -355,8 +355,9 @@ namespace SolidWorks.StandIn
         {
             propNames = _props.Keys.ToArray();
             propTypes = _props.Keys.Select(k => (int)swCustomInfoType_e.swCustomInfoText).ToArray();
-            propValues = _props.Values.ToArray();
-            resolved = _props.Values.Select(Resolve).ToArray();
+            propValues = _props.Values.Select(Resolve).ToArray();
+            // Each property's resolve status: 2, its value was resolved.
+            resolved = _props.Keys.Select(k => 2).ToArray();
             propLink = _props.Keys.Select(k => 0).ToArray();
             return _props.Count;
         }
