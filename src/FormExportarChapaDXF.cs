@@ -1161,9 +1161,8 @@ namespace GarsaLor
             // later steps still run.
             if (state.SuppressFlatPatternAfter && state.FlatPatternFeature != null)
             {
-                // Suppression is applied to all configurations, not only the one that was
-                // unsuppressed.
-                try { state.FlatPatternFeature.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, (int)swInConfigurationOpts_e.swAllConfiguration, null); }
+                // Suppression is applied to the configuration that was unsuppressed only.
+                try { state.FlatPatternFeature.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, (int)swInConfigurationOpts_e.swThisConfiguration, null); }
                 catch { }
             }
 

@@ -2270,9 +2270,9 @@ namespace GarsaLor
             {
                 if (flatPatternFeat != null && flatPatternTemporarilyUnsuppressed)
                 {
-                    // The suppression is applied to all configurations, which puts back the
-                    // suppressed state the feature had before the temporary unsuppress.
-                    try { flatPatternFeat.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, (int)swInConfigurationOpts_e.swAllConfiguration, null); } catch { }
+                    // The suppression is applied to the current configuration only, which puts back
+                    // the suppressed state the feature had there before the temporary unsuppress.
+                    try { flatPatternFeat.SetSuppression2((int)swFeatureSuppressionAction_e.swSuppressFeature, (int)swInConfigurationOpts_e.swThisConfiguration, null); } catch { }
                 }
 
                 if (configSwitched && !string.IsNullOrWhiteSpace(originalConfig))
