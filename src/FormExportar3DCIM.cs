@@ -76,10 +76,10 @@ namespace GarsaLor
         // Origen del número de pieza en la lista de materiales
         private enum BomPartNoSource
         {
-            File          = 1,
-            Configuration = 2,
-            ParentConfig  = 4,
-            AlternateName = 8
+            File          = 2,
+            Configuration = 1,
+            ParentConfig  = 3,
+            AlternateName = 4
         }
 
         // ── Constructor ─────────────────────────────────────────────

@@ -106,9 +106,9 @@ namespace GarsaLor
         private const int ResourceGuardGcInterval = 4;
 
         // Origen del número de pieza en la lista de materiales
-        private const int BomPartNoDocumentName      = 1;
-        private const int BomPartNoConfigurationName = 2;
-        private const int BomPartNoAlternateName     = 8;
+        private const int BomPartNoDocumentName      = 2;
+        private const int BomPartNoConfigurationName = 1;
+        private const int BomPartNoAlternateName     = 4;
 
         private readonly int _initialClientHeight;
         private readonly int _layoutWidth;
