@@ -770,7 +770,7 @@ namespace GarsaLor
                             string toolName = parsed.Value<string>("tool")
                                 ?? parsed.Value<string>("action")
                                 ?? parsed.Value<string>("name")
-                                ?? parsed.Value<string>("function")
+                                ?? (parsed["function"] as JValue)?.Value<string>()
                                 ?? parsed.Value<string>("tool_call");
                             if (string.IsNullOrEmpty(toolName))
                             {
