@@ -175,6 +175,35 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void ADocumentWhoseSaveFailsIsNotClosed()
+        {
+            var app = TestEnvironment.OpenApp(out string folder, "eje.sldprt");
+            var doc = (ModelDoc2)app.ActiveDoc;
+            doc.Extension.get_CustomPropertyManager("").Add3("Revision", 30, "B", 1);
+            // The folder it was opened from is gone, as when a network drive drops.
+            Directory.Delete(folder, true);
+            var result = Execute(Toolset(app), "close_active_doc", "{}");
+
+            Assert.False((bool)result["ok"]);
+            Assert.Same(doc, app.ActiveDoc);
+            Assert.True(doc.GetSaveFlag());
+        }
+
+        [Fact]
+        public void PlainRequestsAreReadByTheAgentsRules()
+        {
+            // A question grants no authority to change the model.
+            Assert.NotEqual(AgentRequestIntent.CadMutation, CadIntentClassifier.Classify("¿lo quiero con un agujero de 5 mm?"));
+            // "macizo" is a word, not metres; the tooth narrows from the pitch circle to the tip.
+            string context = CadEngineeringKnowledge.BuildPlanningContext("engranaje recto de 20 dientes modulo 2 macizo");
+            Assert.Contains("d=m*z=0.04 m", context);
+            var points = JArray.Parse(context.Split(new[] { "involute_profile_points_si=" }, System.StringSplitOptions.None)[1].Split('\n')[0].Trim());
+            // Points 1 to 9 run up one flank, from the base circle to the tip.
+            var angles = points.Select(p => System.Math.Atan2((double)p[1], (double)p[0])).ToList();
+            Assert.True(angles[9] < angles[1], string.Join(", ", angles));
+        }
+
+        [Fact]
         public void ThreadSpecificationsResolveFromTheStandardsOrAreRefused()
         {
             var toolset = Toolset(TestEnvironment.OpenApp(out _));

@@ -71,6 +71,10 @@ namespace AlredexTools.Tests
                 Assert.True((bool)Ui.Call(typeof(FormGeneradorPlanos), "IsAutomaticScaleText", "Automática"));
                 Assert.True((bool)Ui.Call(typeof(FormGeneradorPlanos), "ParseScale", "2.5:1", 0.0, 0.0));
                 Assert.False((bool)Ui.Call(typeof(FormGeneradorPlanos), "ParseScale", "1-2", 0.0, 0.0));
+                // A decimal comma, as a Spanish user writes it.
+                var scale = new object[] { "1:2,5", 0.0, 0.0 };
+                Assert.True((bool)Ui.Call(typeof(FormGeneradorPlanos), "ParseScale", scale));
+                Assert.Equal(2.5, (double)scale[2]);
             }
         }
 

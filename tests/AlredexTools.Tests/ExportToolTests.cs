@@ -72,6 +72,18 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void ThePartNumberColumnFollowsTheConfigurationsSource()
+        {
+            var app = TestEnvironment.OpenApp(out string folder, "eje.sldprt");
+            using (var form = Open(app, Path.Combine(folder, "out")))
+            {
+                Ui.Call(form, "CargarDocumento");
+                // A new configuration takes its part number from the document name.
+                Assert.All(Ui.Get<ListView>(form, "lvExport").Items.Cast<ListViewItem>(), i => Assert.Equal("eje", i.SubItems[2].Text));
+            }
+        }
+
+        [Fact]
         public void ExportsADrawingToOnePdfPerSheet()
         {
             var app = TestEnvironment.OpenApp(out string folder, "soporte.slddrw");

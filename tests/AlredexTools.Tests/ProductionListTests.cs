@@ -65,6 +65,24 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void ASuppressedSubassemblyIsListedAsAnAssemblyWhenSuppressedOnesAreShown()
+        {
+            var app = TestEnvironment.OpenApp(out _, "soporte.sldasm");
+            var assembly = (AssemblyDoc)app.ActiveDoc;
+            ((object[])assembly.GetComponents(true)).Cast<Component2>().Single(c => c.Name2.StartsWith("grupo_eje")).SetSuppression2(0);
+            using (var form = new FormListaProduccion(app))
+            {
+                form.Show();
+                Ui.Get<AlredexToggleChip>(form, "_tglOmitirSuprimidos").Checked = false;
+                Ui.Call(form, "RunAnalysis");
+                AlredexSettings.Current.ListaProduccion = new ListaProduccionSettings();
+                object grupo = Rows(form).Cast<object>().Single(r => Ui.Get<string>(r, "FileName") == "grupo_eje");
+                Assert.True(Ui.Get<bool>(grupo, "IsAssembly"));
+                Assert.Equal("Subensamblaje", Ui.Get<string>(grupo, "Type"));
+            }
+        }
+
+        [Fact]
         public void APartIsListedForTheChosenConfigurationScope()
         {
             var app = TestEnvironment.OpenApp(out _, "eje.sldprt");
