@@ -130,8 +130,7 @@ namespace GarsaLor
                 builder.AppendLine("Contrato de estrategia: en construccion aditiva el blank cilindrico termina en df/2 y una unica feature local de diente alcanza da/2, es coplanar con el perfil del blank, usa el mismo ancho axial, depende del blank y se fusiona con el. En construccion sustractiva el blank termina en da/2 y la semilla local es un corte de espacio entre dientes. No combines blank exterior da/2 con una semilla aditiva contenida dentro de ese mismo radio.");
             }
             // Trim removes the final newline from AppendLine.
-            var result = builder.ToString().Trim();
-            return result;
+            return builder.ToString().Trim();
         }
 
         /// <summary>

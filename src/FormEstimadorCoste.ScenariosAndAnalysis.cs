@@ -298,7 +298,7 @@ namespace GarsaLor
             {
                 // The status is matched against the combo items as an exact object. A blank status
                 // means "Borrador", and an unknown one falls back to the first item.
-                var statusIndex = _cbQuoteStatus.Items.IndexOf((object)(string.IsNullOrWhiteSpace(scenario.Status) ? "Borrador" : scenario.Status.Trim()));
+                var statusIndex = _cbQuoteStatus.Items.IndexOf(string.IsNullOrWhiteSpace(scenario.Status) ? "Borrador" : scenario.Status.Trim());
                 _cbQuoteStatus.SelectedIndex = statusIndex >= 0 ? statusIndex : 0;
             }
             UpdateCommercialSummary();
@@ -389,7 +389,7 @@ namespace GarsaLor
                     SetNumericValue(editor.TaxBox, scenario.TaxPercent);
                     if (editor.StatusBox.Items.Count > 0)
                     {
-                        var idx = editor.StatusBox.Items.IndexOf((object)(string.IsNullOrWhiteSpace(scenario.Status) ? "Borrador" : scenario.Status.Trim()));
+                        var idx = editor.StatusBox.Items.IndexOf(string.IsNullOrWhiteSpace(scenario.Status) ? "Borrador" : scenario.Status.Trim());
                         editor.StatusBox.SelectedIndex = idx >= 0 ? idx : 0;
                     }
                 };
