@@ -172,7 +172,7 @@ namespace GarsaLor
                     // requested. With no taper it has no effect, so taper_outward alone is
                     // ignored. The helix is built reversed unless reverse_axis asks otherwise.
                     doc.InsertHelix(!reverseAxis, rightHanded, useTaper, useTaper && taperOutward,
-                        2,
+                        (int)swHelixDefinedBy_e.swHelixDefinedByHeightAndPitch,
                         height, pitch, 0, taper, startAngle);
                     var helix = LastFeature(doc);
                     if (helix == null) return Error("SolidWorks no pudo crear la helice con los parametros solicitados.");

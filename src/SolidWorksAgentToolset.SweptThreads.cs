@@ -205,7 +205,7 @@ namespace GarsaLor
                     startFromTip ? !rightHanded : rightHanded,
                     tapered,
                     taperOutward,
-                    2,
+                    (int)swHelixDefinedBy_e.swHelixDefinedByHeightAndPitch,
                     height,
                     pitch,
                     0,

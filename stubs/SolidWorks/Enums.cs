@@ -41,7 +41,7 @@ namespace SolidWorks.Interop.swconst
     public enum swExportToDWG_e { swExportToDWG_ExportSheetMetal = 0 }
     public enum swFeatureChamferType_e { swFeatureChamferAngleDistance = 0 }
     public enum swFeatureError_e { swFeatureErrorNone = 0 }
-    public enum swHelixDefinedBy_e { swHelixDefinedByHeightAndPitch = 0 }
+    public enum swHelixDefinedBy_e { swHelixDefinedByHeightAndPitch = 2 }
     public enum swLeaderStyle_e { swNO_LEADER = 0 }
     public enum swMateAlign_e { swMateAlignALIGNED = 0, swMateAlignANTI_ALIGNED = 1, swMateAlignCLOSEST = 2 }
     public enum swMateType_e { swMateCONCENTRIC = 0, swMateDISTANCE = 1, swMateANGLE = 2, swMateLOCK = 3, swMatePARALLEL = 4, swMatePERPENDICULAR = 5, swMateTANGENT = 6 }
