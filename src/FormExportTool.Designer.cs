@@ -275,16 +275,16 @@ namespace GarsaLor
             chkSubcarpetas.Checked = true;
 
             panelCarpetaTipo = new Panel { Location=new Point(4,48), Size=new Size(210,80), BackColor=Color.Transparent };
-            rdnSoloPiezasCarpeta = CreateWinFormsRadio("Ensamblajes y piezas", 0, 0, 200);
-            rdnSoloPiezasCarpeta.Checked = true;
-            rdnSoloPlanosCarpeta = CreateWinFormsRadio("Solo ensamblajes", 0, 18, 200);
-            rdnConPlanosCarpeta  = CreateWinFormsRadio("Solo piezas", 0, 36, 200);
+            rdnEnsamblajesYPiezasCarpeta = CreateWinFormsRadio("Ensamblajes y piezas", 0, 0, 200);
+            rdnEnsamblajesYPiezasCarpeta.Checked = true;
+            rdnSoloEnsamblajesCarpeta = CreateWinFormsRadio("Solo ensamblajes", 0, 18, 200);
+            rdnSoloPiezasCarpeta  = CreateWinFormsRadio("Solo piezas", 0, 36, 200);
             rdnSoloDibujosCarpeta = CreateWinFormsRadio("Solo planos (.slddrw)", 0, 54, 200);
-            rdnSoloPiezasCarpeta.CheckedChanged += layout.OnCarpetaOpcion1Changed;
-            rdnSoloPlanosCarpeta.CheckedChanged += layout.OnCarpetaOpcion2Changed;
-            rdnConPlanosCarpeta.CheckedChanged  += layout.OnCarpetaOpcion3Changed;
+            rdnEnsamblajesYPiezasCarpeta.CheckedChanged += layout.OnCarpetaOpcion1Changed;
+            rdnSoloEnsamblajesCarpeta.CheckedChanged += layout.OnCarpetaOpcion2Changed;
+            rdnSoloPiezasCarpeta.CheckedChanged  += layout.OnCarpetaOpcion3Changed;
             rdnSoloDibujosCarpeta.CheckedChanged += layout.OnCarpetaOpcion4Changed;
-            panelCarpetaTipo.Controls.AddRange(new Control[]{rdnSoloPiezasCarpeta,rdnSoloPlanosCarpeta,rdnConPlanosCarpeta,rdnSoloDibujosCarpeta});
+            panelCarpetaTipo.Controls.AddRange(new Control[]{rdnEnsamblajesYPiezasCarpeta,rdnSoloEnsamblajesCarpeta,rdnSoloPiezasCarpeta,rdnSoloDibujosCarpeta});
 
             panelCarpetaOpciones.Controls.AddRange(new Control[]{txtCarpeta, btnBrowseCarpeta, chkSubcarpetas, panelCarpetaTipo});
             panelLeft.Controls.Add(panelCarpetaOpciones);

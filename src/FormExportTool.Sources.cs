@@ -235,29 +235,26 @@ namespace GarsaLor
             if (!System.IO.Directory.Exists(folder)) { SetStatus("Carpeta no valida."); return; }
 
             var opt        = chkSubcarpetas.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-            // The radio names do not match the patterns they enable: "solo piezas" pulls in both
-            // parts and assemblies, and "con planos" pulls in parts only. Read the flags as they
-            // are used below.
-            bool wantModels = rdnSoloPiezasCarpeta.Checked || rdnSoloPlanosCarpeta.Checked;
-            bool wantDwgs   = rdnSoloPiezasCarpeta.Checked || rdnConPlanosCarpeta.Checked;
-            bool wantOnlyDwgs = rdnSoloDibujosCarpeta != null && rdnSoloDibujosCarpeta.Checked;
+            bool wantAssemblies = rdnEnsamblajesYPiezasCarpeta.Checked || rdnSoloEnsamblajesCarpeta.Checked;
+            bool wantParts = rdnEnsamblajesYPiezasCarpeta.Checked || rdnSoloPiezasCarpeta.Checked;
+            bool wantDrawings = rdnSoloDibujosCarpeta != null && rdnSoloDibujosCarpeta.Checked;
 
             // Case-insensitive so the same file reached by different patterns appears only once.
             var filesUnique = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            if (wantDwgs)
+            if (wantParts)
             {
                 foreach (var f in EnumerarArchivosSeguros(folder, "*.sldprt", opt))
                     filesUnique.Add(f);
             }
 
-            if (wantModels)
+            if (wantAssemblies)
             {
                 foreach (var f in EnumerarArchivosSeguros(folder, "*.sldasm", opt))
                     filesUnique.Add(f);
             }
 
-            if (wantOnlyDwgs)
+            if (wantDrawings)
             {
                 foreach (var f in EnumerarArchivosSeguros(folder, "*.slddrw", opt))
                     filesUnique.Add(f);

@@ -103,7 +103,7 @@ namespace GarsaLor
         private Button btnBrowseCarpeta;
         private CheckBox chkSubcarpetas;
         private Panel panelCarpetaTipo;
-        private RadioButton rdnSoloPiezasCarpeta, rdnSoloPlanosCarpeta, rdnConPlanosCarpeta, rdnSoloDibujosCarpeta;
+        private RadioButton rdnEnsamblajesYPiezasCarpeta, rdnSoloEnsamblajesCarpeta, rdnSoloPiezasCarpeta, rdnSoloDibujosCarpeta;
         private Panel panelComponentes;
         private RadioButton rdnTodo, rdnSoloPiezas, rdnSoloEnsamblajes, rdnSoloSuperior;
         private CheckBox chkIncluyePlanos;
