@@ -233,10 +233,11 @@ namespace GarsaLor
         }
 
         /// <summary>
-        /// Polls every 120 ms until the file exists with a non-zero size, which is about 21 checks
-        /// for the default 2500 ms; an empty file still counts as not ready.
+        /// Polls every 120 ms until the file exists with a non-zero size and a write time other
+        /// than previousWriteUtc, which is about 21 checks for the default 2500 ms; an empty file,
+        /// or one left from before, still counts as not ready.
         /// </summary>
-        private bool EsperarArchivoGenerado(string path, int timeoutMs = 2500)
+        private bool EsperarArchivoGenerado(string path, DateTime previousWriteUtc, int timeoutMs = 2500)
         {
             if (string.IsNullOrWhiteSpace(path)) return false;
             var sw = Stopwatch.StartNew();
@@ -245,7 +246,7 @@ namespace GarsaLor
                 try
                 {
                     var fi = new FileInfo(path);
-                    if (fi.Exists && fi.Length > 0) return true;
+                    if (fi.Exists && fi.Length > 0 && fi.LastWriteTimeUtc != previousWriteUtc) return true;
                 }
                 catch { }
 
@@ -303,7 +304,7 @@ namespace GarsaLor
 
             // Algunos equipos devuelven codigo no exitoso aunque el PDF termina escrito.
             // Validamos materializacion real del archivo antes de considerar fallo.
-            if (EsperarArchivoGenerado(destPath, 2500) && EsperarArchivoActualizado(destPath, previousWriteUtc, 2500))
+            if (EsperarArchivoGenerado(destPath, previousWriteUtc, 2500))
                 return ExportSaveOutcome.Ok(0);
 
             // Fallback de compatibilidad: si MBD no publica, intentamos 3D PDF via SaveAs 3D.
@@ -322,17 +323,6 @@ namespace GarsaLor
             // The publish error code goes into the error field, so the report shows MBD codes here
             // and SaveAs codes elsewhere.
             return ExportSaveOutcome.Fail(rawError + " | Fallback SaveAs 3D: " + fallback.Message, result, 0);
-        }
-
-        private bool EsperarArchivoActualizado(string path, DateTime previousWriteUtc, int timeoutMs)
-        {
-            var sw = Stopwatch.StartNew();
-            while (true)
-            {
-                try { if (File.GetLastWriteTimeUtc(path) != previousWriteUtc) return true; } catch { }
-                if (sw.ElapsedMilliseconds >= timeoutMs) return false;
-                System.Threading.Thread.Sleep(120);
-            }
         }
 
         private ExportSaveOutcome Exportar3DPdfLegacy(ModelDocExtension ext, string destPath)
