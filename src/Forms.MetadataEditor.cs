@@ -1488,10 +1488,10 @@ namespace GarsaLor
                 var cpm = doc.Extension.get_CustomPropertyManager("");
                 if (cpm == null) return "No se pudo acceder al ICustomPropertyManager";
 
-                WriteIfChanged(cpm, log, row.FileName, row.PartNumberKey, "PartNumber", row.PartNumber, row.OrigPartNumber);
-                WriteIfChanged(cpm, log, row.FileName, row.DescriptionKey, "Description", row.Description, row.OrigDescription);
-                WriteIfChanged(cpm, log, row.FileName, row.MaterialKey, "Material", row.Material, row.OrigMaterial);
-                WriteIfChanged(cpm, log, row.FileName, row.RevisionKey, "Revision", row.Revision, row.OrigRevision);
+                bool written = WriteIfChanged(cpm, log, row.FileName, row.PartNumberKey, "PartNumber", row.PartNumber, row.OrigPartNumber)
+                    & WriteIfChanged(cpm, log, row.FileName, row.DescriptionKey, "Description", row.Description, row.OrigDescription)
+                    & WriteIfChanged(cpm, log, row.FileName, row.MaterialKey, "Material", row.Material, row.OrigMaterial)
+                    & WriteIfChanged(cpm, log, row.FileName, row.RevisionKey, "Revision", row.Revision, row.OrigRevision);
 
                 // Only documents opened here are saved and closed. Documents the user already had
                 // open are changed in memory only, which is why the legend says SolidWorks marks
@@ -1499,11 +1499,17 @@ namespace GarsaLor
                 if (weOpened)
                 {
                     int sErr = 0, sWarn = 0;
-                    // The save result codes are not checked, so a row still reports "OK" if Save3
-                    // fails without throwing.
-                    doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref sErr, ref sWarn);
+                    // A failed save still closes the document; the row then reports the error and
+                    // keeps its changes pending.
+                    bool saved = doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref sErr, ref sWarn);
                     _swApp.CloseDoc(row.FilePath);
+                    if (!saved || sErr != 0)
+                    {
+                        log.Add($"  {row.FileName}  :  ERROR — no se guardó (error {sErr})");
+                        return "No se pudo guardar el archivo (error " + sErr + ")";
+                    }
                 }
+                if (!written) return "No se pudieron escribir todas las propiedades";
 
                 // Actualizar referencias "orig" para reconocer que ya están guardados
                 row.OrigPartNumber = row.PartNumber;
@@ -1520,13 +1526,13 @@ namespace GarsaLor
             }
         }
 
-        private static void WriteIfChanged(ICustomPropertyManager cpm, List<string> log,
+        private static bool WriteIfChanged(ICustomPropertyManager cpm, List<string> log,
                                             string fileName, string existingKey, string defaultKey,
                                             string newVal, string origVal)
         {
             // Fields whose value matches the loaded value are skipped, so only changed properties
             // get a log line.
-            if (newVal == origVal) return;
+            if (newVal == origVal) return true;
             // Usar la clave original si existe (p.ej. "PART NUMBER"), si no, usar la clave por defecto
             string keyToUse = string.IsNullOrWhiteSpace(existingKey) ? defaultKey : existingKey;
             // "—" is the on-screen placeholder for an empty field. It is written as an empty
@@ -1541,11 +1547,13 @@ namespace GarsaLor
                     writeVal,
                     (int)swCustomPropertyAddOption_e.swCustomPropertyReplaceValue);
                 log.Add($"  [{keyToUse}]  {fileName}  :  {origVal}  →  {newVal}");
+                return true;
             }
             catch (Exception ex)
             {
                 PluginTelemetry.ReportException(ex, "MetadataEditor", "WriteIfChanged");
                 log.Add($"  [{keyToUse}]  {fileName}  :  ERROR — {ex.Message}");
+                return false;
             }
         }
 

@@ -82,6 +82,23 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void AFileThatCannotBeSavedStaysPending()
+        {
+            var app = new SldWorksClass();
+            string folder = TestEnvironment.CopyModels();
+            using (var form = LoadFolder(app, folder))
+            {
+                Replace(form, 0, "0", "9", false);
+                // Another program holds eje open for reading while the editor saves.
+                using (new FileStream(Path.Combine(folder, "eje.sldprt"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Save(form);
+                Assert.StartsWith("⚠  5 OK · 1 error", Ui.Get<Label>(form, "_lblStatus").Text);
+                var eje = Ui.Get<System.Collections.Generic.List<MetaRow>>(form, "_rows").Single(r => r.FileName == "eje");
+                Assert.Equal("EJE-001", eje.OrigPartNumber);
+            }
+        }
+
+        [Fact]
         public void FillEmptyOnlyLeavesFilledValues()
         {
             var app = new SldWorksClass();
