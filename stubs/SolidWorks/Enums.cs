@@ -35,8 +35,8 @@ namespace SolidWorks.Interop.swconst
     public enum swBodyOperationType_e { SWBODYADD = 15901, SWBODYCUT = 15902, SWBODYINTERSECT = 15903 }
     public enum swBomType_e { swBomType_TopLevelOnly = 0, swBomType_PartsOnly = 1, swBomType_Indented = 2 }
     public enum swChamferType_e { swChamferAngleDistance = 0 }
-    public enum swDeleteSelectionOptions_e { swDelete_Children = 0 }
-    public enum swDwgTemplates_e { swDwgTemplateA4size = 0, swDwgTemplateA3size = 1, swDwgTemplateA2size = 2, swDwgTemplateA1size = 3, swDwgTemplateA0size = 4 }
+    public enum swDeleteSelectionOptions_e { swDelete_Absorbed = 1, swDelete_Children = 2 }
+    public enum swDwgTemplates_e { swDwgTemplateA4size = 0, swDwgTemplateA3size = 1, swDwgTemplateA2size = 2, swDwgTemplateA1size = 3, swDwgTemplateA0size = 4, swDwgTemplateCustom = 12 }
     public enum swEndConditions_e { swEndCondBlind = 0, swEndCondThroughAll = 1, swEndCondMidPlane = 2 }
     public enum swExportToDWG_e { swExportToDWG_ExportSheetMetal = 0 }
     public enum swFeatureChamferType_e { swFeatureChamferAngleDistance = 0 }

@@ -190,6 +190,17 @@ namespace AlredexTools.Tests
         }
 
         [Fact]
+        public void AHolePatternWhoseHolesOverlapIsRefused()
+        {
+            var app = TestEnvironment.OpenApp(out _);
+            var toolset = Toolset(app);
+            Execute(toolset, "create_new_part", "{}");
+            // Six holes of 60 mm on a 100 mm circle: the centres are 50 mm apart.
+            var result = Execute(toolset, "cut_circular_hole_pattern", "{\"count\":6,\"bolt_circle_diameter\":0.1,\"hole_diameter\":0.06}");
+            Assert.StartsWith("Los agujeros se solaparian", (string)result["error"]);
+        }
+
+        [Fact]
         public void PlainRequestsAreReadByTheAgentsRules()
         {
             // A question grants no authority to change the model.
