@@ -126,6 +126,12 @@ namespace GarsaLor {
                 ModelDoc2 model; Sketch sketch; string error;
                 if (!TryGetActiveSketch(out model, out sketch, out error)) return Error(error);
                 string type = (S(args, "dimension_type", S(args, "type", "length")) ?? "length").Trim().ToLowerInvariant();
+                bool isAngle = type == "angle" || type == "angular";
+                // Angles arrive in degrees, with value_degrees taking precedence over value, and
+                // are stored in radians. For example, 45 degrees becomes about 0.7854. Lengths go
+                // through LengthArg and are treated as metres.
+                double value = isAngle ? D(args, "value_degrees", D(args, "value", 0)) * Math.PI / 180.0 : LengthArg(args, "value", 0);
+                if (value <= 0) return Error(isAngle ? "value_degrees debe ser mayor que cero." : "value debe ser mayor que cero.");
                 var specs = ParseEntitySpecs(args["entities"], S(args, "entity_refs", ""));
                 if (specs.Count == 0) return Error("entities debe contener las entidades que definen la cota.");
                 if (!SelectSketchEntitySpecs(model, sketch, specs, out error)) return Error(error);
@@ -159,12 +165,6 @@ namespace GarsaLor {
                 }
                 model.ClearSelection2(true);
                 if (display == null) return Error("SolidWorks no pudo crear la cota para las entidades seleccionadas.");
-                bool isAngle = type == "angle" || type == "angular";
-                // Angles arrive in degrees, with value_degrees taking precedence over value, and
-                // are stored in radians. For example, 45 degrees becomes about 0.7854. Lengths go
-                // through LengthArg and are treated as metres.
-                double value = isAngle ? D(args, "value_degrees", D(args, "value", 0)) * Math.PI / 180.0 : LengthArg(args, "value", 0);
-                if (value <= 0) return Error(isAngle ? "value_degrees debe ser mayor que cero." : "value debe ser mayor que cero.");
                 Dimension dimension = display.GetDimension2(0);
                 if (dimension == null) return Error("No se pudo acceder a la dimension creada.");
                 int setResult = dimension.SetSystemValue3(value, 1, null);
