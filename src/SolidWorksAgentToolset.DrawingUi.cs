@@ -66,10 +66,11 @@ namespace GarsaLor
                         ISheet currentSheet = drawing.GetCurrentSheet() as ISheet;
                         templatePath = currentSheet == null ? "" : currentSheet.GetTemplateName();
                     }
-                    // The same paper text drives both the size code and the template type. Unknown
-                    // values fall back to A4 in DrawingTemplateType.
+                    // The paper text drives the size code, and the template type when there is no
+                    // template file; a file makes it custom. Unknown values fall back to A4 in
+                    // DrawingTemplateType.
                     int paper = DrawingPaperSize(S(args, "paper", "A4"));
-                    int templateType = DrawingTemplateType(S(args, "paper", "A4"));
+                    int templateType = string.IsNullOrWhiteSpace(templatePath) ? DrawingTemplateType(S(args, "paper", "A4")) : (int)swDwgTemplates_e.swDwgTemplateCustom;
                     // Scale parts are clamped to at least 1, so zero or negative input becomes 1.
                     if (!drawing.NewSheet2(name, paper, templateType,
                         Math.Max(1, IntArg(args, "scale_numerator", 1)),
@@ -190,7 +191,7 @@ namespace GarsaLor
                     model.ClearSelection2(true);
                     bool selected = model.Extension.SelectByID2(baseView.Name, "DRAWINGVIEW", 0, 0, 0, false, 0, null, 0);
                     if (!selected) return Error("SolidWorks no pudo seleccionar la vista base indicada.");
-                    View projected = drawing.CreateUnfoldedViewAt3(SignedLengthArg(args, "x", 0.25), SignedLengthArg(args, "y", 0.12), 0, BoolArg(args, "show_fold_lines", false));
+                    View projected = drawing.CreateUnfoldedViewAt3(SignedLengthArg(args, "x", 0.25), SignedLengthArg(args, "y", 0.12), 0, false);
                     if (projected == null) return Error("SolidWorks no pudo crear la vista proyectada.");
                     model.EditRebuild3();
                     return Ok(new { base_view = baseView.Name, view = projected.Name, scale = projected.ScaleDecimal });
@@ -232,7 +233,7 @@ namespace GarsaLor
                         BoolArg(args, "entire_model", true) ? 0 : 1,
                         options,
                         true,
-                        BoolArg(args, "include_hidden", false), true, true);
+                        true, BoolArg(args, "include_hidden", false), true);
                     object[] inserted = values as object[] ?? new object[0];
                     model.EditRebuild3();
                     return Ok(new { inserted = inserted.Length, options });
@@ -301,10 +302,10 @@ namespace GarsaLor
                     {
                         DrawingDoc drawing = model as DrawingDoc;
                         string viewName = S(args, "viewName", "");
-                        // An empty viewName resolves to the first view, so a view is always
-                        // selected when the drawing has any.
+                        // A view is selected when viewName names one, or when nothing is selected;
+                        // an empty viewName then resolves to the first view.
                         View view = ResolveDrawingView(drawing, viewName);
-                        if (view != null)
+                        if (view != null && (!string.IsNullOrWhiteSpace(viewName) || SelectedObjectCount(model) == 0))
                         {
                             model.ClearSelection2(true);
                             // Select is called through reflection, and any error is ignored. The
@@ -373,7 +374,8 @@ namespace GarsaLor
                     StringComparison.OrdinalIgnoreCase)) ??
                     views.FirstOrDefault(view => view.Name.IndexOf(name,
                     StringComparison.OrdinalIgnoreCase) >= 0);
-            return views.FirstOrDefault();
+            // With no name, the view the user selected is used, else the first view.
+            return ((drawing as ModelDoc2)?.SelectionManager as SelectionMgr)?.GetSelectedObject6(1, -1) as View ?? views.FirstOrDefault();
         }
 
         private static string CanonicalDrawingView(string name)
